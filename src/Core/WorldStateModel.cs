@@ -1,0 +1,32 @@
+/*
+ * States for an upgrade's progress and its purchases, plus an interface that says whether state
+ * may be changed.
+ */
+namespace Based.Core;
+
+public enum UpgradeStage
+{
+    RightsMissing,
+    RightsOwned,
+    Constructing,
+    Complete,
+}
+
+public enum PurchaseStatus
+{
+    PaymentPending,
+    Applied,
+    Rejected,
+    RefundRequired,
+}
+
+public enum PurchaseKind
+{
+    Rights,
+    Construction,
+}
+
+public interface IAuthority
+{
+    bool CanMutate { get; }
+}
