@@ -157,6 +157,8 @@ namespace Based
         internal static string Failure { get; private set; } = "";
 
         private static IReadOnlyList<SiteDefinition> _sites;
+        internal static IReadOnlyList<SiteDefinition> Sites => _sites ??=
+            new[] { BungalowSite.Create(), Content.Ming.MingSite.Create(), MotelSite.Create(), StorageSite.Create() };
 
         /// <summary>
         /// Per-site construction holds, keyed by site base id with ordinal comparison. The host
@@ -300,7 +302,7 @@ namespace Based
                 LoggerInstance.Error("Based stays off: " + MissingMods.Line + " " + string.Join(", ", NoticeVendors.Select(v => v.NpcId).Distinct()) + " names them in the dialogue.");
                 if (!MissingMods.S1ApiLoaded)
                 {
-                    HarmonyInstance.UnpatchSelf();
+                    HarmonyInstance.UnpatchAll(HarmonyInstance.Id);
                     LoggerInstance.Msg("Removed Based's patches; the game runs unchanged apart from the notice.");
                 }
                 return;

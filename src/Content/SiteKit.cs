@@ -360,7 +360,7 @@ namespace Based.Content
             string flat = Boards)
         {
             // Seeded, so the same seed and arguments give the same scatter.
-            Random random = new(seed);
+            System.Random random = new(seed);
             float Between(float from, float to) => from + ((float)random.NextDouble() * (to - from));
 
             Vector3 at = new(x, floor, z);

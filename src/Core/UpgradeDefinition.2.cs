@@ -4,20 +4,6 @@ using System.Linq;
 
 namespace Based.Core;
 
-/// <summary>A visual state that one upgrade declares for a world target.</summary>
-public sealed record UpgradeEffect(string Kind, string TargetId, string StateId);
-
-/// <summary>An effect applied for one upgrade of one base.</summary>
-public sealed record AppliedEffect(string BaseId, string UpgradeId, UpgradeEffect Effect);
-
-/// <summary>Raised when a base or upgrade declaration is invalid.</summary>
-public sealed class DefinitionException : ArgumentException
-{
-    /// <summary>Initializes an exception with the problem message.</summary>
-    public DefinitionException(string message) : base(message)
-    {
-    }
-}
 
 internal static class DefinitionRegistry
 {

@@ -3,6 +3,7 @@
  * phases and effects. ConstructionWorldState takes the first phase whose id matches, so for an
  * unknown phase id such as "p9" it returns an empty string.
  */
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -36,4 +37,18 @@ public sealed record UpgradeDefinition(
     public string ConstructionWorldState(string phaseId) => phaseId == null
         ? OrderDayWorldState ?? ""
         : Phases.FirstOrDefault(p => p.Id == phaseId)?.WorldStateId ?? "";
+}
+/// <summary>A visual state that one upgrade declares for a world target.</summary>
+public sealed record UpgradeEffect(string Kind, string TargetId, string StateId);
+
+/// <summary>An effect applied for one upgrade of one base.</summary>
+public sealed record AppliedEffect(string BaseId, string UpgradeId, UpgradeEffect Effect);
+
+/// <summary>Raised when a base or upgrade declaration is invalid.</summary>
+public sealed class DefinitionException : ArgumentException
+{
+    /// <summary>Initializes an exception with the problem message.</summary>
+    public DefinitionException(string message) : base(message)
+    {
+    }
 }

@@ -7,6 +7,7 @@ namespace Based.Core;
 public enum UpgradeStage
 {
     RightsMissing,
+    Locked = RightsMissing,
     RightsOwned,
     Constructing,
     Complete,

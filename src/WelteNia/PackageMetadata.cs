@@ -45,3 +45,12 @@ internal static class SourceNotice
         "https://code.example/based. License: " +
         "https://code.example/based/blob/main/LICENSE.md.";
 }
+
+/// <summary>Marks a type with one of the SourceNotice texts.</summary>
+[AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
+internal sealed class SourceNoticeAttribute : Attribute
+{
+    public SourceNoticeAttribute(string text) => Text = text;
+
+    public string Text { get; }
+}

@@ -3,7 +3,6 @@
  * carport follow-up in BungalowSite names this type.
  */
 using Based.Core;
-using Based.Quest;
 using Based.Runtime;
 using Il2CppInterop.Runtime.Injection;
 using UnityEngine;

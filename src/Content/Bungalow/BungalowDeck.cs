@@ -1,5 +1,4 @@
 using System;
-using Based.Core.Map;
 using MapExpansions;
 using UnityEngine;
 

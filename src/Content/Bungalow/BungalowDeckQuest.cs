@@ -3,7 +3,6 @@
  * follow-up uses it as QuestType.
  */
 using Based.Core;
-using Based.Quest;
 using Based.Runtime;
 using Il2CppInterop.Runtime.Injection;
 using UnityEngine;

@@ -298,7 +298,7 @@ namespace Based.Content.MotelRoom
             var strip = GameObject.CreatePrimitive(PrimitiveType.Cube);
             strip.name = name;
             // The cube's collider is removed, so the strip is visual only.
-            Object.Destroy(strip.GetComponent<Collider>());
+            UnityEngine.Object.Destroy(strip.GetComponent<Collider>());
             strip.transform.SetParent(root.transform, false);
             strip.transform.position = at;
             strip.transform.localScale = size;

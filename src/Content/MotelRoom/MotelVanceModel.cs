@@ -203,7 +203,7 @@ internal static class MotelVanceModel
 
             // Bone name to the vanilla bone and its rest transform in container space; Align, Bind
             // and BuildTargets all read this one map.
-            Dictionary<string, (Transform Bone, Matrix4x4 Rest)> rest = VanillaRest(vanilla, _container);
+            Dictionary<string, (Transform Bone, Matrix4x4 RestPose)> rest = VanillaRest(vanilla, _container);
 
             if (rest.Count == 0)
             {
@@ -747,9 +747,9 @@ internal static class MotelVanceModel
     }
 
     // The vanilla body's own rest pose, per bone, as that bone's bind transform in the container's space.
-    private static Dictionary<string, (Transform Bone, Matrix4x4 Rest)> VanillaRest(SkinnedMeshRenderer vanilla, Transform container)
+    private static Dictionary<string, (Transform Bone, Matrix4x4 RestPose)> VanillaRest(SkinnedMeshRenderer vanilla, Transform container)
     {
-        var rest = new Dictionary<string, (Transform Bone, Matrix4x4 Rest)>();
+        var rest = new Dictionary<string, (Transform Bone, Matrix4x4 RestPose)>();
         Il2CppStructArray<Matrix4x4> binds = vanilla.sharedMesh.bindposes;
         Il2CppReferenceArray<Transform> bones = vanilla.bones;
 
@@ -788,7 +788,7 @@ internal static class MotelVanceModel
     // DOCS: MotelRoom.md | Three bones, the hips, the head and the left arm, fix a similarity transform from the model's skeleton onto the
     //       vanilla one. Every bone the two share is then measured against the vanilla rest pose; the largest offset is reported, and
     //       the fit is refused when it is too large.
-    private static bool Align(SkinnedMeshRenderer body, Transform importRoot, Dictionary<string, (Transform Bone, Matrix4x4 Rest)> rest, out float residual)
+    private static bool Align(SkinnedMeshRenderer body, Transform importRoot, Dictionary<string, (Transform Bone, Matrix4x4 RestPose)> rest, out float residual)
     {
         residual = float.MaxValue;
         Dictionary<string, Vector3> own = OwnRest(body);
@@ -806,9 +806,9 @@ internal static class MotelVanceModel
         Vector3 ownPelvis = own[witnesses[0]];
         Vector3 ownHeadBone = own[witnesses[1]];
         Vector3 ownArm = own[witnesses[2]];
-        Vector3 vanilla = rest[witnesses[0]].Rest.GetColumn(3);
-        Vector3 vanillaHead = rest[witnesses[1]].Rest.GetColumn(3);
-        Vector3 vanillaArm = rest[witnesses[2]].Rest.GetColumn(3);
+        Vector3 vanilla = rest[witnesses[0]].RestPose.GetColumn(3);
+        Vector3 vanillaHead = rest[witnesses[1]].RestPose.GetColumn(3);
+        Vector3 vanillaArm = rest[witnesses[2]].RestPose.GetColumn(3);
 
         // The scale is the ratio of hips-to-head distances: 0.6 m on the vanilla skeleton against
         // 0.3 on the model gives 2. The 1e-6 floor keeps a degenerate model from dividing by zero.
@@ -836,7 +836,7 @@ internal static class MotelVanceModel
                 continue;
             }
 
-            float off = (similarity.MultiplyPoint3x4(bone.Value) - (Vector3)at.Rest.GetColumn(3)).magnitude;
+            float off = (similarity.MultiplyPoint3x4(bone.Value) - (Vector3)at.RestPose.GetColumn(3)).magnitude;
 
             if (off > residual)
             {
@@ -892,7 +892,7 @@ internal static class MotelVanceModel
 
     // The imported mesh is re-bound against the vanilla bones, with bind poses that map it into the container's space; bones the
     // vanilla skeleton lacks are bound to the hips.
-    private static void Bind(SkinnedMeshRenderer skin, Transform importRoot, Dictionary<string, (Transform Bone, Matrix4x4 Rest)> rest)
+    private static void Bind(SkinnedMeshRenderer skin, Transform importRoot, Dictionary<string, (Transform Bone, Matrix4x4 RestPose)> rest)
     {
         Il2CppReferenceArray<Transform> skinBones = skin.bones;
         // Takes this mesh's vertices through the import root into container space, using the fit
@@ -919,7 +919,7 @@ internal static class MotelVanceModel
             bones[i] = at.Bone;
             // New bind pose: container space into the vanilla bone's rest space. At rest, each
             // vertex therefore lands where the fitted model placed it.
-            binds[i] = at.Rest.inverse * toContainer;
+            binds[i] = at.RestPose.inverse * toContainer;
         }
 
         // The bind poses are written on a copy, so the bundle's mesh is left unchanged.
@@ -1022,11 +1022,11 @@ internal static class MotelVanceModel
         }
     }
 
-    private static void BuildTargets(Dictionary<string, (Transform Bone, Matrix4x4 Rest)> rest)
+    private static void BuildTargets(Dictionary<string, (Transform Bone, Matrix4x4 RestPose)> rest)
     {
         Targets.Clear();
 
-        foreach (KeyValuePair<string, (Transform Bone, Matrix4x4 Rest)> bone in rest)
+        foreach (KeyValuePair<string, (Transform Bone, Matrix4x4 RestPose)> bone in rest)
         {
             // Bones from VanillaRest were null-checked when the map was built.
             Transform t = bone.Value.Bone!;
@@ -1039,13 +1039,13 @@ internal static class MotelVanceModel
                 depth++;
             }
 
-            Targets.Add(new Target { Name = bone.Key, Bone = t, Rest = bone.Value.Rest.rotation, Depth = depth });
+            Targets.Add(new Target { Name = bone.Key, Bone = t, Rest = bone.Value.RestPose.rotation, Depth = depth });
 
             if (bone.Key == "mixamorig:Hips")
             {
                 _hips = t;
                 // The translation column of the rest transform, in container space.
-                _hipsRest = bone.Value.Rest.GetColumn(3);
+                _hipsRest = bone.Value.RestPose.GetColumn(3);
             }
 
             if (bone.Key == "mixamorig:Head")

@@ -1,0 +1,1711 @@
+// Stand-in for the game's own types (Il2CppScheduleOne, Il2CppFishNet), further UnityEngine types, and the
+// outside mod libraries (S1API, MapExpansions, Personnel) as far as they are not hand-written in the other
+// files here: empty members typed loosely so that the mod's code builds; they do no work.
+namespace Il2CppScheduleOne.Interaction { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Doors { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.EntityFramework { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Weather { public static partial class NamespaceMarker { } }
+namespace UnityEngine.AI { public static partial class NamespaceMarker { } }
+namespace Il2CppFishNet.Managing.Client { public static partial class NamespaceMarker { } }
+namespace Il2CppFishNet.Managing.Connection { public static partial class NamespaceMarker { } }
+namespace Il2CppFishNet.Managing.Object { public static partial class NamespaceMarker { } }
+namespace Il2CppFishNet.Serializing { public static partial class NamespaceMarker { } }
+namespace Il2CppFishNet.Transporting { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.UI.Shop { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.AvatarFramework.Animation { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Storage { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Equipping { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.StationFramework { public static partial class NamespaceMarker { } }
+namespace S1API.Items.Ingredient { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Core.Equipping.Framework { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Persistence.Datas { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Persistence.Loaders { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Tiles { public static partial class NamespaceMarker { } }
+namespace S1API.Messaging { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Variables { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Vehicles { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Core.Items.Framework { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Delivery { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Law { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Levelling { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Money { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.NPCs.Behaviour { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.ObjectScripts { public static partial class NamespaceMarker { } }
+namespace UnityEngine.Audio { public static partial class NamespaceMarker { } }
+namespace S1API.AssetBundles { public static partial class NamespaceMarker { } }
+namespace Il2CppFishNet.Broadcast { public static partial class NamespaceMarker { } }
+namespace Il2CppFishNet.Managing { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.NPCs.Schedules { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.AvatarFramework.Equipping { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.NPCs.Other { public static partial class NamespaceMarker { } }
+namespace Il2CppTMPro { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Tools { public static partial class NamespaceMarker { } }
+namespace UnityEngine.Rendering.Universal { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Quests { public static partial class NamespaceMarker { } }
+namespace Il2CppFishNet
+{
+    public partial class Channel : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Reliable { get; set; }
+    }
+    public partial class EquippableData : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class IBroadcast : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class IEquippedItemHandler : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class Il2CppImplementsAttribute : System.Attribute
+    {
+        public Il2CppImplementsAttribute(System.Type a0) { }
+    }
+    public partial class InstanceFinder : UnityEngine.MonoBehaviour
+    {
+        public static dynamic IsServer { get; set; }
+        public static dynamic NetworkManager { get; set; }
+        public static dynamic ServerManager { get; set; }
+    }
+    public partial class NetworkManager : UnityEngine.MonoBehaviour
+    {
+        public dynamic ClientManager { get; set; }
+        public dynamic Pointer { get; set; }
+        public dynamic ServerManager { get; set; }
+    }
+    public partial class Reader : UnityEngine.MonoBehaviour
+    {
+        public dynamic ReadString() {  return default; }
+    }
+    public partial class Writer : UnityEngine.MonoBehaviour
+    {
+        public dynamic WriteString(params object[] args) {  return default; }
+    }
+}
+namespace Il2CppFishNet.Connection
+{
+    public partial class AnimationCurve : UnityEngine.MonoBehaviour
+    {
+        public dynamic Evaluate(params object[] args) {  return default; }
+        public dynamic length { get; set; }
+    }
+    public partial class InteractableObject : UnityEngine.MonoBehaviour
+    {
+        public dynamic Get<T0>(params object[] args) {  return default; }
+        public dynamic SetMessage(params object[] args) {  return default; }
+        public global::UnityEngine.Transform displayLocationPoint { get; set; }
+        public float MaxInteractionRange { get; set; }
+        public global::UnityEngine.Events.UnityEvent onInteractStart { get; set; } = new global::UnityEngine.Events.UnityEvent();
+        public bool RequiresUniqueClick { get; set; }
+    }
+    public partial class LayerMask : UnityEngine.MonoBehaviour
+    {
+        public static dynamic LayerToName(params object[] args) {  return default; }
+        public static dynamic NameToLayer(params object[] args) {  return default; }
+    }
+    public partial class NetworkConnection : UnityEngine.MonoBehaviour
+    {
+        public dynamic ClientId { get; set; }
+    }
+    public partial class NPCManager : UnityEngine.MonoBehaviour
+    {
+        public static dynamic NPCRegistry { get; set; }
+    }
+    public partial class PivotDoor : UnityEngine.MonoBehaviour
+    {
+        public dynamic DoorTransform { get; set; }
+        public dynamic OpenOutwardsAngle { get; set; }
+    }
+    public partial class SlidingDoor : UnityEngine.MonoBehaviour
+    {
+        public dynamic ClosedPosition { get; set; }
+        public dynamic DoorTransform { get; set; }
+        public dynamic OpenPosition { get; set; }
+        public dynamic SlideCurve { get; set; }
+        public dynamic SlideDuration { get; set; }
+    }
+}
+namespace Il2CppFishNet.Object
+{
+    public partial class NetworkObject : UnityEngine.MonoBehaviour
+    {
+        public dynamic IsSpawned { get; set; }
+    }
+}
+namespace Il2CppInterop.Runtime
+{
+    public partial class AvatarAnimation
+    {
+        public dynamic SetCrouched(params object[] args) {  return default; }
+    }
+    public partial class BrickPress
+    {
+    }
+    public partial class BuildManager
+    {
+        public dynamic currentBuildHandler { get; set; }
+        public dynamic isBuilding { get; set; }
+    }
+    public partial class Cauldron
+    {
+    }
+    public partial class ChemistryStation
+    {
+    }
+    public partial class ControlledDialogueHandler
+    {
+        public static dynamic ModifyChoiceList { get; set; }
+    }
+    public partial class CurfewManager
+    {
+        public bool IsCurrentlyActive { get; set; }
+    }
+    public partial class Customer
+    {
+        public static global::Il2CppSystem.Collections.Generic.List<Customer> UnlockedCustomers { get; } = new global::Il2CppSystem.Collections.Generic.List<Customer>();
+    }
+    public partial class Dealer
+    {
+        public static dynamic AllPlayerDealers { get; set; }
+    }
+    public partial class DeliveryManager
+    {
+        public System.Collections.Generic.List<dynamic> Deliveries { get; } = new System.Collections.Generic.List<dynamic>();
+    }
+    public enum DialogueCanvas { DisplayDialogueNode, }
+    public partial class DryingRack
+    {
+    }
+    public enum ECartelStatus { Unknown, Truced, Hostile, Truce, Defeated }
+    public partial class EDeliveryStatus
+    {
+        public static dynamic Arrived { get; set; }
+    }
+    public partial class EDrugType
+    {
+        public static dynamic Cocaine { get; set; }
+        public static dynamic Marijuana { get; set; }
+        public static dynamic Methamphetamine { get; set; }
+        public static dynamic Shrooms { get; set; }
+    }
+    public enum EEmployeeType { Botanist, Handler, Chemist, Cleaner }
+    public enum EQuality { Trash, Poor, Standard, Premium, Heavenly }
+    public partial class FPEquippedItem : UnityEngine.MonoBehaviour
+    {
+        public dynamic transform { get; set; }
+    }
+    public partial class GameInput
+    {
+        public static dynamic GetButtonDown(params object[] args) {  return default; }
+        public static dynamic ButtonCode { get; set; }
+        public static dynamic IsTyping { get; set; }
+    }
+    public partial class ItemDefinition : global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    {
+        public string ID { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+    }
+    public partial class ItemInstance
+    {
+        public dynamic TryCast<T0>() {  return default; }
+        public dynamic Definition { get; set; }
+        public dynamic ID { get; set; }
+    }
+    public partial class LabOven
+    {
+    }
+    public enum ERank { Street_Rat, Hoodlum, Peddler, Hustler, Bagman, Enforcer, Shot_Caller, Block_Boss, Underlord, Baron, Kingpin }
+    public partial class LevelManager
+    {
+        public ERank Rank { get; set; }
+        public int Tier { get; set; } = 1;
+    }
+    public partial class MixingStation
+    {
+    }
+    public partial class MoneyManager
+    {
+        public float LifetimeEarnings { get; set; }
+    }
+    public partial class NotificationsManager
+    {
+        public dynamic SendNotification(params object[] args) {  return default; }
+        public dynamic EntryContainer { get; set; }
+    }
+    public partial class OverrideGhostMaterial : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class PackagingStation
+    {
+    }
+    public partial class PlaceableStorageEntity
+    {
+    }
+    public partial class Pot
+    {
+    }
+    public partial class Scene
+    {
+        public static dynamic ClosestStaff(params object[] args) {  return default; }
+    }
+    public partial class TextMeshProUGUI
+    {
+        public string text { get; set; }
+        public global::UnityEngine.RectTransform rectTransform { get; set; }
+        public global::UnityEngine.Bounds textBounds { get; set; }
+        public dynamic GetPreferredValues(params object[] args) {  return default; }
+    }
+}
+namespace Il2CppInterop.Runtime.InteropTypes.Arrays
+{
+    public partial class AssetLoader
+    {
+        public static dynamic GetAssetBundleFromStream(params object[] args) {  return default; }
+    }
+    public partial class DialogueNodeData
+    {
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Il2CppScheduleOne.Dialogue.DialogueChoiceData> choices { get; set; }
+        public string DialogueNodeLabel { get; set; }
+        public string DialogueText { get; set; }
+        public string Guid { get; set; }
+        public dynamic Position { get; set; }
+    }
+    public partial class Grid
+    {
+        public dynamic GUID { get; set; }
+    }
+    public partial class GridItemData
+    {
+        public string GridGUID { get; set; }
+        public dynamic GUID { get; set; }
+        public dynamic OriginCoordinate { get; set; }
+    }
+    public enum GridItemLoader { LoadAndCreate, }
+    public partial class NodeLinkData
+    {
+    }
+    public partial class NPCManager
+    {
+        public static dynamic GetNPC(params object[] args) {  return default; }
+    }
+    public partial class PropertyData
+    {
+        public dynamic Objects { get; set; }
+        public dynamic PropertyCode { get; set; }
+    }
+    public enum PropertyLoader { Load, }
+    public partial class SphericalHarmonicsL2
+    {
+        public dynamic AddAmbientLight(params object[] args) {  return default; }
+        public dynamic AddDirectionalLight(params object[] args) {  return default; }
+        public dynamic Evaluate(params object[] args) {  return default; }
+        public dynamic HasValue { get; set; }
+        public dynamic Value { get; set; }
+    }
+    public partial class UniversalAdditionalCameraData
+    {
+        public bool dithering { get; set; }
+    }
+    public partial class WrappedAssetBundle
+    {
+        public dynamic GetAllAssetNames() {  return default; }
+        public dynamic LoadAsset<T0>(params object[] args) {  return default; }
+    }
+}
+namespace Il2CppScheduleOne
+{
+    public partial class Registry : UnityEngine.MonoBehaviour
+    {
+        private readonly System.Collections.Generic.Dictionary<string, global::Il2CppInterop.Runtime.ItemDefinition> _items = new System.Collections.Generic.Dictionary<string, global::Il2CppInterop.Runtime.ItemDefinition>(System.StringComparer.OrdinalIgnoreCase);
+        public void AddToRegistry(global::Il2CppInterop.Runtime.ItemDefinition item) => _items[item.ID] = item;
+        private static Registry Current => global::Il2CppScheduleOne.DevUtilities.Singleton<Registry>.Instance;
+        public static global::Il2CppInterop.Runtime.ItemDefinition GetItem(string id) => Current != null && Current._items.TryGetValue(id, out var item) ? item : null;
+        public static bool ItemExists(string id) => GetItem(id) != null;
+    }
+}
+namespace Il2CppScheduleOne.Audio
+{
+    public partial class AudioManager : UnityEngine.MonoBehaviour
+    {
+        public float GetVolume(global::Il2CppScheduleOne.Core.Audio.EAudioType type, bool scaled = true) => 1f;
+        public dynamic MainGameMixer { get; set; }
+    }
+    public partial class RandomIntervalEvent : UnityEngine.MonoBehaviour
+    {
+        public bool ExecuteOnEnable { get; set; }
+        public float MaxInterval { get; set; }
+        public float MinInterval { get; set; }
+    }
+    public partial class RandomizedAudioSourceController : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace Il2CppScheduleOne.AvatarFramework
+{
+    public partial class Avatar : UnityEngine.MonoBehaviour
+    {
+        public dynamic GetComponentInChildren<T0>(params object[] args) {  return default; }
+        public dynamic Animation { get; set; }
+        public dynamic LookController { get; set; }
+        public dynamic transform { get; set; }
+    }
+    public partial class AvatarEquippable : UnityEngine.MonoBehaviour
+    {
+        public dynamic Pointer { get; set; }
+    }
+    public partial class AvatarLayer : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class IdleActivities : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Break(params object[] args) {  return default; }
+        public static dynamic Register(params object[] args) {  return default; }
+        public static dynamic ResetSession() {  return default; }
+        public static dynamic Usable(params object[] args) {  return default; }
+        public static dynamic All { get; set; }
+    }
+    public partial class IdleActivity : UnityEngine.MonoBehaviour
+    {
+        public IdleActivity() { }
+        public IdleActivity(params object[] args) { }
+        public dynamic Condition(params object[] args) {  return default; }
+        public dynamic Equippable() {  return default; }
+        public dynamic OnEnd(params object[] args) {  return default; }
+        public string AnimationBool { get; set; }
+        public dynamic EmotionGapMax { get; set; }
+        public dynamic EmotionGapMin { get; set; }
+        public string[] Emotions { get; set; }
+        public string EquippableAssetPath { get; set; }
+        public dynamic Id { get; set; }
+        public dynamic IkWeight { get; set; }
+        public float MaxSeconds { get; set; }
+        public float MinSeconds { get; set; }
+        public dynamic OnBegin { get; set; }
+        public float Weight { get; set; }
+    }
+    public partial class SmokeCigarette : UnityEngine.MonoBehaviour
+    {
+        public dynamic _cigarette { get; set; }
+    }
+}
+namespace Il2CppScheduleOne.AvatarFramework.Emotions
+{
+    public partial class AvatarEmotionManager : UnityEngine.MonoBehaviour
+    {
+        public dynamic AddEmotionOverride(params object[] args) {  return default; }
+        public dynamic HasEmotion(params object[] args) {  return default; }
+    }
+}
+namespace Il2CppScheduleOne.Building
+{
+    public enum BuildStart_Surface { CreateGhostModel, }
+    public partial class BuildUpdate_Surface : UnityEngine.MonoBehaviour
+    {
+        public global::UnityEngine.GameObject GhostModel { get; set; }
+        public dynamic ItemInstance { get; set; }
+        public bool validPosition { get; set; }
+        public void LateUpdate() { }
+    }
+    public partial class SurfaceItem : global::Il2CppScheduleOne.EntityFramework.BuildableItem
+    {
+    }
+}
+namespace Il2CppScheduleOne.Cartel
+{
+    public partial class Cartel : UnityEngine.MonoBehaviour
+    {
+        public global::Il2CppInterop.Runtime.ECartelStatus Status { get; set; }
+    }
+}
+namespace Il2CppScheduleOne.Core.Audio
+{
+    public enum EAudioType { FX, Ambient, Footsteps, Voice, Music, SFX }
+}
+namespace Il2CppScheduleOne.DevUtilities
+{
+    public partial class EnvironmentManager : UnityEngine.MonoBehaviour
+    {
+        public dynamic _currentWeatherSequence { get; set; }
+        public static dynamic Instance { get; set; }
+        public static dynamic InstanceExists { get; set; }
+    }
+    public partial class Equippable : UnityEngine.MonoBehaviour
+    {
+        public dynamic gameObject { get; set; }
+    }
+    public partial class HumanBodyBones : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Head { get; set; }
+    }
+    public partial class InteractableObject : UnityEngine.MonoBehaviour
+    {
+        public dynamic SetInteractableState(params object[] args) {  return default; }
+        public dynamic SetMessage(params object[] args) {  return default; }
+        public global::UnityEngine.Transform displayLocationPoint { get; set; }
+        public static dynamic EInteractableState { get; set; }
+        public float MaxInteractionRange { get; set; }
+        public global::UnityEngine.Events.UnityEvent onHovered { get; set; } = new global::UnityEngine.Events.UnityEvent();
+        public global::UnityEngine.Events.UnityEvent onInteractStart { get; set; } = new global::UnityEngine.Events.UnityEvent();
+        public bool RequiresUniqueClick { get; set; }
+    }
+    public partial class InteractionCanvas : UnityEngine.MonoBehaviour
+    {
+        public global::Il2CppInterop.Runtime.TextMeshProUGUI MessageText { get; set; }
+        public global::UnityEngine.RectTransform Container { get; set; }
+    }
+    public partial class ItemCategory : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Ingredient { get; set; }
+    }
+    public partial class LayerMask : UnityEngine.MonoBehaviour
+    {
+        public static dynamic NameToLayer(params object[] args) {  return default; }
+    }
+    public partial class LODGroup : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class MixIngredientItemCreator : UnityEngine.MonoBehaviour
+    {
+        public static dynamic CloneFrom(params object[] args) {  return default; }
+    }
+    public partial class NetworkSingleton<T> : UnityEngine.MonoBehaviour where T : class
+    {
+        public static T Instance { get; set; }
+        public static bool InstanceExists => Instance != null;
+    }
+    public partial class ParticleSystemRenderer : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class PlayerSingleton<T> : UnityEngine.MonoBehaviour where T : class
+    {
+        public static T Instance { get; set; }
+        public static bool InstanceExists => Instance != null;
+    }
+    public partial class PourableModule : UnityEngine.MonoBehaviour
+    {
+        public dynamic LiquidColor { get; set; }
+        public dynamic PourParticlesColor { get; set; }
+    }
+    public partial class Singleton<T> : UnityEngine.MonoBehaviour where T : class
+    {
+        public static T Instance { get; set; }
+        public static bool InstanceExists => Instance != null;
+    }
+    public partial class StationItem : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class StorableItemDefinition : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace Il2CppScheduleOne.Dialogue
+{
+    public partial class Conversation : UnityEngine.MonoBehaviour
+    {
+        public dynamic SetAllowExit(params object[] args) {  return default; }
+        public global::Il2CppSystem.Collections.Generic.List<global::Il2CppInterop.Runtime.InteropTypes.Arrays.DialogueNodeData> DialogueNodeData { get; set; }
+        public string name { get; set; }
+        public global::Il2CppSystem.Collections.Generic.List<global::Il2CppInterop.Runtime.InteropTypes.Arrays.NodeLinkData> NodeLinks { get; set; }
+        public dynamic Pointer { get; set; }
+    }
+    public partial class DialogueChoiceData : UnityEngine.MonoBehaviour
+    {
+        public dynamic GetCopy() {  return default; }
+        public string ChoiceLabel { get; set; }
+        public string ChoiceText { get; set; }
+        public string Guid { get; set; }
+    }
+    public partial class DialogueController : UnityEngine.MonoBehaviour
+    {
+        public global::Il2CppScheduleOne.DevUtilities.InteractableObject _interactable { get; set; }
+        public System.Collections.Generic.List<DialogueChoice> Choices { get; } = new();
+        public void AddDialogueChoice(DialogueChoice choice, int priority = 0) { choice.Priority = priority; Choices.Add(choice); }
+        public virtual bool CheckChoice(string choiceLabel, out string invalidReason) { invalidReason = ""; return true; }
+        public virtual void ModifyChoiceList(string dialogueLabel, ref Il2CppSystem.Collections.Generic.List<DialogueChoiceData> existingChoices) { }
+        public partial class DialogueChoice
+        {
+            public bool Enabled { get; set; } = true;
+            public dynamic Conversation { get; set; }
+            public int Priority { get; set; }
+            public UnityEngine.Events.UnityEvent onChoosen { get; set; } = new UnityEngine.Events.UnityEvent();
+            public string ChoiceText { get; set; }
+            public string ChoiceLabel { get; set; }
+        }
+    }
+    public partial class DialogueController_Fixer : DialogueController
+    {
+        public override bool CheckChoice(string choiceLabel, out string invalidReason) => base.CheckChoice(choiceLabel, out invalidReason);
+    }
+    public partial class DialogueController_Employee : DialogueController
+    {
+        public override bool CheckChoice(string choiceLabel, out string invalidReason) => base.CheckChoice(choiceLabel, out invalidReason);
+        public override void ModifyChoiceList(string dialogueLabel, ref Il2CppSystem.Collections.Generic.List<DialogueChoiceData> existingChoices) { }
+    }
+    public partial class DialogueHandler : UnityEngine.MonoBehaviour
+    {
+        public dynamic StartDialogue(params object[] args) {  return default; }
+        public dynamic TryCast<T0>() {  return default; }
+        public dynamic dialogueContainers { get; set; }
+        public global::UnityEngine.Events.UnityEvent onConversationStart { get; set; } = new global::UnityEngine.Events.UnityEvent();
+        public dynamic Pointer { get; set; }
+        public static dynamic ShowNode { get; set; }
+    }
+    public partial class NPCEvent_LocationDialogue : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class SaveManager : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Save { get; set; }
+    }
+}
+namespace Il2CppScheduleOne.Economy
+{
+    public partial class DeadDrop : UnityEngine.MonoBehaviour
+    {
+        public dynamic DeadDropName { get; set; }
+        public static dynamic DeadDrops { get; set; }
+        public dynamic Storage { get; set; }
+    }
+    public partial class StorageEntityInteractable : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class StorageMenu : UnityEngine.MonoBehaviour
+    {
+        public dynamic Close() {  return default; }
+        public static dynamic Instance { get; set; }
+        public static dynamic InstanceExists { get; set; }
+        public dynamic IsOpen { get; set; }
+    }
+    public partial class Supplier : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class SupplierStash : UnityEngine.MonoBehaviour
+    {
+        public dynamic GetInstanceID() {  return default; }
+        public dynamic IntObj { get; set; }
+        public dynamic Storage { get; set; }
+    }
+}
+namespace Il2CppScheduleOne.Employees
+{
+    public partial class Botanist : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class Chemist : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class Cleaner : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class WaitOutsideBehaviour : UnityEngine.Behaviour { public bool Active { get; set; } }
+    public partial class Employee : UnityEngine.MonoBehaviour
+    {
+        public global::Il2CppInterop.Runtime.EEmployeeType EmployeeType { get; set; }
+        public string FirstName { get; set; }
+        public bool PaidForToday { get; set; }
+        public int TicksSinceLastWork { get; set; }
+        public WaitOutsideBehaviour WaitOutside { get; set; }
+        public bool Initialized { get; set; } = true;
+        public void Equip_Networked(global::Il2CppFishNet.Connection.NetworkConnection conn, string assetPath) { }
+        public string SetEquippable_Networked_Return(global::Il2CppFishNet.Connection.NetworkConnection conn, string assetPath) => assetPath;
+        public void SetAnimationBool_Networked(global::Il2CppFishNet.Connection.NetworkConnection conn, string id, bool value) { }
+        public void Unequip() { }
+        public dynamic AssignedProperty { get; set; }
+        public dynamic AssignProperty { get; set; }
+        public dynamic Avatar { get; set; }
+        public dynamic DailyWage { get; set; }
+        public dynamic DialogueHandler { get; set; }
+        public dynamic Fired { get; set; }
+        public dynamic GUID { get; set; }
+        public dynamic IsConscious { get; set; }
+        public dynamic Movement { get; set; }
+    }
+    public partial class EmployeeManager : UnityEngine.MonoBehaviour
+    {
+        public dynamic AllEmployees { get; set; }
+        public static dynamic CreateEmployee_Server { get; set; }
+    }
+    public partial class Packager : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace Il2CppScheduleOne.GameTime
+{
+    public enum EDay { Monday, Tuesday, Wednesday, Thursday, Friday, Saturday, Sunday }
+    public partial class TimeManager : UnityEngine.MonoBehaviour
+    {
+        public int CurrentTime { get; set; } = 700;
+        public int ElapsedDays { get; set; }
+        public EDay CurrentDay => (EDay)(ElapsedDays % 7);
+        public static int GetMinSumFrom24HourTime(int time) => time / 100 * 60 + time % 100;
+        public static dynamic Instance { get; set; }
+        public static dynamic InstanceExists { get; set; }
+    }
+}
+namespace Il2CppScheduleOne.ItemFramework
+{
+    public partial class BuildableItemDefinition : global::Il2CppInterop.Runtime.ItemDefinition
+    {
+        public dynamic GetDefaultInstance(params object[] args) {  return default; }
+        public global::Il2CppScheduleOne.DevUtilities.Equippable Equippable { get; set; }
+        public dynamic EquippableData { get; set; }
+        public enum EBuildSoundType { None, }
+    }
+}
+namespace Il2CppScheduleOne.Map
+{
+    public partial class Ladder : UnityEngine.MonoBehaviour
+    {
+        public dynamic LadderSize { get; set; }
+        public dynamic LinkedManholeCover { get; set; }
+        public dynamic OffMeshLink { get; set; }
+    }
+    public partial class Map : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class OffMeshLink : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace Il2CppScheduleOne.NPCs
+{
+    public partial class NPC : UnityEngine.MonoBehaviour
+    {
+        public dynamic Equip_Networked(params object[] args) {  return default; }
+        public dynamic GetComponentsInChildren<T0>(params object[] args) {  return default; }
+        public dynamic SetAnimationBool_Networked(params object[] args) {  return default; }
+        public dynamic SetAnimationTrigger_Networked(params object[] args) {  return default; }
+        public dynamic SetEquippable_Client(params object[] args) {  return default; }
+        public dynamic SetVisible(params object[] args) {  return default; }
+        public dynamic TryCast<T0>() {  return default; }
+        public dynamic Unequip(params object[] args) {  return default; }
+        public dynamic Avatar { get; set; }
+        public dynamic gameObject { get; set; }
+        public dynamic ID { get; set; }
+        public dynamic isVisible { get; set; }
+        public dynamic Movement { get; set; }
+        public dynamic transform { get; set; }
+    }
+    public partial class NPCScheduleManager : UnityEngine.MonoBehaviour
+    {
+        public dynamic DisableSchedule() {  return default; }
+        public dynamic ActiveAction { get; set; }
+        public dynamic ScheduleEnabled { get; set; }
+    }
+}
+namespace Il2CppScheduleOne.Persistence
+{
+    public partial class TrashContentData : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace Il2CppScheduleOne.PlayerScripts
+{
+    public partial class HotbarSlot : UnityEngine.MonoBehaviour
+    {
+        public dynamic ChangeQuantity(params object[] args) {  return default; }
+        public dynamic ItemInstance { get; set; }
+    }
+    public partial class Player : UnityEngine.MonoBehaviour
+    {
+        public string PlayerName { get; set; }
+        public static Player Local { get; set; }
+        public global::Il2CppFishNet.Connection.NetworkConnection Connection { get; set; }
+        public dynamic _inventory { get; set; }
+        public dynamic CrimeData { get; set; }
+        public dynamic EquippedItemSlotIndex { get; set; }
+        public dynamic IsInVehicle { get; set; }
+        public dynamic MimicCamera { get; set; }
+        public dynamic PlayerCode { get; set; }
+        public static dynamic PlayerList { get; set; }
+        public dynamic Pointer { get; set; }
+        public dynamic transform { get; set; }
+    }
+    public partial class PlayerCamera : UnityEngine.MonoBehaviour
+    {
+        public global::UnityEngine.Camera Camera { get; set; }
+        public System.Collections.Generic.List<string> ActiveUIElements { get; } = new System.Collections.Generic.List<string>();
+        public void StartCameraShake(float intensity, float duration, bool decreaseOverTime) { }
+        public dynamic activeUIElements { get; set; }
+        public dynamic transform { get; set; }
+    }
+    public partial class PlayerInventory : UnityEngine.MonoBehaviour
+    {
+        public global::System.Collections.Generic.List<global::Il2CppScheduleOne.PlayerScripts.HotbarSlot> hotbarSlots { get; } = new global::System.Collections.Generic.List<global::Il2CppScheduleOne.PlayerScripts.HotbarSlot>();
+        public global::UnityEngine.Transform EquipContainer { get; set; }
+        public dynamic AddItemToInventory(params object[] args) {  return default; }
+        public dynamic CanItemFitInInventory(params object[] args) {  return default; }
+        public dynamic GetAmountOfItem(params object[] args) {  return default; }
+        public dynamic EquippedItem { get; set; }
+    }
+}
+namespace Il2CppScheduleOne.Product
+{
+    public partial class ProductDefinition : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class ProductItemInstance : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class ProductManager : UnityEngine.MonoBehaviour
+    {
+        public System.Collections.Generic.List<dynamic> ValidMixIngredients { get; } = new System.Collections.Generic.List<dynamic>();
+        public static dynamic DiscoveredProducts { get; set; }
+    }
+}
+namespace Il2CppScheduleOne.Property
+{
+    public partial class Property : UnityEngine.MonoBehaviour
+    {
+        public global::System.Collections.Generic.List<global::Il2CppScheduleOne.EntityFramework.BuildableItem> BuildableItems { get; } = new global::System.Collections.Generic.List<global::Il2CppScheduleOne.EntityFramework.BuildableItem>();
+        public global::UnityEngine.Transform SpawnPoint { get; set; }
+        public string PropertyName { get; set; }
+        public string PropertyCode { get; set; }
+        public static global::Il2CppSystem.Collections.Generic.List<Property> OwnedProperties { get; } = new global::Il2CppSystem.Collections.Generic.List<Property>();
+        public static global::Il2CppSystem.Collections.Generic.List<Property> Properties { get; } = new global::Il2CppSystem.Collections.Generic.List<Property>();
+        public int EmployeeCapacity { get; set; }
+        public global::UnityEngine.Transform[] EmployeeIdlePoints { get; set; }
+        public dynamic Employees { get; set; }
+        public dynamic Grids { get; set; }
+        public dynamic LoadingDocks { get; set; }
+        public dynamic NPCSpawnPoint { get; set; }
+        public dynamic transform { get; set; }
+    }
+    public partial class PropertyManager : UnityEngine.MonoBehaviour
+    {
+        public dynamic GetProperty(params object[] args) {  return default; }
+    }
+}
+namespace Il2CppScheduleOne.Trash
+{
+    public partial class Rigidbody : UnityEngine.MonoBehaviour
+    {
+        public bool isKinematic { get; set; }
+        public bool IsSleeping() => false;
+        public void WakeUp() { }
+    }
+    public partial class TrashManager : UnityEngine.MonoBehaviour
+    {
+        public dynamic CreateTrashBag(string id, global::UnityEngine.Vector3 position, global::UnityEngine.Quaternion rotation, object content, global::UnityEngine.Vector3 initialVelocity, string guid) => null;
+        public dynamic CreateTrashItem(string id, global::UnityEngine.Vector3 position, global::UnityEngine.Quaternion rotation, global::UnityEngine.Vector3 initialVelocity, string guid) => null;
+        public System.Collections.Generic.List<global::UnityEngine.Component> _trashItems { get; } = new System.Collections.Generic.List<global::UnityEngine.Component>();
+    }
+}
+namespace Il2CppScheduleOne.UI.Phone.ContactsApp
+{
+    public partial class ContactsApp : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace Il2CppScheduleOne.UI.Phone
+{
+    public partial class JournalApp : UnityEngine.MonoBehaviour
+    {
+        public global::UnityEngine.Sprite AppIcon { get; set; }
+        public static JournalApp Instance => global::Il2CppScheduleOne.DevUtilities.PlayerSingleton<JournalApp>.Instance;
+    }
+}
+namespace MapExpansions
+{
+    public partial class BoxDefinition
+    {
+        public global::UnityEngine.Bounds Box { get; set; }
+        public string Id { get; set; }
+        public dynamic Kind { get; set; }
+        public string Material { get; set; }
+        public float TileMetres { get; set; }
+    }
+    public partial class BoxKind
+    {
+        public static dynamic Block { get; set; }
+        public static dynamic Collision { get; set; }
+        public static dynamic Face { get; set; }
+        public static dynamic Obstacle { get; set; }
+        public static dynamic Rendered { get; set; }
+        public static dynamic Solid { get; set; }
+        public static dynamic Surface { get; set; }
+        public static dynamic Trim { get; set; }
+        public static dynamic Visual { get; set; }
+    }
+    public partial class CopyDefinition
+    {
+        public dynamic Panel(params object[] args) {  return default; }
+        public global::MapExpansions.LocalPoint At { get; set; }
+        public dynamic Boxes { get; set; }
+        public dynamic Cuts { get; set; }
+        public dynamic Exclude { get; set; }
+        public string Frame { get; set; }
+        public string Id { get; set; }
+        public bool IndependentMesh { get; set; }
+        public float LightIntensity { get; set; }
+        public float LightRange { get; set; }
+        public bool LightsOn { get; set; }
+        public string LightSwitch { get; set; }
+        public bool Obstacle { get; set; }
+        public bool OwnMesh { get; set; }
+        public string Resource { get; set; }
+        public float Scale { get; set; }
+        public string Template { get; set; }
+        public dynamic Tilt { get; set; }
+        public bool VisualOnly { get; set; }
+    }
+    public partial class DecalProjector
+    {
+    }
+    public partial class ExpansionDefinition
+    {
+        public string DisplayName { get; set; }
+        public string Id { get; set; }
+        public dynamic Locations { get; set; }
+        public dynamic Source { get; set; }
+        public string Version { get; set; }
+        public dynamic WorldStates { get; set; }
+    }
+    public partial class GridCoordinate
+    {
+        public GridCoordinate() { }
+        public GridCoordinate(params object[] args) { }
+    }
+    public partial class LocalPoint
+    {
+        public LocalPoint() { }
+        public LocalPoint(params object[] args) { }
+        public dynamic Position { get; set; }
+        public dynamic Yaw { get; set; }
+    }
+    public partial class LocationDefinition
+    {
+        public LocationDefinition() { }
+        public LocationDefinition(params object[] args) { }
+    }
+    public partial class MapExpansionsApi
+    {
+        public static dynamic ConfirmPeerWorldStateAck(params object[] args) {  return default; }
+        public static dynamic GetWorldState(params object[] args) {  return default; }
+        public static dynamic IsWorldStateApplied(params object[] args) {  return default; }
+        public static dynamic Register(params object[] args) {  return default; }
+        public static dynamic ReportPeerWorldStateProgress(params object[] args) {  return default; }
+        public static dynamic RequirePeerWorldStateAck(params object[] args) {  return default; }
+        public static dynamic TrySetWorldState(object a0, object a1, out string a2) { a2 = default; return default; }
+        public static event System.Action<int> PeerWorldStateRequested;
+        public static event System.Action<string,string> WorldStateApplied;
+    }
+    public partial class ObjectEffect
+    {
+        public static dynamic CarveWall { get; set; }
+        public static dynamic ClearGrass { get; set; }
+        public static dynamic ClearTerrain { get; set; }
+        public static dynamic CollisionOnly { get; set; }
+        public static dynamic Cut { get; set; }
+        public static dynamic DeletePlants { get; set; }
+        public static dynamic Destroy { get; set; }
+        public static dynamic Disable { get; set; }
+        public static dynamic DisableByConstraint { get; set; }
+        public static dynamic Hide { get; set; }
+        public static dynamic HideWithCollision { get; set; }
+        public static dynamic Paint { get; set; }
+        public static dynamic PaintLayer { get; set; }
+        public static dynamic PaintTerrainPath { get; set; }
+        public static dynamic Remove { get; set; }
+        public static dynamic ReplaceBlocks { get; set; }
+        public static dynamic RestoreVegetation { get; set; }
+        public static dynamic SetInactive { get; set; }
+    }
+    public partial class ObjectMoveDefinition
+    {
+        public string Id { get; set; }
+        public dynamic Offset { get; set; }
+        public bool Optional { get; set; }
+        public string Path { get; set; }
+    }
+    public partial class ObjectRule
+    {
+        public global::UnityEngine.Bounds Area { get; set; }
+        public dynamic Bands { get; set; }
+        public string CeilingMaterial { get; set; }
+        public global::MapExpansions.ObjectEffect Effect { get; set; }
+        public string FloorMaterial { get; set; }
+        public string FrameMaterial { get; set; }
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public dynamic Openings { get; set; }
+        public string PaintLayer { get; set; }
+        public dynamic PaintPath { get; set; }
+        public float PaintStrength { get; set; }
+        public float PaintWidth { get; set; }
+        public string Parent { get; set; }
+        public dynamic Side { get; set; }
+    }
+    public partial class ParticleSystem
+    {
+        public dynamic Play(params object[] args) {  return default; }
+        public dynamic particleCount { get; set; }
+    }
+    public partial class PropertyDockDefinition
+    {
+        public global::MapExpansions.LocalPoint At { get; set; }
+        public string Id { get; set; }
+        public int Index { get; set; }
+        public int TemplateDockIndex { get; set; }
+        public string TemplatePropertyCode { get; set; }
+    }
+    public partial class PropertyExtensionDefinition
+    {
+        public dynamic Bounds { get; set; }
+        public dynamic Docks { get; set; }
+        public dynamic Fixtures { get; set; }
+        public int GridIndex { get; set; }
+        public dynamic GridOrigin { get; set; }
+        public string Id { get; set; }
+        public string PropertyCode { get; set; }
+        public dynamic Surfaces { get; set; }
+        public dynamic Tiles { get; set; }
+    }
+    public partial class PropertyFixtureDefinition
+    {
+        public string Id { get; set; }
+        public string Path { get; set; }
+        public dynamic Tiles { get; set; }
+    }
+    public partial class PropertySurfaceDefinition
+    {
+        public global::UnityEngine.Bounds Bounds { get; set; }
+        public string BoxId { get; set; }
+        public string CopyId { get; set; }
+        public string Id { get; set; }
+        public global::MapExpansions.PropertySurfaceKind SurfaceType { get; set; }
+        public dynamic ValidFaces { get; set; }
+    }
+    public enum PropertySurfaceFace { Back, Bottom, East, Front, Left, NegativeX, North, PositiveX, PositiveZ, Right, South, West, }
+    public partial class PropertySurfaceKind
+    {
+        public static dynamic Ceiling { get; set; }
+        public static dynamic Wall { get; set; }
+    }
+    public partial class WorldSide
+    {
+        public static dynamic Any { get; set; }
+        public static dynamic Both { get; set; }
+        public static dynamic Server { get; set; }
+        public static dynamic Shared { get; set; }
+        public static dynamic StoryOnly { get; set; }
+        public static dynamic Survey { get; set; }
+        public static dynamic Unchanged { get; set; }
+    }
+    public partial class WorldStateDefinition
+    {
+        public dynamic Copies { get; set; }
+        public string Id { get; set; }
+        public dynamic Moves { get; set; }
+        public dynamic NavigationAgents { get; set; }
+        public global::UnityEngine.Bounds NavigationBounds { get; set; }
+        public dynamic NavigationExistingFloor { get; set; }
+        public dynamic NavigationProbes { get; set; }
+        public dynamic PropertyExtensions { get; set; }
+        public dynamic Rules { get; set; }
+        public dynamic WeatherCover { get; set; }
+    }
+}
+namespace MelonLoader
+{
+    public partial class AudioRolloffMode
+    {
+        public static dynamic Logarithmic { get; set; }
+    }
+}
+namespace Personnel
+{
+    public partial class API : UnityEngine.MonoBehaviour
+    {
+        public static dynamic ApplyAppearance(params object[] args) {  return default; }
+        public static dynamic Register(params object[] args) {  return default; }
+        public static dynamic TryGet(object a0, out dynamic a1) { a1 = default; return default; }
+    }
+    public partial class BoneDistortion : UnityEngine.MonoBehaviour
+    {
+        public dynamic Scale { get; set; }
+    }
+    public partial class HumanBodyBones : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Head { get; set; }
+    }
+    public partial class InteractableObject : UnityEngine.MonoBehaviour
+    {
+        public dynamic SetMessage(params object[] args) {  return default; }
+        public dynamic _interactionState { get; set; }
+        public static dynamic EInteractableState { get; set; }
+        public dynamic gameObject { get; set; }
+        public bool LimitInteractionAngle { get; set; }
+        public global::UnityEngine.Events.UnityEvent onHovered { get; set; } = new global::UnityEngine.Events.UnityEvent();
+        public int Priority { get; set; }
+    }
+    public partial class NpcLayer : UnityEngine.MonoBehaviour
+    {
+        public string Path { get; set; }
+        public dynamic Tint { get; set; }
+    }
+    public partial class NpcSupplier : UnityEngine.MonoBehaviour
+    {
+        public global::System.Collections.Generic.List<string> Items { get; set; }
+        public string StashDeadDrop { get; set; }
+    }
+    public partial class PersonnelNpc : global::S1API.Entities.NPC
+    {
+        protected virtual string DefId { get; set; }
+    }
+}
+namespace Personnel.Model
+{
+    public partial class NpcAppearance
+    {
+        public global::System.Collections.Generic.List<global::Personnel.NpcLayer> Accessories { get; set; }
+        public global::System.Collections.Generic.List<global::Personnel.NpcLayer> BodyLayers { get; set; }
+        public global::System.Collections.Generic.Dictionary<string, global::Personnel.BoneDistortion> Distortion { get; set; }
+        public dynamic EyeBallTint { get; set; }
+        public float EyebrowScale { get; set; }
+        public float EyebrowThickness { get; set; }
+        public global::System.Collections.Generic.List<global::Personnel.NpcLayer> FaceLayers { get; set; }
+        public float Gender { get; set; }
+        public dynamic HairColor { get; set; }
+        public string HairPath { get; set; }
+        public float Height { get; set; }
+        public float LeftEyeBottom { get; set; }
+        public dynamic LeftEyeLidColor { get; set; }
+        public float LeftEyeTop { get; set; }
+        public float PupilDilation { get; set; }
+        public float RightEyeBottom { get; set; }
+        public dynamic RightEyeLidColor { get; set; }
+        public float RightEyeTop { get; set; }
+        public dynamic SkinColor { get; set; }
+        public float Weight { get; set; }
+    }
+    public partial class NpcBehavior
+    {
+        public float Aggression { get; set; }
+        public string Conversation { get; set; }
+        public float MaxHealth { get; set; }
+        public float Scale { get; set; }
+    }
+    public partial class NpcContact
+    {
+        public bool MapMarker { get; set; }
+        public bool Visible { get; set; }
+    }
+    public partial class NpcDef
+    {
+        public global::Personnel.Model.NpcAppearance Appearance { get; set; }
+        public global::Personnel.Model.NpcBehavior Behavior { get; set; }
+        public global::Personnel.Model.NpcContact Contact { get; set; }
+        public string DisplayName { get; set; }
+        public string Id { get; set; }
+        public string SaveId { get; set; }
+        public string Source { get; set; }
+        public global::Personnel.Model.NpcSpawn Spawn { get; set; }
+        public global::Personnel.NpcSupplier Supplier { get; set; }
+    }
+    public partial class NpcSpawn
+    {
+        public bool Auto { get; set; }
+        public bool Physical { get; set; }
+        public dynamic Position { get; set; }
+        public string Region { get; set; }
+    }
+}
+namespace S1API.Entities
+{
+    public partial class LandVehicle
+    {
+        public dynamic IsPlayerOwned { get; set; }
+        public dynamic Pointer { get; set; }
+        public dynamic VehicleName { get; set; }
+    }
+    public partial class LoadingScreen
+    {
+        public static dynamic Instance { get; set; }
+        public dynamic IsOpen { get; set; }
+    }
+    public partial class LoadManager
+    {
+        public static dynamic Instance { get; set; }
+    }
+    public partial class VariableDatabase
+    {
+        private readonly System.Collections.Generic.Dictionary<string, string> _values = new System.Collections.Generic.Dictionary<string, string>();
+        public void SetVariableValue(string variableName, string value) => _values[variableName] = value;
+        public T GetValue<T>(string variableName) => _values.TryGetValue(variableName, out var value) ? (T)System.Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture) : default;
+    }
+}
+namespace UnityEngine
+{
+    public partial class BoxCollider
+    {
+        public dynamic bounds { get; set; }
+    }
+    public partial struct Color
+    {
+        public dynamic maxColorComponent { get; set; }
+    }
+    public partial class ImageConversion : UnityEngine.MonoBehaviour
+    {
+        public static dynamic LoadImage(params object[] args) {  return default; }
+    }
+    public partial class Light : UnityEngine.MonoBehaviour
+    {
+        public dynamic color { get; set; }
+        public bool enabled { get; set; }
+        public float innerSpotAngle { get; set; }
+        public float intensity { get; set; }
+        public float range { get; set; }
+        public dynamic shadows { get; set; }
+        public float spotAngle { get; set; }
+        public dynamic type { get; set; }
+    }
+    public partial class LightShadows : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Hard { get; set; }
+        public static dynamic None { get; set; }
+    }
+    public partial class LightType : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Point { get; set; }
+        public static dynamic Spot { get; set; }
+    }
+    public partial class Material : UnityEngine.MonoBehaviour
+    {
+        public Material() { }
+        public Material(params object[] args) { }
+        public dynamic EnableKeyword(params object[] args) {  return default; }
+        public dynamic GetColor(params object[] args) {  return default; }
+        public dynamic GetFloat(params object[] args) {  return default; }
+        public dynamic GetTexture(params object[] args) {  return default; }
+        public dynamic HasProperty(params object[] args) {  return default; }
+        public dynamic SetColor(params object[] args) {  return default; }
+        public dynamic SetFloat(params object[] args) {  return default; }
+        public dynamic SetTexture(params object[] args) {  return default; }
+        public dynamic SetTextureOffset(params object[] args) {  return default; }
+        public dynamic SetTextureScale(params object[] args) {  return default; }
+        public dynamic globalIlluminationFlags { get; set; }
+        public global::UnityEngine.HideFlags hideFlags { get; set; }
+        public global::UnityEngine.Texture2D mainTexture { get; set; }
+        public string name { get; set; }
+        public int renderQueue { get; set; }
+        public dynamic shader { get; set; }
+    }
+    public partial class Mathf
+    {
+        public static dynamic Atan(params object[] args) {  return default; }
+    }
+    public partial struct Matrix4x4
+    {
+        public dynamic GetColumn(params object[] args) {  return default; }
+        public dynamic rotation { get; set; }
+    }
+    public partial class MeshFilter
+    {
+        public dynamic sharedMesh { get; set; }
+    }
+    public partial class MeshRenderer
+    {
+        public dynamic SetPropertyBlock(params object[] args) {  return default; }
+        public dynamic bounds { get; set; }
+        public dynamic lightProbeUsage { get; set; }
+        public dynamic shadowCastingMode { get; set; }
+        public dynamic sharedMaterial { get; set; }
+        public dynamic sharedMaterials { get; set; }
+    }
+    public partial class Object
+    {
+        public static dynamic Destroy(params object[] args) {  return default; }
+        public static dynamic DontDestroyOnLoad(params object[] args) {  return default; }
+    }
+    public partial struct Quaternion
+    {
+        public static dynamic FromToRotation(params object[] args) {  return default; }
+    }
+    public partial class Renderer
+    {
+        public dynamic GetPropertyBlock(params object[] args) {  return default; }
+        public dynamic SetPropertyBlock(params object[] args) {  return default; }
+        public dynamic bounds { get; set; }
+        public dynamic lightProbeUsage { get; set; }
+        public dynamic probeAnchor { get; set; }
+        public dynamic shadowCastingMode { get; set; }
+        public dynamic sharedMaterial { get; set; }
+        public dynamic sharedMaterials { get; set; }
+    }
+    public partial class Shader : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Find(params object[] args) {  return default; }
+        public global::UnityEngine.HideFlags hideFlags { get; set; }
+        public dynamic isSupported { get; set; }
+        public dynamic name { get; set; }
+    }
+    public partial class SkinnedMeshRenderer
+    {
+        public global::UnityEngine.Transform[] bones { get; set; }
+        public global::UnityEngine.Transform rootBone { get; set; }
+        public dynamic shadowCastingMode { get; set; }
+        public dynamic sharedMaterials { get; set; }
+        public dynamic sharedMesh { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+    }
+    public partial class Sprite : UnityEngine.MonoBehaviour
+    {
+        public global::UnityEngine.HideFlags hideFlags { get; set; }
+    }
+    public partial class Texture : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class Texture2D : UnityEngine.MonoBehaviour
+    {
+        public Texture2D() { }
+        public Texture2D(object a0, object a1, object a2, object mipChain) { }
+        public Texture2D(params object[] args) { }
+        public int anisoLevel { get; set; }
+        public dynamic filterMode { get; set; }
+        public dynamic height { get; set; }
+        public global::UnityEngine.HideFlags hideFlags { get; set; }
+        public string name { get; set; }
+        public dynamic width { get; set; }
+        public dynamic wrapMode { get; set; }
+    }
+    public partial class TextureFormat : UnityEngine.MonoBehaviour
+    {
+        public static dynamic RGBA32 { get; set; }
+    }
+    public partial class TextureWrapMode : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Clamp { get; set; }
+    }
+    public partial class Transform
+    {
+        public dynamic RotateAround(params object[] args) {  return default; }
+    }
+    public partial struct Vector2
+    {
+        public dynamic normalized { get; set; }
+    }
+    public partial struct Vector3
+    {
+        public static dynamic negativeInfinity { get; set; }
+        public static dynamic positiveInfinity { get; set; }
+    }
+}
+namespace UnityEngine.Events
+{
+    // As in the interop layer, a managed System.Action converts to the engine's delegate type.
+    public sealed class UnityAction
+    {
+        private readonly System.Action _call;
+        public UnityAction(System.Action call) { _call = call; }
+        public static implicit operator UnityAction(System.Action call) => call == null ? null : new UnityAction(call);
+        public void Invoke() => _call();
+    }
+    public partial class UnityEvent
+    {
+        private readonly System.Collections.Generic.List<UnityAction> _listeners = new System.Collections.Generic.List<UnityAction>();
+        public void AddListener(UnityAction call) => _listeners.Add(call);
+        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
+        public void RemoveAllListeners() => _listeners.Clear();
+        public void Invoke() { foreach (var call in _listeners.ToArray()) call.Invoke(); }
+    }
+}
+namespace UnityEngine.Rendering
+{
+    public partial class LightProbeUsage : UnityEngine.MonoBehaviour
+    {
+        public static dynamic BlendProbes { get; set; }
+        public static dynamic CustomProvided { get; set; }
+        public static dynamic Off { get; set; }
+    }
+    public partial class ShadowCastingMode : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Off { get; set; }
+        public static dynamic On { get; set; }
+    }
+}
+
+namespace Personnel
+{
+    public partial class PersonnelNpc : global::S1API.Entities.NPC
+    {
+    }
+}
+namespace Il2CppScheduleOne.EntityFramework
+{
+    public partial class BuildableItem : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace Il2CppScheduleOne.EntityFramework
+{
+    public partial class BuildableItem : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace Il2CppScheduleOne.EntityFramework
+{
+    public partial class BuildableItem : UnityEngine.MonoBehaviour
+    {
+        public dynamic BoundingCollider { get; set; }
+        public dynamic IsDestroyed { get; set; }
+        public dynamic transform { get; set; }
+    }
+}
+namespace Il2CppFishNet.Connection
+{
+    public partial class NetworkConnection : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace UnityEngine
+{
+    public partial class Mesh : UnityEngine.MonoBehaviour
+    {
+        public dynamic RecalculateBounds() {  return default; }
+        public dynamic bounds { get; set; }
+        public string name { get; set; }
+        public dynamic normals { get; set; }
+        public int[] triangles { get; set; }
+        public dynamic uv { get; set; }
+        public dynamic vertexCount { get; set; }
+        public dynamic vertices { get; set; }
+    }
+}
+namespace UnityEngine
+{
+    public partial class Mesh : UnityEngine.MonoBehaviour
+    {
+        public dynamic bindposes { get; set; }
+        public global::UnityEngine.HideFlags hideFlags { get; set; }
+    }
+}
+namespace UnityEngine
+{
+    public partial class AudioSource : UnityEngine.MonoBehaviour
+    {
+        public dynamic PlayOneShot(params object[] args) {  return default; }
+        public bool playOnAwake { get; set; }
+        public float spatialBlend { get; set; }
+        public dynamic transform { get; set; }
+        public float volume { get; set; }
+    }
+}
+namespace UnityEngine
+{
+    public partial class AudioSource : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace UnityEngine
+{
+    public partial class AudioSource : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace UnityEngine
+{
+    public partial class AudioSource : UnityEngine.MonoBehaviour
+    {
+        public dynamic gameObject { get; set; }
+        public float maxDistance { get; set; }
+        public float minDistance { get; set; }
+        public float pitch { get; set; }
+        public dynamic rolloffMode { get; set; }
+    }
+}
+namespace UnityEngine
+{
+    public partial class AudioClip : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace UnityEngine
+{
+    public partial class AudioClip : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace UnityEngine
+{
+    public partial class AudioClip : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace UnityEngine
+{
+    public partial class AudioClip : UnityEngine.MonoBehaviour
+    {
+        public dynamic channels { get; set; }
+        public dynamic frequency { get; set; }
+        public global::UnityEngine.HideFlags hideFlags { get; set; }
+        public dynamic length { get; set; }
+    }
+}
+namespace UnityEngine
+{
+    public partial class AudioClip : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace UnityEngine
+{
+    public partial class RaycastHit : UnityEngine.MonoBehaviour
+    {
+        public dynamic point { get; set; }
+    }
+}
+namespace UnityEngine
+{
+    public partial class RaycastHit : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace UnityEngine
+{
+    public partial class Animator : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace UnityEngine
+{
+    public partial class Animator : UnityEngine.MonoBehaviour
+    {
+        public dynamic GetBoneTransform(params object[] args) {  return default; }
+    }
+}
+namespace UnityEngine
+{
+    public partial class Animator : UnityEngine.MonoBehaviour
+    {
+        public bool enabled { get; set; }
+        public dynamic transform { get; set; }
+    }
+}
+namespace Il2CppFishNet.Connection
+{
+    public partial class NetworkConnection : UnityEngine.MonoBehaviour
+    {
+        public dynamic Authenticated { get; set; }
+    }
+}
+namespace Il2CppInterop.Runtime
+{
+}
+namespace Il2CppInterop.Runtime.InteropTypes.Arrays
+{
+}
+namespace Il2CppScheduleOne.Dialogue
+{
+}
+namespace Il2CppScheduleOne.Employees
+{
+}
+namespace Il2CppScheduleOne.EntityFramework
+{
+    public partial class BuildableItem : UnityEngine.MonoBehaviour
+    {
+        public dynamic GetManagementName() {  return default; }
+        public dynamic HideOutline() {  return default; }
+        public dynamic ShowOutline(params object[] args) {  return default; }
+        public dynamic TryCast<T0>() {  return default; }
+        public dynamic Pointer { get; set; }
+    }
+}
+namespace Il2CppScheduleOne.Quests
+{
+    public partial class Quest : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace Il2CppScheduleOne.Quests.EQuestState
+{
+    public partial class Active : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class Inactive : UnityEngine.MonoBehaviour
+    {
+    }
+}
+namespace MapExpansions
+{
+}
+namespace MelonLoader
+{
+}
+namespace Personnel
+{
+    public partial class PersonnelNpc : global::S1API.Entities.NPC
+    {
+        public dynamic Supplier { get; set; }
+    }
+}
+namespace S1API.Entities
+{
+}
+namespace UnityEngine
+{
+    public partial class Animator : UnityEngine.MonoBehaviour
+    {
+        public dynamic GetBool(params object[] args) {  return default; }
+        public dynamic GetCurrentAnimatorClipInfo(params object[] args) {  return default; }
+        public dynamic GetCurrentAnimatorStateInfo(params object[] args) {  return default; }
+        public static dynamic StringToHash(params object[] args) {  return default; }
+        public dynamic layerCount { get; set; }
+    }
+    public partial class AudioSource : UnityEngine.MonoBehaviour
+    {
+        public dynamic Stop() {  return default; }
+        public float dopplerLevel { get; set; }
+        public bool loop { get; set; }
+        public dynamic outputAudioMixerGroup { get; set; }
+    }
+    public partial class Mesh : UnityEngine.MonoBehaviour
+    {
+        public dynamic isReadable { get; set; }
+    }
+    public partial class RaycastHit : UnityEngine.MonoBehaviour
+    {
+        public dynamic collider { get; set; }
+    }
+}
+namespace UnityEngine.Events
+{
+
+}
+
+namespace UnityEngine.AI
+{
+}
+namespace UnityEngine
+{
+}
+namespace UnityEngine
+{
+    public partial class Camera : Behaviour
+    {
+        public global::UnityEngine.Vector3 WorldToScreenPoint(global::UnityEngine.Vector3 position) => position;
+        public global::UnityEngine.Vector3 ScreenToWorldPoint(global::UnityEngine.Vector3 position) => position;
+        public dynamic Render() {  return default; }
+        public bool allowHDR { get; set; }
+        public bool allowMSAA { get; set; }
+        public dynamic backgroundColor { get; set; }
+        public dynamic clearFlags { get; set; }
+        public float farClipPlane { get; set; }
+        public static dynamic main { get; set; }
+        public float nearClipPlane { get; set; }
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; }
+        public global::UnityEngine.RenderTexture targetTexture { get; set; }
+    }
+    public partial class CameraClearFlags
+    {
+        public static dynamic SolidColor { get; set; }
+    }
+    public partial class Canvas : Behaviour
+    {
+        public float planeDistance { get; set; }
+        public dynamic renderMode { get; set; }
+        public global::UnityEngine.Camera worldCamera { get; set; }
+    }
+    public partial class FilterMode
+    {
+        public static dynamic Point { get; set; }
+    }
+    public partial class QueryTriggerInteraction
+    {
+    }
+    public partial class RectTransform : Transform
+    {
+        public dynamic GetChild(params object[] args) {  return default; }
+        public dynamic SetParent(params object[] args) {  return default; }
+        public dynamic anchorMax { get; set; }
+        public dynamic anchorMin { get; set; }
+        public dynamic childCount { get; set; }
+        public dynamic offsetMax { get; set; }
+        public dynamic offsetMin { get; set; }
+        public dynamic pivot { get; set; }
+        public dynamic rect { get; set; }
+        public dynamic sizeDelta { get; set; }
+    }
+    public partial class RenderMode
+    {
+        public static dynamic ScreenSpaceCamera { get; set; }
+    }
+    public partial class RenderTexture
+    {
+        public RenderTexture() { }
+        public RenderTexture(params object[] args) { }
+        public int anisoLevel { get; set; }
+        public bool autoGenerateMips { get; set; }
+        public dynamic filterMode { get; set; }
+        public global::UnityEngine.HideFlags hideFlags { get; set; }
+        public string name { get; set; }
+        public bool useMipMap { get; set; }
+    }
+    public partial class RenderTextureFormat
+    {
+        public static dynamic ARGB32 { get; set; }
+    }
+    public partial class RenderTextureReadWrite
+    {
+        public static dynamic sRGB { get; set; }
+    }
+    public partial class AnisotropicFiltering
+    {
+        public static dynamic Disable { get; set; }
+        public static dynamic Enable { get; set; }
+        public dynamic HasValue { get; set; }
+        public dynamic Value { get; set; }
+    }
+    public partial class MaterialGlobalIlluminationFlags
+    {
+        public static dynamic None { get; set; }
+    }
+    public partial class MaterialPropertyBlock
+    {
+        public dynamic CopySHCoefficientArraysFrom(params object[] args) {  return default; }
+    }
+    public partial class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+    }
+    public partial class QualitySettings
+    {
+        public static dynamic anisotropicFiltering { get; set; }
+    }
+    public partial class RenderSettings
+    {
+        public static dynamic ambientEquatorColor { get; set; }
+        public static dynamic ambientGroundColor { get; set; }
+        public static dynamic ambientSkyColor { get; set; }
+    }
+    public partial class ScriptableObject
+    {
+        public static dynamic CreateInstance<T0>() {  return default; }
+    }
+    public partial class TextAsset
+    {
+    }
+    public partial class QueryTriggerInteraction
+    {
+    }
+    public partial class FilterMode : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Bilinear { get; set; }
+        public static dynamic Trilinear { get; set; }
+    }
+    public partial class QueryTriggerInteraction : UnityEngine.MonoBehaviour
+    {
+        public static dynamic Collide { get; set; }
+        public static dynamic Ignore { get; set; }
+    }
+    public partial class MaterialPropertyBlock
+    {
+    }
+    public partial class FilterMode : UnityEngine.MonoBehaviour
+    {
+    }
+}
