@@ -1,7 +1,24 @@
 // Stand-in for the game's own types (Il2CppScheduleOne, Il2CppFishNet), further UnityEngine types, and the
 // outside mod libraries (S1API, MapExpansions, Personnel) as far as they are not hand-written in the other
 // files here: empty members typed loosely so that the mod's code builds; they do no work.
-namespace Il2CppScheduleOne.Interaction { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Interaction
+{
+    public partial class InteractableObject : UnityEngine.MonoBehaviour
+    {
+        public enum EInteractableState { Default, Invalid, Disabled, Label }
+        public EInteractableState _interactionState { get; set; }
+        public string _currentMessage;
+        public void SetMessage(string message) => _currentMessage = message;
+        public void SetInteractableState(EInteractableState state) => _interactionState = state;
+        public global::UnityEngine.Transform displayLocationPoint { get; set; }
+        public float MaxInteractionRange { get; set; }
+        public bool RequiresUniqueClick { get; set; }
+        public bool LimitInteractionAngle { get; set; }
+        public int Priority { get; set; }
+        public global::UnityEngine.Events.UnityEvent onHovered { get; set; } = new global::UnityEngine.Events.UnityEvent();
+        public global::UnityEngine.Events.UnityEvent onInteractStart { get; set; } = new global::UnityEngine.Events.UnityEvent();
+    }
+}
 namespace Il2CppScheduleOne.Doors { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.EntityFramework { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Weather { public static partial class NamespaceMarker { } }
@@ -41,15 +58,23 @@ namespace Il2CppScheduleOne.NPCs.Other { public static partial class NamespaceMa
 namespace Il2CppTMPro { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Tools { public static partial class NamespaceMarker { } }
 namespace UnityEngine.Rendering.Universal { public static partial class NamespaceMarker { } }
+namespace UnityEngine
+{
+    public partial struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+    }
+}
 namespace Il2CppScheduleOne.Quests { public static partial class NamespaceMarker { } }
 namespace Il2CppFishNet
 {
-    public partial class Channel : UnityEngine.MonoBehaviour
+    public enum Channel { Reliable }
+    public partial class EquippableData : UnityEngine.Object
     {
-        public static dynamic Reliable { get; set; }
-    }
-    public partial class EquippableData : UnityEngine.MonoBehaviour
-    {
+        public global::Il2CppInterop.Runtime.FPEquippedItem FirstPersonEquippedItemPrefab { get; set; }
     }
     public partial class IBroadcast : UnityEngine.MonoBehaviour
     {
@@ -63,7 +88,7 @@ namespace Il2CppFishNet
     }
     public partial class InstanceFinder : UnityEngine.MonoBehaviour
     {
-        public static dynamic IsServer { get; set; }
+        public static bool IsServer { get; set; } = true;
         public static dynamic NetworkManager { get; set; }
         public static dynamic ServerManager { get; set; }
     }
@@ -88,15 +113,6 @@ namespace Il2CppFishNet.Connection
     {
         public dynamic Evaluate(params object[] args) {  return default; }
         public dynamic length { get; set; }
-    }
-    public partial class InteractableObject : UnityEngine.MonoBehaviour
-    {
-        public dynamic Get<T0>(params object[] args) {  return default; }
-        public dynamic SetMessage(params object[] args) {  return default; }
-        public global::UnityEngine.Transform displayLocationPoint { get; set; }
-        public float MaxInteractionRange { get; set; }
-        public global::UnityEngine.Events.UnityEvent onInteractStart { get; set; } = new global::UnityEngine.Events.UnityEvent();
-        public bool RequiresUniqueClick { get; set; }
     }
     public partial class LayerMask : UnityEngine.MonoBehaviour
     {
@@ -192,7 +208,6 @@ namespace Il2CppInterop.Runtime
     public enum EQuality { Trash, Poor, Standard, Premium, Heavenly }
     public partial class FPEquippedItem : UnityEngine.MonoBehaviour
     {
-        public dynamic transform { get; set; }
     }
     public partial class GameInput
     {
@@ -200,17 +215,17 @@ namespace Il2CppInterop.Runtime
         public static dynamic ButtonCode { get; set; }
         public static dynamic IsTyping { get; set; }
     }
-    public partial class ItemDefinition : global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    public partial class ItemDefinition : global::UnityEngine.Object
     {
         public string ID { get; set; }
         public string Name { get; set; }
         public string Description { get; set; }
     }
-    public partial class ItemInstance
+    public partial class ItemInstance : global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
-        public dynamic TryCast<T0>() {  return default; }
-        public dynamic Definition { get; set; }
-        public dynamic ID { get; set; }
+        public ItemDefinition Definition { get; set; }
+        public string ID { get; set; }
+        public int Quantity { get; set; } = 1;
     }
     public partial class LabOven
     {
@@ -261,7 +276,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
     public partial class AssetLoader
     {
-        public static dynamic GetAssetBundleFromStream(params object[] args) {  return default; }
+        public static WrappedAssetBundle GetAssetBundleFromStream(string resource, global::System.Reflection.Assembly assembly) => assembly.GetManifestResourceInfo(resource) == null ? null : new WrappedAssetBundle();
     }
     public partial class DialogueNodeData
     {
@@ -295,22 +310,33 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public dynamic PropertyCode { get; set; }
     }
     public enum PropertyLoader { Load, }
-    public partial class SphericalHarmonicsL2
+    /// <summary>Ambient plus directional light, evaluated per normal (lit side only).</summary>
+    public partial struct SphericalHarmonicsL2
     {
-        public dynamic AddAmbientLight(params object[] args) {  return default; }
-        public dynamic AddDirectionalLight(params object[] args) {  return default; }
-        public dynamic Evaluate(params object[] args) {  return default; }
-        public dynamic HasValue { get; set; }
-        public dynamic Value { get; set; }
+        private global::UnityEngine.Color _ambient;
+        private global::System.Collections.Generic.List<(global::UnityEngine.Vector3, global::UnityEngine.Color)> _lights;
+        public void AddAmbientLight(global::UnityEngine.Color color) => _ambient += color;
+        public void AddDirectionalLight(global::UnityEngine.Vector3 direction, global::UnityEngine.Color color, float intensity) => (_lights ??= new()).Add((direction.normalized, color * intensity));
+        public void Evaluate(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::UnityEngine.Vector3> directions, global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::UnityEngine.Color> results)
+        {
+            for (int i = 0; i < directions.Length; i++)
+            {
+                var color = _ambient;
+                foreach (var (direction, light) in _lights ?? new()) color += light * global::System.Math.Max(0f, global::UnityEngine.Vector3.Dot(directions[i], direction));
+                results[i] = color;
+            }
+        }
     }
     public partial class UniversalAdditionalCameraData
     {
         public bool dithering { get; set; }
     }
+    /// <summary>A loaded bundle: the engine's asset format is not read here, so it holds no assets.</summary>
     public partial class WrappedAssetBundle
     {
-        public dynamic GetAllAssetNames() {  return default; }
-        public dynamic LoadAsset<T0>(params object[] args) {  return default; }
+        public string[] GetAllAssetNames() => new string[0];
+        public T LoadAsset<T>(string name) where T : class => null;
+        public T[] LoadAllAssets<T>() where T : class => new T[0];
     }
 }
 namespace Il2CppScheduleOne
@@ -432,32 +458,14 @@ namespace Il2CppScheduleOne.DevUtilities
     }
     public partial class Equippable : UnityEngine.MonoBehaviour
     {
-        public dynamic gameObject { get; set; }
     }
-    public partial class HumanBodyBones : UnityEngine.MonoBehaviour
-    {
-        public static dynamic Head { get; set; }
-    }
-    public partial class InteractableObject : UnityEngine.MonoBehaviour
-    {
-        public dynamic SetInteractableState(params object[] args) {  return default; }
-        public dynamic SetMessage(params object[] args) {  return default; }
-        public global::UnityEngine.Transform displayLocationPoint { get; set; }
-        public static dynamic EInteractableState { get; set; }
-        public float MaxInteractionRange { get; set; }
-        public global::UnityEngine.Events.UnityEvent onHovered { get; set; } = new global::UnityEngine.Events.UnityEvent();
-        public global::UnityEngine.Events.UnityEvent onInteractStart { get; set; } = new global::UnityEngine.Events.UnityEvent();
-        public bool RequiresUniqueClick { get; set; }
-    }
+    public enum HumanBodyBones { Head }
     public partial class InteractionCanvas : UnityEngine.MonoBehaviour
     {
         public global::Il2CppInterop.Runtime.TextMeshProUGUI MessageText { get; set; }
         public global::UnityEngine.RectTransform Container { get; set; }
     }
-    public partial class ItemCategory : UnityEngine.MonoBehaviour
-    {
-        public static dynamic Ingredient { get; set; }
-    }
+    public enum ItemCategory { Ingredient }
     public partial class LayerMask : UnityEngine.MonoBehaviour
     {
         public static dynamic NameToLayer(params object[] args) {  return default; }
@@ -495,7 +503,30 @@ namespace Il2CppScheduleOne.DevUtilities
     public partial class StationItem : UnityEngine.MonoBehaviour
     {
     }
-    public partial class StorableItemDefinition : UnityEngine.MonoBehaviour
+    public partial class StorableItemDefinition : global::Il2CppInterop.Runtime.ItemDefinition
+    {
+        public global::UnityEngine.Sprite Icon { get; set; }
+        public object Category { get; set; }
+        public int StackLimit { get; set; } = 10;
+        public bool UsableInFilters { get; set; }
+        public object legalStatus { get; set; }
+        public bool AvailableInDemo { get; set; } = true;
+        public object EquipMode { get; set; }
+        public Equippable Equippable { get; set; }
+        public global::Il2CppFishNet.EquippableData EquippableData { get; set; }
+        public object CustomItemUI { get; set; }
+        public object CustomInfoContent { get; set; }
+        public float BasePurchasePrice { get; set; }
+        public object ShopCategories { get; set; }
+        public bool RequiresLevelToPurchase { get; set; }
+        public object RequiredRank { get; set; }
+        public float ResellMultiplier { get; set; } = 0.5f;
+        public StoredItem StoredItem { get; set; }
+        public float PickpocketDifficultyMultiplier { get; set; } = 1f;
+        public StationItem StationItem { get; set; }
+        public object CombatUtility { get; set; }
+    }
+    public partial class StoredItem : UnityEngine.MonoBehaviour
     {
     }
 }
@@ -518,7 +549,7 @@ namespace Il2CppScheduleOne.Dialogue
     }
     public partial class DialogueController : UnityEngine.MonoBehaviour
     {
-        public global::Il2CppScheduleOne.DevUtilities.InteractableObject _interactable { get; set; }
+        public global::Il2CppScheduleOne.Interaction.InteractableObject _interactable { get; set; }
         public System.Collections.Generic.List<DialogueChoice> Choices { get; } = new();
         public void AddDialogueChoice(DialogueChoice choice, int priority = 0) { choice.Priority = priority; Choices.Add(choice); }
         public virtual bool CheckChoice(string choiceLabel, out string invalidReason) { invalidReason = ""; return true; }
@@ -645,12 +676,12 @@ namespace Il2CppScheduleOne.GameTime
 }
 namespace Il2CppScheduleOne.ItemFramework
 {
-    public partial class BuildableItemDefinition : global::Il2CppInterop.Runtime.ItemDefinition
+    public partial class BuildableItemDefinition : global::Il2CppScheduleOne.DevUtilities.StorableItemDefinition
     {
-        public dynamic GetDefaultInstance(params object[] args) {  return default; }
-        public global::Il2CppScheduleOne.DevUtilities.Equippable Equippable { get; set; }
-        public dynamic EquippableData { get; set; }
-        public enum EBuildSoundType { None, }
+        public global::Il2CppScheduleOne.EntityFramework.BuildableItem BuiltItem { get; set; }
+        public EBuildSoundType BuildSoundType { get; set; }
+        public global::Il2CppInterop.Runtime.ItemInstance GetDefaultInstance(int quantity) => new global::Il2CppInterop.Runtime.ItemInstance { Definition = this, ID = ID, Quantity = quantity };
+        public enum EBuildSoundType { None, Wood, Metal }
     }
 }
 namespace Il2CppScheduleOne.Map
@@ -717,7 +748,7 @@ namespace Il2CppScheduleOne.PlayerScripts
         public dynamic EquippedItemSlotIndex { get; set; }
         public dynamic IsInVehicle { get; set; }
         public dynamic MimicCamera { get; set; }
-        public dynamic PlayerCode { get; set; }
+        public string PlayerCode { get; set; }
         public static dynamic PlayerList { get; set; }
         public dynamic Pointer { get; set; }
         public dynamic transform { get; set; }
@@ -806,207 +837,6 @@ namespace Il2CppScheduleOne.UI.Phone
         public static JournalApp Instance => global::Il2CppScheduleOne.DevUtilities.PlayerSingleton<JournalApp>.Instance;
     }
 }
-namespace MapExpansions
-{
-    public partial class BoxDefinition
-    {
-        public global::UnityEngine.Bounds Box { get; set; }
-        public string Id { get; set; }
-        public dynamic Kind { get; set; }
-        public string Material { get; set; }
-        public float TileMetres { get; set; }
-    }
-    public partial class BoxKind
-    {
-        public static dynamic Block { get; set; }
-        public static dynamic Collision { get; set; }
-        public static dynamic Face { get; set; }
-        public static dynamic Obstacle { get; set; }
-        public static dynamic Rendered { get; set; }
-        public static dynamic Solid { get; set; }
-        public static dynamic Surface { get; set; }
-        public static dynamic Trim { get; set; }
-        public static dynamic Visual { get; set; }
-    }
-    public partial class CopyDefinition
-    {
-        public dynamic Panel(params object[] args) {  return default; }
-        public global::MapExpansions.LocalPoint At { get; set; }
-        public dynamic Boxes { get; set; }
-        public dynamic Cuts { get; set; }
-        public dynamic Exclude { get; set; }
-        public string Frame { get; set; }
-        public string Id { get; set; }
-        public bool IndependentMesh { get; set; }
-        public float LightIntensity { get; set; }
-        public float LightRange { get; set; }
-        public bool LightsOn { get; set; }
-        public string LightSwitch { get; set; }
-        public bool Obstacle { get; set; }
-        public bool OwnMesh { get; set; }
-        public string Resource { get; set; }
-        public float Scale { get; set; }
-        public string Template { get; set; }
-        public dynamic Tilt { get; set; }
-        public bool VisualOnly { get; set; }
-    }
-    public partial class DecalProjector
-    {
-    }
-    public partial class ExpansionDefinition
-    {
-        public string DisplayName { get; set; }
-        public string Id { get; set; }
-        public dynamic Locations { get; set; }
-        public dynamic Source { get; set; }
-        public string Version { get; set; }
-        public dynamic WorldStates { get; set; }
-    }
-    public partial class GridCoordinate
-    {
-        public GridCoordinate() { }
-        public GridCoordinate(params object[] args) { }
-    }
-    public partial class LocalPoint
-    {
-        public LocalPoint() { }
-        public LocalPoint(params object[] args) { }
-        public dynamic Position { get; set; }
-        public dynamic Yaw { get; set; }
-    }
-    public partial class LocationDefinition
-    {
-        public LocationDefinition() { }
-        public LocationDefinition(params object[] args) { }
-    }
-    public partial class MapExpansionsApi
-    {
-        public static dynamic ConfirmPeerWorldStateAck(params object[] args) {  return default; }
-        public static dynamic GetWorldState(params object[] args) {  return default; }
-        public static dynamic IsWorldStateApplied(params object[] args) {  return default; }
-        public static dynamic Register(params object[] args) {  return default; }
-        public static dynamic ReportPeerWorldStateProgress(params object[] args) {  return default; }
-        public static dynamic RequirePeerWorldStateAck(params object[] args) {  return default; }
-        public static dynamic TrySetWorldState(object a0, object a1, out string a2) { a2 = default; return default; }
-        public static event System.Action<int> PeerWorldStateRequested;
-        public static event System.Action<string,string> WorldStateApplied;
-    }
-    public partial class ObjectEffect
-    {
-        public static dynamic CarveWall { get; set; }
-        public static dynamic ClearGrass { get; set; }
-        public static dynamic ClearTerrain { get; set; }
-        public static dynamic CollisionOnly { get; set; }
-        public static dynamic Cut { get; set; }
-        public static dynamic DeletePlants { get; set; }
-        public static dynamic Destroy { get; set; }
-        public static dynamic Disable { get; set; }
-        public static dynamic DisableByConstraint { get; set; }
-        public static dynamic Hide { get; set; }
-        public static dynamic HideWithCollision { get; set; }
-        public static dynamic Paint { get; set; }
-        public static dynamic PaintLayer { get; set; }
-        public static dynamic PaintTerrainPath { get; set; }
-        public static dynamic Remove { get; set; }
-        public static dynamic ReplaceBlocks { get; set; }
-        public static dynamic RestoreVegetation { get; set; }
-        public static dynamic SetInactive { get; set; }
-    }
-    public partial class ObjectMoveDefinition
-    {
-        public string Id { get; set; }
-        public dynamic Offset { get; set; }
-        public bool Optional { get; set; }
-        public string Path { get; set; }
-    }
-    public partial class ObjectRule
-    {
-        public global::UnityEngine.Bounds Area { get; set; }
-        public dynamic Bands { get; set; }
-        public string CeilingMaterial { get; set; }
-        public global::MapExpansions.ObjectEffect Effect { get; set; }
-        public string FloorMaterial { get; set; }
-        public string FrameMaterial { get; set; }
-        public string Id { get; set; }
-        public string Name { get; set; }
-        public dynamic Openings { get; set; }
-        public string PaintLayer { get; set; }
-        public dynamic PaintPath { get; set; }
-        public float PaintStrength { get; set; }
-        public float PaintWidth { get; set; }
-        public string Parent { get; set; }
-        public dynamic Side { get; set; }
-    }
-    public partial class ParticleSystem
-    {
-        public dynamic Play(params object[] args) {  return default; }
-        public dynamic particleCount { get; set; }
-    }
-    public partial class PropertyDockDefinition
-    {
-        public global::MapExpansions.LocalPoint At { get; set; }
-        public string Id { get; set; }
-        public int Index { get; set; }
-        public int TemplateDockIndex { get; set; }
-        public string TemplatePropertyCode { get; set; }
-    }
-    public partial class PropertyExtensionDefinition
-    {
-        public dynamic Bounds { get; set; }
-        public dynamic Docks { get; set; }
-        public dynamic Fixtures { get; set; }
-        public int GridIndex { get; set; }
-        public dynamic GridOrigin { get; set; }
-        public string Id { get; set; }
-        public string PropertyCode { get; set; }
-        public dynamic Surfaces { get; set; }
-        public dynamic Tiles { get; set; }
-    }
-    public partial class PropertyFixtureDefinition
-    {
-        public string Id { get; set; }
-        public string Path { get; set; }
-        public dynamic Tiles { get; set; }
-    }
-    public partial class PropertySurfaceDefinition
-    {
-        public global::UnityEngine.Bounds Bounds { get; set; }
-        public string BoxId { get; set; }
-        public string CopyId { get; set; }
-        public string Id { get; set; }
-        public global::MapExpansions.PropertySurfaceKind SurfaceType { get; set; }
-        public dynamic ValidFaces { get; set; }
-    }
-    public enum PropertySurfaceFace { Back, Bottom, East, Front, Left, NegativeX, North, PositiveX, PositiveZ, Right, South, West, }
-    public partial class PropertySurfaceKind
-    {
-        public static dynamic Ceiling { get; set; }
-        public static dynamic Wall { get; set; }
-    }
-    public partial class WorldSide
-    {
-        public static dynamic Any { get; set; }
-        public static dynamic Both { get; set; }
-        public static dynamic Server { get; set; }
-        public static dynamic Shared { get; set; }
-        public static dynamic StoryOnly { get; set; }
-        public static dynamic Survey { get; set; }
-        public static dynamic Unchanged { get; set; }
-    }
-    public partial class WorldStateDefinition
-    {
-        public dynamic Copies { get; set; }
-        public string Id { get; set; }
-        public dynamic Moves { get; set; }
-        public dynamic NavigationAgents { get; set; }
-        public global::UnityEngine.Bounds NavigationBounds { get; set; }
-        public dynamic NavigationExistingFloor { get; set; }
-        public dynamic NavigationProbes { get; set; }
-        public dynamic PropertyExtensions { get; set; }
-        public dynamic Rules { get; set; }
-        public dynamic WeatherCover { get; set; }
-    }
-}
 namespace MelonLoader
 {
     public partial class AudioRolloffMode
@@ -1026,24 +856,11 @@ namespace Personnel
     {
         public dynamic Scale { get; set; }
     }
-    public partial class HumanBodyBones : UnityEngine.MonoBehaviour
-    {
-        public static dynamic Head { get; set; }
-    }
-    public partial class InteractableObject : UnityEngine.MonoBehaviour
-    {
-        public dynamic SetMessage(params object[] args) {  return default; }
-        public dynamic _interactionState { get; set; }
-        public static dynamic EInteractableState { get; set; }
-        public dynamic gameObject { get; set; }
-        public bool LimitInteractionAngle { get; set; }
-        public global::UnityEngine.Events.UnityEvent onHovered { get; set; } = new global::UnityEngine.Events.UnityEvent();
-        public int Priority { get; set; }
-    }
+    public enum HumanBodyBones { Head }
     public partial class NpcLayer : UnityEngine.MonoBehaviour
     {
         public string Path { get; set; }
-        public dynamic Tint { get; set; }
+        public global::UnityEngine.Color Tint { get; set; }
     }
     public partial class NpcSupplier : UnityEngine.MonoBehaviour
     {
@@ -1062,22 +879,22 @@ namespace Personnel.Model
         public global::System.Collections.Generic.List<global::Personnel.NpcLayer> Accessories { get; set; }
         public global::System.Collections.Generic.List<global::Personnel.NpcLayer> BodyLayers { get; set; }
         public global::System.Collections.Generic.Dictionary<string, global::Personnel.BoneDistortion> Distortion { get; set; }
-        public dynamic EyeBallTint { get; set; }
+        public global::UnityEngine.Color EyeBallTint { get; set; }
         public float EyebrowScale { get; set; }
         public float EyebrowThickness { get; set; }
         public global::System.Collections.Generic.List<global::Personnel.NpcLayer> FaceLayers { get; set; }
         public float Gender { get; set; }
-        public dynamic HairColor { get; set; }
+        public global::UnityEngine.Color HairColor { get; set; }
         public string HairPath { get; set; }
         public float Height { get; set; }
         public float LeftEyeBottom { get; set; }
-        public dynamic LeftEyeLidColor { get; set; }
+        public global::UnityEngine.Color LeftEyeLidColor { get; set; }
         public float LeftEyeTop { get; set; }
         public float PupilDilation { get; set; }
         public float RightEyeBottom { get; set; }
-        public dynamic RightEyeLidColor { get; set; }
+        public global::UnityEngine.Color RightEyeLidColor { get; set; }
         public float RightEyeTop { get; set; }
-        public dynamic SkinColor { get; set; }
+        public global::UnityEngine.Color SkinColor { get; set; }
         public float Weight { get; set; }
     }
     public partial class NpcBehavior
@@ -1108,7 +925,7 @@ namespace Personnel.Model
     {
         public bool Auto { get; set; }
         public bool Physical { get; set; }
-        public dynamic Position { get; set; }
+        public global::UnityEngine.Vector3 Position { get; set; }
         public string Region { get; set; }
     }
 }
@@ -1161,16 +978,8 @@ namespace UnityEngine
         public float spotAngle { get; set; }
         public dynamic type { get; set; }
     }
-    public partial class LightShadows : UnityEngine.MonoBehaviour
-    {
-        public static dynamic Hard { get; set; }
-        public static dynamic None { get; set; }
-    }
-    public partial class LightType : UnityEngine.MonoBehaviour
-    {
-        public static dynamic Point { get; set; }
-        public static dynamic Spot { get; set; }
-    }
+    public enum LightShadows { Hard, None }
+    public enum LightType { Point, Spot }
     public partial class Material : UnityEngine.MonoBehaviour
     {
         public Material() { }
@@ -1253,6 +1062,8 @@ namespace UnityEngine
     public partial class Sprite : UnityEngine.MonoBehaviour
     {
         public global::UnityEngine.HideFlags hideFlags { get; set; }
+        public Texture2D texture { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite { texture = texture };
     }
     public partial class Texture : UnityEngine.MonoBehaviour
     {
@@ -1270,14 +1081,8 @@ namespace UnityEngine
         public dynamic width { get; set; }
         public dynamic wrapMode { get; set; }
     }
-    public partial class TextureFormat : UnityEngine.MonoBehaviour
-    {
-        public static dynamic RGBA32 { get; set; }
-    }
-    public partial class TextureWrapMode : UnityEngine.MonoBehaviour
-    {
-        public static dynamic Clamp { get; set; }
-    }
+    public enum TextureFormat { RGBA32 }
+    public enum TextureWrapMode { Clamp }
     public partial class Transform
     {
         public dynamic RotateAround(params object[] args) {  return default; }
@@ -1313,17 +1118,8 @@ namespace UnityEngine.Events
 }
 namespace UnityEngine.Rendering
 {
-    public partial class LightProbeUsage : UnityEngine.MonoBehaviour
-    {
-        public static dynamic BlendProbes { get; set; }
-        public static dynamic CustomProvided { get; set; }
-        public static dynamic Off { get; set; }
-    }
-    public partial class ShadowCastingMode : UnityEngine.MonoBehaviour
-    {
-        public static dynamic Off { get; set; }
-        public static dynamic On { get; set; }
-    }
+    public enum LightProbeUsage { BlendProbes, CustomProvided, Off }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace Personnel
@@ -1451,16 +1247,9 @@ namespace UnityEngine
 }
 namespace UnityEngine
 {
-    public partial class RaycastHit : UnityEngine.MonoBehaviour
-    {
-        public dynamic point { get; set; }
-    }
 }
 namespace UnityEngine
 {
-    public partial class RaycastHit : UnityEngine.MonoBehaviour
-    {
-    }
 }
 namespace UnityEngine
 {
@@ -1528,9 +1317,6 @@ namespace Il2CppScheduleOne.Quests.EQuestState
     {
     }
 }
-namespace MapExpansions
-{
-}
 namespace MelonLoader
 {
 }
@@ -1564,10 +1350,6 @@ namespace UnityEngine
     public partial class Mesh : UnityEngine.MonoBehaviour
     {
         public dynamic isReadable { get; set; }
-    }
-    public partial class RaycastHit : UnityEngine.MonoBehaviour
-    {
-        public dynamic collider { get; set; }
     }
 }
 namespace UnityEngine.Events
@@ -1608,13 +1390,6 @@ namespace UnityEngine
         public float planeDistance { get; set; }
         public dynamic renderMode { get; set; }
         public global::UnityEngine.Camera worldCamera { get; set; }
-    }
-    public partial class FilterMode
-    {
-        public static dynamic Point { get; set; }
-    }
-    public partial class QueryTriggerInteraction
-    {
     }
     public partial class RectTransform : Transform
     {
@@ -1686,26 +1461,14 @@ namespace UnityEngine
     {
         public static dynamic CreateInstance<T0>() {  return default; }
     }
-    public partial class TextAsset
+    public partial class TextAsset : Object
     {
+        public byte[] bytes { get; set; } = new byte[0];
+        public string text => global::System.Text.Encoding.UTF8.GetString(bytes);
     }
-    public partial class QueryTriggerInteraction
-    {
-    }
-    public partial class FilterMode : UnityEngine.MonoBehaviour
-    {
-        public static dynamic Bilinear { get; set; }
-        public static dynamic Trilinear { get; set; }
-    }
-    public partial class QueryTriggerInteraction : UnityEngine.MonoBehaviour
-    {
-        public static dynamic Collide { get; set; }
-        public static dynamic Ignore { get; set; }
-    }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public partial class MaterialPropertyBlock
-    {
-    }
-    public partial class FilterMode : UnityEngine.MonoBehaviour
     {
     }
 }

@@ -245,6 +245,7 @@ namespace S1API.Quests
     public sealed class QuestEntry
     {
         public string Title { get; set; }
+        public Vector3? POIPosition { get; set; }
         public QuestState State { get; private set; }
         public void SetState(QuestState state) => State = state;
         public void Begin() => State = QuestState.Active;
@@ -263,9 +264,9 @@ namespace S1API.Quests
 
         protected virtual void OnCreated() { }
 
-        protected QuestEntry AddEntry(string title)
+        protected QuestEntry AddEntry(string title, Vector3? poiPosition = null)
         {
-            var entry = new QuestEntry { Title = title };
+            var entry = new QuestEntry { Title = title, POIPosition = poiPosition };
             QuestEntries.Add(entry);
             return entry;
         }

@@ -320,7 +320,7 @@ namespace UnityEngine
         public static void DestroyImmediate(Object o) => Destroy(o);
         public static void DestroyImmediate(Object o, bool allowAssets) => Destroy(o);
         public static void DontDestroyOnLoad(Object o) { }
-        public static T Instantiate<T>(T original) where T : Object => original is GameObject g ? (T)(Object)g.Clone() : original is Component c ? (T)(Object)c.gameObject.Clone().GetComponent(c.GetType()) : original;
+        public static T Instantiate<T>(T original) where T : Object => original is GameObject g ? (T)(Object)g.Clone() : original is Component c ? (T)(Object)c.gameObject.Clone().GetComponent(c.GetType()) : (T)original.MemberwiseClone();
         public static T Instantiate<T>(T original, Transform parent) where T : Object { var r = Instantiate(original); (r as GameObject)?.transform.SetParent(parent, false); return r; }
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { var r = Instantiate(original); (r as GameObject)?.transform.SetParent(parent, worldPositionStays); return r; }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { var r = Instantiate(original); if (r is GameObject g) { g.transform.position = position; g.transform.rotation = rotation; } return r; }
@@ -550,4 +550,19 @@ namespace UnityEngine
             => new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<T>(Object.FindObjectsOfType<T>());
         public static object UnloadUnusedAssets() => null;
     }
+}
+
+namespace UnityEngine
+{
+    public partial class ParticleSystem : Component
+    {
+        public bool isPlaying { get; private set; }
+        public int particleCount => isPlaying ? 1 : 0;
+        public void Play(bool withChildren) => isPlaying = true;
+    }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    public partial class DecalProjector : Behaviour { }
 }

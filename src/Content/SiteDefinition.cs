@@ -59,7 +59,7 @@ internal sealed class SiteDefinition
     /// </summary>
     public string BuyFirst { get; init; } = "";
     /// <summary>A title for each construction phase, by its id.</summary>
-    public IReadOnlyDictionary<string, string> PhaseTitles { get; init; } = new Dictionary<string, string>();
+    public Dictionary<string, string> PhaseTitles { get; init; } = new();
     public IReadOnlyList<string> Restrictions { get; init; } = Array.Empty<string>();
     /// <summary>What the first build must keep clear.</summary>
     public IReadOnlyList<Bounds> KeepClear { get; init; } = Array.Empty<Bounds>();

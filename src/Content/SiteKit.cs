@@ -23,6 +23,9 @@ namespace Based.Content
     /// </summary>
     internal sealed class SiteKit
     {
+        /// <summary>An object rule's name that matches every object in its area.</summary>
+        internal const string Any = "";
+
         // A wooden pallet from the north waterfront.
         private const string Pallet = "Map/Hyland Point/Region_Northtown/North Waterfront/Pallet Prop (2)";
 

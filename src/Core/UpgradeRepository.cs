@@ -41,6 +41,7 @@ public sealed class UpgradeState
     public long NoticeCycle { get; set; }
     public int StoryStep { get; set; }
     public List<string> SeenBy { get; set; } = new();
+    public bool WasRainedOut() => RainDelayed;
     public UpgradeState Copy() { var copy = (UpgradeState)MemberwiseClone(); copy.SeenBy = new List<string>(SeenBy ?? new List<string>()); return copy; }
 }
 

@@ -8,6 +8,9 @@ public enum UpgradeStage
 {
     RightsMissing,
     Locked = RightsMissing,
+    Discovered = RightsMissing,
+    Free = RightsMissing,
+    None = RightsMissing,
     RightsOwned,
     Constructing,
     Complete,
@@ -16,6 +19,7 @@ public enum UpgradeStage
 public enum PurchaseStatus
 {
     PaymentPending,
+    Authorized = PaymentPending,
     Applied,
     Rejected,
     RefundRequired,

@@ -33,6 +33,8 @@ public static class Payments
     private static readonly TimeSpan AbsentPayerGrace = TimeSpan.FromSeconds(60);
     private static UpgradeEngine? _engine;
     private static Action? _stateChanged;
+    /// <summary>Raised on the buyer's machine when the host confirms a purchase.</summary>
+    public static event Action<PurchaseCommand>? PurchaseApplied;
     private static bool _wired;
     private static string _lastTickFailure = "";
     private static string _session = "";
@@ -587,8 +589,10 @@ public static class Payments
             // A host confirmation can settle an entry under reconciliation because the host's own
             // record shows the payment took effect.
             if (entry.State == LocalPaymentState.ReconcileRequired) MelonLogger.Msg($"[Based/Pay] host applied a payment under reconciliation: {entry.Command.CommandId}");
+            bool confirmed = entry.State == LocalPaymentState.Settled;
             entry.State = LocalPaymentState.Settled;
             _status = Text.T("Payment confirmed.");
+            if (!confirmed) PurchaseApplied?.Invoke(entry.Command);
             ClearOlderAttention(entry);
             PersistJournal();
             return;

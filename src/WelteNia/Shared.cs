@@ -37,7 +37,7 @@ namespace WelteNia.Compat
         internal static bool Is048 => UnityEngine.Application.version.StartsWith("0.4.8", StringComparison.Ordinal);
 
         /// <summary>Reads the first of the named fields or properties that the object has.</summary>
-        internal static T Get<T>(object target, params string[] names)
+        internal static T Get<T>(this object target, params string[] names)
         {
             foreach (string name in names)
             {

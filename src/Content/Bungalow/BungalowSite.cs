@@ -56,7 +56,7 @@ namespace Based.Content.Bungalow
             {
                 new PlanRoom(PlanRoomKind.Existing, -176f, 109.35f, -170f, 115.35f),
                 new PlanRoom(PlanRoomKind.Existing, -176f, 115.50f, -170f, 121.50f),
-                new PlanRoom(PlanRoomKind.Existing, -170f, 115.50f, -163.85f, 121.50f, KindLabel: "Bungalow"),
+                new PlanRoom(PlanRoomKind.Existing, -170f, 115.50f, -163.85f, 121.50f, Label: "Bungalow"),
             },
             StaffPlaces = new[]
             {
@@ -94,7 +94,7 @@ namespace Based.Content.Bungalow
                     {
                         new PlanRoom(PlanRoomKind.New, -176f, 109.35f, -170f, 115.35f),
                         new PlanRoom(PlanRoomKind.New, -176f, 115.50f, -170f, 121.50f),
-                        new PlanRoom(PlanRoomKind.New, -169.85f, 115.50f, -163.85f, 121.50f, KindLabel: "Second storey"),
+                        new PlanRoom(PlanRoomKind.New, -169.85f, 115.50f, -163.85f, 121.50f, Label: "Second storey"),
                     },
                 },
                 new SiteFollowUp(BungalowDefinition.SunroomId, "Sunroom: Bungalow", "Ready to move in",
@@ -112,8 +112,8 @@ namespace Based.Content.Bungalow
                     {
                         new PlanRoom(PlanRoomKind.Existing, -176f, 109.35f, -170f, 115.35f),
                         new PlanRoom(PlanRoomKind.Existing, -176f, 115.50f, -170f, 121.50f),
-                        new PlanRoom(PlanRoomKind.Existing, -170f, 115.50f, -163.85f, 121.50f, KindLabel: "Bungalow"),
-                        new PlanRoom(PlanRoomKind.New, -183f, 109.35f, -176.17f, 121.35f, KindLabel: "Sunroom"),
+                        new PlanRoom(PlanRoomKind.Existing, -170f, 115.50f, -163.85f, 121.50f, Label: "Bungalow"),
+                        new PlanRoom(PlanRoomKind.New, -183f, 109.35f, -176.17f, 121.35f, Label: "Sunroom"),
                     },
                 },
                 new SiteFollowUp(BungalowDefinition.CarportId, "Double carport: Bungalow", "Ready for deliveries",
@@ -129,8 +129,8 @@ namespace Based.Content.Bungalow
                     {
                         new PlanRoom(PlanRoomKind.Existing, -176f, 109.35f, -170f, 115.35f),
                         new PlanRoom(PlanRoomKind.Existing, -176f, 115.50f, -170f, 121.50f),
-                        new PlanRoom(PlanRoomKind.Existing, -170f, 115.50f, -163.85f, 121.50f, KindLabel: "Bungalow"),
-                        new PlanRoom(PlanRoomKind.New, -168.4f, 104.6f, -162.3f, 110.7f, KindLabel: "Double carport"),
+                        new PlanRoom(PlanRoomKind.Existing, -170f, 115.50f, -163.85f, 121.50f, Label: "Bungalow"),
+                        new PlanRoom(PlanRoomKind.New, -168.4f, 104.6f, -162.3f, 110.7f, Label: "Double carport"),
                     },
                 },
                 new SiteFollowUp(BungalowDefinition.DeckId, "Slope deck: Bungalow", "Finished",
@@ -147,8 +147,8 @@ namespace Based.Content.Bungalow
                     {
                         new PlanRoom(PlanRoomKind.Existing, -176f, 109.35f, -170f, 115.35f),
                         new PlanRoom(PlanRoomKind.Existing, -176f, 115.50f, -170f, 121.50f),
-                        new PlanRoom(PlanRoomKind.Existing, -170f, 115.50f, -163.85f, 121.50f, KindLabel: "Bungalow"),
-                        new PlanRoom(PlanRoomKind.New, -194f, 107.85f, -188f, 117.85f, KindLabel: "Slope deck"),
+                        new PlanRoom(PlanRoomKind.Existing, -170f, 115.50f, -163.85f, 121.50f, Label: "Bungalow"),
+                        new PlanRoom(PlanRoomKind.New, -194f, 107.85f, -188f, 117.85f, Label: "Slope deck"),
                     },
                 },
             },

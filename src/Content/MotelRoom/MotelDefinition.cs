@@ -49,17 +49,17 @@ public static class MotelDefinition
         new UpgradeDefinition(AnnexId, RightsPrice, AnnexPrice, 4, Array.Empty<string>(), new ConstructionPhase[]
         {
             new("annex-clearing", 1, "clearing"), new("annex-foundation", 2, "foundation"), new("annex-walls", 3, "walls")
-        }, new[] { new UpgradeEffect("world-state", ExpansionId, "complete") }, purchaseBlocker: "felling"),
+        }, new[] { new UpgradeEffect("world-state", ExpansionId, "complete") }, OrderDayWorldState: "felling"),
         new(BackRoomId, 0, BackRoomPrice, 4, new[] { AnnexId }, new ConstructionPhase[]
         {
             new("backroom-clearing", 1, "clearing"), new("backroom-posts", 2, "posts"), new("backroom-walls", 3, "walls")
-        }, new[] { new UpgradeEffect("world-state", BackRoomExpansionId, "complete") }, purchaseBlocker: "felling"),
+        }, new[] { new UpgradeEffect("world-state", BackRoomExpansionId, "complete") }, OrderDayWorldState: "felling"),
         new("donna.motel-dock", 0, 1500, 1, new[] { BackRoomId }, Array.Empty<ConstructionPhase>(),
             new[] { new UpgradeEffect("world-state", "based_motel_dock", "complete") }),
         new(CellarId, 0, CellarPrice, 3, new[] { AnnexId, BackRoomId, "donna.motel-dock" }, new ConstructionPhase[]
         {
             new("cellar-dig", 1, "cellar-dig"), new("cellar-shell", 2, "cellar-shell")
-        }, new[] { new UpgradeEffect("world-state", ExpansionId, "cellar") }, door: true, unlockNights: 3),
+        }, new[] { new UpgradeEffect("world-state", ExpansionId, "cellar") }, Hidden: true, RevealAfterSleeps: 3),
         new(BackRentId, BackRent, 0, 0, new[] { CellarId }, Array.Empty<ConstructionPhase>(), Array.Empty<UpgradeEffect>())
     });
 }

@@ -552,7 +552,7 @@ namespace Based.Content.MotelRoom
             // because Animate sets world positions every frame.
             for (int i = 0; i < 9; i++)
             {
-                GameObject? asset = TalreTiaAssets.Spawn("corner", "fly", parent.transform);
+                GameObject? asset = TalreTiaAssets.Spawn("corner", "fly", parent.transform, Vector3.zero, Quaternion.identity);
                 if (asset != null)
                 {
                     asset.name = "Fly-" + i;

@@ -84,7 +84,7 @@ internal static class MotelVanceWares
     {
         // An exception here, or anywhere in Build, is caught by Register and the outcome becomes
         // "failed".
-        var item = Runtime.GetItem(source)?.TryCast<StorableItemDefinition>();
+        var item = Il2CppScheduleOne.Registry.GetItem(source)?.TryCast<StorableItemDefinition>();
         if (item is null)
             throw new InvalidOperationException("the source item " + source + " is not in the registry");
 
@@ -105,7 +105,7 @@ internal static class MotelVanceWares
 
         // The registered clone is fetched again by its new ID, because the station model,
         // equippable and icon are set on that definition.
-        var defn = Runtime.GetItem(id)?.TryCast<StorableItemDefinition>();
+        var defn = Il2CppScheduleOne.Registry.GetItem(id)?.TryCast<StorableItemDefinition>();
         if (defn is null)
             throw new InvalidOperationException("the clone is missing from the registry after its build");
 
