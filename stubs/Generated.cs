@@ -86,26 +86,6 @@ namespace Il2CppFishNet
     {
         public Il2CppImplementsAttribute(System.Type a0) { }
     }
-    public partial class InstanceFinder : UnityEngine.MonoBehaviour
-    {
-        public static bool IsServer { get; set; } = true;
-        public static dynamic NetworkManager { get; set; }
-        public static dynamic ServerManager { get; set; }
-    }
-    public partial class NetworkManager : UnityEngine.MonoBehaviour
-    {
-        public dynamic ClientManager { get; set; }
-        public dynamic Pointer { get; set; }
-        public dynamic ServerManager { get; set; }
-    }
-    public partial class Reader : UnityEngine.MonoBehaviour
-    {
-        public dynamic ReadString() {  return default; }
-    }
-    public partial class Writer : UnityEngine.MonoBehaviour
-    {
-        public dynamic WriteString(params object[] args) {  return default; }
-    }
 }
 namespace Il2CppFishNet.Connection
 {
@@ -118,10 +98,6 @@ namespace Il2CppFishNet.Connection
     {
         public static dynamic LayerToName(params object[] args) {  return default; }
         public static dynamic NameToLayer(params object[] args) {  return default; }
-    }
-    public partial class NetworkConnection : UnityEngine.MonoBehaviour
-    {
-        public dynamic ClientId { get; set; }
     }
     public partial class NPCManager : UnityEngine.MonoBehaviour
     {
@@ -193,17 +169,8 @@ namespace Il2CppInterop.Runtime
     {
     }
     public enum ECartelStatus { Unknown, Truced, Hostile, Truce, Defeated }
-    public partial class EDeliveryStatus
-    {
-        public static dynamic Arrived { get; set; }
-    }
-    public partial class EDrugType
-    {
-        public static dynamic Cocaine { get; set; }
-        public static dynamic Marijuana { get; set; }
-        public static dynamic Methamphetamine { get; set; }
-        public static dynamic Shrooms { get; set; }
-    }
+    public enum EDeliveryStatus { InTransit, Waiting, Arrived, Completed }
+    public enum EDrugType { Marijuana, Methamphetamine, Cocaine, Shrooms }
     public enum EEmployeeType { Botanist, Handler, Chemist, Cleaner }
     public enum EQuality { Trash, Poor, Standard, Premium, Heavenly }
     public partial class FPEquippedItem : UnityEngine.MonoBehaviour
@@ -254,11 +221,26 @@ namespace Il2CppInterop.Runtime
     public partial class PackagingStation
     {
     }
-    public partial class PlaceableStorageEntity
+    public partial class PlaceableStorageEntity : global::Il2CppScheduleOne.EntityFramework.BuildableItem
     {
+        public StorageEntity StorageEntity { get; set; }
     }
-    public partial class Pot
+    public partial class StorageEntity : UnityEngine.MonoBehaviour
     {
+        public global::Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots { get; } = new global::Il2CppSystem.Collections.Generic.List<ItemSlot>();
+    }
+    public partial class ItemSlot : global::Il2CppSystem.Object
+    {
+        public ItemInstance ItemInstance { get; set; }
+        public int Quantity { get; set; }
+    }
+    public partial class Plant : UnityEngine.MonoBehaviour
+    {
+        public bool IsFullyGrown { get; set; }
+    }
+    public partial class Pot : global::Il2CppScheduleOne.EntityFramework.BuildableItem
+    {
+        public Plant Plant { get; set; }
     }
     public partial class Scene
     {
@@ -371,44 +353,51 @@ namespace Il2CppScheduleOne.AvatarFramework
 {
     public partial class Avatar : UnityEngine.MonoBehaviour
     {
-        public dynamic GetComponentInChildren<T0>(params object[] args) {  return default; }
         public dynamic Animation { get; set; }
-        public dynamic LookController { get; set; }
-        public dynamic transform { get; set; }
+        public AvatarLookController LookController { get; set; } = new AvatarLookController();
+        public global::Il2CppScheduleOne.AvatarFramework.Emotions.AvatarEmotionManager EmotionManager { get; set; } = new global::Il2CppScheduleOne.AvatarFramework.Emotions.AvatarEmotionManager();
+        public AvatarEquippable CurrentEquippable { get; set; }
+    }
+    public partial class AvatarLookController : UnityEngine.MonoBehaviour
+    {
+        public float? IKWeightOverride { get; private set; }
+        public void OverrideIKWeight(float weight) => IKWeightOverride = weight;
+        public void ResetIKWeight() => IKWeightOverride = null;
+        public void OverrideLookTarget(global::UnityEngine.Vector3 target, int priority, bool rotateBody) { }
     }
     public partial class AvatarEquippable : UnityEngine.MonoBehaviour
     {
-        public dynamic Pointer { get; set; }
     }
     public partial class AvatarLayer : UnityEngine.MonoBehaviour
     {
     }
-    public partial class IdleActivities : UnityEngine.MonoBehaviour
+    /// <summary>The registry of idle activities: registered once, broken ones left out for the session.</summary>
+    public static partial class IdleActivities
     {
-        public static dynamic Break(params object[] args) {  return default; }
-        public static dynamic Register(params object[] args) {  return default; }
-        public static dynamic ResetSession() {  return default; }
-        public static dynamic Usable(params object[] args) {  return default; }
-        public static dynamic All { get; set; }
+        private static readonly System.Collections.Generic.HashSet<string> Broken = new System.Collections.Generic.HashSet<string>();
+        public static System.Collections.Generic.List<IdleActivity> All { get; } = new System.Collections.Generic.List<IdleActivity>();
+        public static void Register(IdleActivity activity) { All.RemoveAll(a => a.Id == activity.Id); All.Add(activity); }
+        public static bool Usable(IdleActivity activity) => !Broken.Contains(activity.Id);
+        public static void Break(IdleActivity activity, string reason) => Broken.Add(activity.Id);
+        public static void ResetSession() => Broken.Clear();
     }
-    public partial class IdleActivity : UnityEngine.MonoBehaviour
+    public partial class IdleActivity
     {
-        public IdleActivity() { }
-        public IdleActivity(params object[] args) { }
-        public dynamic Condition(params object[] args) {  return default; }
-        public dynamic Equippable() {  return default; }
-        public dynamic OnEnd(params object[] args) {  return default; }
-        public string AnimationBool { get; set; }
-        public dynamic EmotionGapMax { get; set; }
-        public dynamic EmotionGapMin { get; set; }
-        public string[] Emotions { get; set; }
+        public IdleActivity(string id) { Id = id; }
+        public string Id { get; }
+        public float Weight { get; set; } = 1f;
+        public System.Func<global::Il2CppFishNet.EquippableData> Equippable { get; set; }
         public string EquippableAssetPath { get; set; }
-        public dynamic Id { get; set; }
-        public dynamic IkWeight { get; set; }
-        public float MaxSeconds { get; set; }
-        public float MinSeconds { get; set; }
-        public dynamic OnBegin { get; set; }
-        public float Weight { get; set; }
+        public string AnimationBool { get; set; }
+        public string[] Emotions { get; set; }
+        public float EmotionGapMin { get; set; } = 4f;
+        public float EmotionGapMax { get; set; } = 8f;
+        public float? IkWeight { get; set; } = 0.2f;
+        public float MinSeconds { get; set; } = 10f;
+        public float MaxSeconds { get; set; } = 30f;
+        public System.Func<global::Il2CppScheduleOne.Employees.Employee, bool> Condition { get; set; }
+        public System.Action<global::Il2CppScheduleOne.Employees.Employee> OnBegin { get; set; }
+        public System.Action<global::Il2CppScheduleOne.Employees.Employee> OnEnd { get; set; }
     }
     public partial class SmokeCigarette : UnityEngine.MonoBehaviour
     {
@@ -419,8 +408,11 @@ namespace Il2CppScheduleOne.AvatarFramework.Emotions
 {
     public partial class AvatarEmotionManager : UnityEngine.MonoBehaviour
     {
-        public dynamic AddEmotionOverride(params object[] args) {  return default; }
-        public dynamic HasEmotion(params object[] args) {  return default; }
+        private static readonly string[] Known = { "Neutral", "Happy", "Sad", "Angry", "Annoyed", "Surprised", "Scared", "Concerned", "Cheery", "Tired" };
+        public System.Collections.Generic.Dictionary<string, string> Overrides { get; } = new System.Collections.Generic.Dictionary<string, string>();
+        public bool HasEmotion(string emotion) => System.Array.IndexOf(Known, emotion) >= 0;
+        public void AddEmotionOverride(string emotion, string label, float duration = 0f, int priority = 0) => Overrides[label] = emotion;
+        public void RemoveEmotionOverride(string label) => Overrides.Remove(label);
     }
 }
 namespace Il2CppScheduleOne.Building
@@ -538,7 +530,6 @@ namespace Il2CppScheduleOne.Dialogue
         public global::Il2CppSystem.Collections.Generic.List<global::Il2CppInterop.Runtime.InteropTypes.Arrays.DialogueNodeData> DialogueNodeData { get; set; }
         public string name { get; set; }
         public global::Il2CppSystem.Collections.Generic.List<global::Il2CppInterop.Runtime.InteropTypes.Arrays.NodeLinkData> NodeLinks { get; set; }
-        public dynamic Pointer { get; set; }
     }
     public partial class DialogueChoiceData : UnityEngine.MonoBehaviour
     {
@@ -576,10 +567,8 @@ namespace Il2CppScheduleOne.Dialogue
     public partial class DialogueHandler : UnityEngine.MonoBehaviour
     {
         public dynamic StartDialogue(params object[] args) {  return default; }
-        public dynamic TryCast<T0>() {  return default; }
         public dynamic dialogueContainers { get; set; }
         public global::UnityEngine.Events.UnityEvent onConversationStart { get; set; } = new global::UnityEngine.Events.UnityEvent();
-        public dynamic Pointer { get; set; }
         public static dynamic ShowNode { get; set; }
     }
     public partial class NPCEvent_LocationDialogue : UnityEngine.MonoBehaviour
@@ -610,6 +599,7 @@ namespace Il2CppScheduleOne.Economy
     }
     public partial class Supplier : UnityEngine.MonoBehaviour
     {
+        public SupplierStash Stash { get; set; }
     }
     public partial class SupplierStash : UnityEngine.MonoBehaviour
     {
@@ -629,7 +619,7 @@ namespace Il2CppScheduleOne.Employees
     public partial class Cleaner : UnityEngine.MonoBehaviour
     {
     }
-    public partial class WaitOutsideBehaviour : UnityEngine.Behaviour { public bool Active { get; set; } }
+    public partial class WaitOutsideBehaviour : UnityEngine.Behaviour { public bool Active { get; set; } public global::UnityEngine.Transform IdlePoint { get; set; } }
     public partial class Employee : UnityEngine.MonoBehaviour
     {
         public global::Il2CppInterop.Runtime.EEmployeeType EmployeeType { get; set; }
@@ -638,23 +628,23 @@ namespace Il2CppScheduleOne.Employees
         public int TicksSinceLastWork { get; set; }
         public WaitOutsideBehaviour WaitOutside { get; set; }
         public bool Initialized { get; set; } = true;
-        public void Equip_Networked(global::Il2CppFishNet.Connection.NetworkConnection conn, string assetPath) { }
-        public string SetEquippable_Networked_Return(global::Il2CppFishNet.Connection.NetworkConnection conn, string assetPath) => assetPath;
+        public global::Il2CppFishNet.IEquippedItemHandler Equip_Networked(global::Il2CppFishNet.EquippableData data) => data == null ? null : new global::Il2CppFishNet.IEquippedItemHandler();
+        public global::Il2CppScheduleOne.AvatarFramework.AvatarEquippable SetEquippable_Networked_Return(global::Il2CppFishNet.Connection.NetworkConnection conn, string assetPath) => string.IsNullOrEmpty(assetPath) ? null : new global::Il2CppScheduleOne.AvatarFramework.AvatarEquippable();
         public void SetAnimationBool_Networked(global::Il2CppFishNet.Connection.NetworkConnection conn, string id, bool value) { }
-        public void Unequip() { }
-        public dynamic AssignedProperty { get; set; }
+        public void Unequip(global::Il2CppFishNet.IEquippedItemHandler handler) { }
+        public global::Il2CppScheduleOne.Property.Property AssignedProperty { get; set; }
         public dynamic AssignProperty { get; set; }
-        public dynamic Avatar { get; set; }
-        public dynamic DailyWage { get; set; }
+        public global::Il2CppScheduleOne.AvatarFramework.Avatar Avatar { get; set; } = new global::Il2CppScheduleOne.AvatarFramework.Avatar();
+        public float DailyWage { get; set; } = 200f;
         public dynamic DialogueHandler { get; set; }
-        public dynamic Fired { get; set; }
+        public bool Fired { get; set; }
         public dynamic GUID { get; set; }
-        public dynamic IsConscious { get; set; }
-        public dynamic Movement { get; set; }
+        public bool IsConscious { get; set; } = true;
+        public global::Il2CppScheduleOne.NPCs.NPCMovement Movement { get; set; }
     }
     public partial class EmployeeManager : UnityEngine.MonoBehaviour
     {
-        public dynamic AllEmployees { get; set; }
+        public global::Il2CppSystem.Collections.Generic.List<Employee> AllEmployees { get; } = new global::Il2CppSystem.Collections.Generic.List<Employee>();
         public static dynamic CreateEmployee_Server { get; set; }
     }
     public partial class Packager : UnityEngine.MonoBehaviour
@@ -692,8 +682,11 @@ namespace Il2CppScheduleOne.Map
         public dynamic LinkedManholeCover { get; set; }
         public dynamic OffMeshLink { get; set; }
     }
+    public enum EMapRegion { Northtown, Westville, Downtown, Docks, Suburbia, Uptown }
     public partial class Map : UnityEngine.MonoBehaviour
     {
+        /// <summary>The map's regions as bands from west to east.</summary>
+        public EMapRegion GetRegionFromPosition(global::UnityEngine.Vector3 position) => (EMapRegion)global::System.Math.Clamp((int)((position.x + 180f) / 60f), 0, 5);
     }
     public partial class OffMeshLink : UnityEngine.MonoBehaviour
     {
@@ -701,22 +694,26 @@ namespace Il2CppScheduleOne.Map
 }
 namespace Il2CppScheduleOne.NPCs
 {
+    /// <summary>An NPC's walking: a NavMesh agent on the NPC's own object.</summary>
+    public partial class NPCMovement : UnityEngine.MonoBehaviour
+    {
+        public global::UnityEngine.AI.NavMeshAgent _agent { get; set; }
+        public bool IsMoving => _agent != null && _agent.hasPath;
+        public void Warp(global::UnityEngine.Vector3 position) { transform.position = position; _agent?.ResetPath(); }
+        public void Stop() => _agent?.ResetPath();
+    }
     public partial class NPC : UnityEngine.MonoBehaviour
     {
         public dynamic Equip_Networked(params object[] args) {  return default; }
-        public dynamic GetComponentsInChildren<T0>(params object[] args) {  return default; }
         public dynamic SetAnimationBool_Networked(params object[] args) {  return default; }
         public dynamic SetAnimationTrigger_Networked(params object[] args) {  return default; }
         public dynamic SetEquippable_Client(params object[] args) {  return default; }
         public dynamic SetVisible(params object[] args) {  return default; }
-        public dynamic TryCast<T0>() {  return default; }
         public dynamic Unequip(params object[] args) {  return default; }
         public dynamic Avatar { get; set; }
-        public dynamic gameObject { get; set; }
         public dynamic ID { get; set; }
         public dynamic isVisible { get; set; }
         public dynamic Movement { get; set; }
-        public dynamic transform { get; set; }
     }
     public partial class NPCScheduleManager : UnityEngine.MonoBehaviour
     {
@@ -744,22 +741,23 @@ namespace Il2CppScheduleOne.PlayerScripts
         public static Player Local { get; set; }
         public global::Il2CppFishNet.Connection.NetworkConnection Connection { get; set; }
         public dynamic _inventory { get; set; }
-        public dynamic CrimeData { get; set; }
+        public PlayerCrimeData CrimeData { get; set; } = new PlayerCrimeData();
         public dynamic EquippedItemSlotIndex { get; set; }
         public dynamic IsInVehicle { get; set; }
         public dynamic MimicCamera { get; set; }
         public string PlayerCode { get; set; }
-        public static dynamic PlayerList { get; set; }
-        public dynamic Pointer { get; set; }
-        public dynamic transform { get; set; }
+        public static global::Il2CppSystem.Collections.Generic.List<Player> PlayerList { get; } = new global::Il2CppSystem.Collections.Generic.List<Player>();
+    }
+    public partial class PlayerCrimeData
+    {
+        public int MinsSinceLastArrested { get; set; } = 10000;
     }
     public partial class PlayerCamera : UnityEngine.MonoBehaviour
     {
         public global::UnityEngine.Camera Camera { get; set; }
         public System.Collections.Generic.List<string> ActiveUIElements { get; } = new System.Collections.Generic.List<string>();
         public void StartCameraShake(float intensity, float duration, bool decreaseOverTime) { }
-        public dynamic activeUIElements { get; set; }
-        public dynamic transform { get; set; }
+        public System.Collections.Generic.List<string> activeUIElements => ActiveUIElements;
     }
     public partial class PlayerInventory : UnityEngine.MonoBehaviour
     {
@@ -773,11 +771,13 @@ namespace Il2CppScheduleOne.PlayerScripts
 }
 namespace Il2CppScheduleOne.Product
 {
-    public partial class ProductDefinition : UnityEngine.MonoBehaviour
+    public partial class ProductDefinition : global::Il2CppInterop.Runtime.ItemDefinition
     {
+        public global::Il2CppInterop.Runtime.EDrugType DrugType { get; set; }
     }
-    public partial class ProductItemInstance : UnityEngine.MonoBehaviour
+    public partial class ProductItemInstance : global::Il2CppInterop.Runtime.ItemInstance
     {
+        public global::Il2CppInterop.Runtime.EQuality Quality { get; set; }
     }
     public partial class ProductManager : UnityEngine.MonoBehaviour
     {
@@ -797,11 +797,10 @@ namespace Il2CppScheduleOne.Property
         public static global::Il2CppSystem.Collections.Generic.List<Property> Properties { get; } = new global::Il2CppSystem.Collections.Generic.List<Property>();
         public int EmployeeCapacity { get; set; }
         public global::UnityEngine.Transform[] EmployeeIdlePoints { get; set; }
-        public dynamic Employees { get; set; }
+        public global::Il2CppSystem.Collections.Generic.List<global::Il2CppScheduleOne.Employees.Employee> Employees { get; } = new global::Il2CppSystem.Collections.Generic.List<global::Il2CppScheduleOne.Employees.Employee>();
         public dynamic Grids { get; set; }
         public dynamic LoadingDocks { get; set; }
-        public dynamic NPCSpawnPoint { get; set; }
-        public dynamic transform { get; set; }
+        public global::UnityEngine.Transform NPCSpawnPoint { get; set; }
     }
     public partial class PropertyManager : UnityEngine.MonoBehaviour
     {
@@ -931,10 +930,9 @@ namespace Personnel.Model
 }
 namespace S1API.Entities
 {
-    public partial class LandVehicle
+    public partial class LandVehicle : UnityEngine.MonoBehaviour
     {
         public dynamic IsPlayerOwned { get; set; }
-        public dynamic Pointer { get; set; }
         public dynamic VehicleName { get; set; }
     }
     public partial class LoadingScreen
@@ -1048,7 +1046,6 @@ namespace UnityEngine
         public static dynamic Find(params object[] args) {  return default; }
         public global::UnityEngine.HideFlags hideFlags { get; set; }
         public dynamic isSupported { get; set; }
-        public dynamic name { get; set; }
     }
     public partial class SkinnedMeshRenderer
     {
@@ -1146,14 +1143,10 @@ namespace Il2CppScheduleOne.EntityFramework
     {
         public dynamic BoundingCollider { get; set; }
         public dynamic IsDestroyed { get; set; }
-        public dynamic transform { get; set; }
     }
 }
 namespace Il2CppFishNet.Connection
 {
-    public partial class NetworkConnection : UnityEngine.MonoBehaviour
-    {
-    }
 }
 namespace UnityEngine
 {
@@ -1184,7 +1177,6 @@ namespace UnityEngine
         public dynamic PlayOneShot(params object[] args) {  return default; }
         public bool playOnAwake { get; set; }
         public float spatialBlend { get; set; }
-        public dynamic transform { get; set; }
         public float volume { get; set; }
     }
 }
@@ -1204,7 +1196,6 @@ namespace UnityEngine
 {
     public partial class AudioSource : UnityEngine.MonoBehaviour
     {
-        public dynamic gameObject { get; set; }
         public float maxDistance { get; set; }
         public float minDistance { get; set; }
         public float pitch { get; set; }
@@ -1269,15 +1260,10 @@ namespace UnityEngine
     public partial class Animator : UnityEngine.MonoBehaviour
     {
         public bool enabled { get; set; }
-        public dynamic transform { get; set; }
     }
 }
 namespace Il2CppFishNet.Connection
 {
-    public partial class NetworkConnection : UnityEngine.MonoBehaviour
-    {
-        public dynamic Authenticated { get; set; }
-    }
 }
 namespace Il2CppInterop.Runtime
 {
@@ -1298,23 +1284,19 @@ namespace Il2CppScheduleOne.EntityFramework
         public dynamic GetManagementName() {  return default; }
         public dynamic HideOutline() {  return default; }
         public dynamic ShowOutline(params object[] args) {  return default; }
-        public dynamic TryCast<T0>() {  return default; }
-        public dynamic Pointer { get; set; }
     }
 }
 namespace Il2CppScheduleOne.Quests
 {
+    public enum EQuestState { Inactive, Active, Completed, Failed, Expired, Cancelled }
+    /// <summary>The game's own quest list, which S1API's quests are entered into by title.</summary>
     public partial class Quest : UnityEngine.MonoBehaviour
     {
-    }
-}
-namespace Il2CppScheduleOne.Quests.EQuestState
-{
-    public partial class Active : UnityEngine.MonoBehaviour
-    {
-    }
-    public partial class Inactive : UnityEngine.MonoBehaviour
-    {
+        public static readonly System.Collections.Generic.List<Quest> Quests = new System.Collections.Generic.List<Quest>();
+        public string title { get; set; }
+        public EQuestState State { get; set; }
+        public static Quest GetQuest(string questTitle) => Quests.Find(q => q.title == questTitle);
+        public void Cancel(bool network) => State = EQuestState.Cancelled;
     }
 }
 namespace MelonLoader

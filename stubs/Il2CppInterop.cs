@@ -9,9 +9,11 @@ namespace Il2CppInterop.Runtime.InteropTypes
 {
     public partial class Il2CppObjectBase
     {
-        public IntPtr Pointer { get; protected set; }
+        private static long _next;
+        /// <summary>Each object gets its own native address, as in the game.</summary>
+        public IntPtr Pointer { get; protected set; } = (IntPtr)System.Threading.Interlocked.Increment(ref _next);
         public Il2CppObjectBase() { }
-        public Il2CppObjectBase(IntPtr pointer) { Pointer = pointer; }
+        public Il2CppObjectBase(IntPtr pointer) { if (pointer != IntPtr.Zero) Pointer = pointer; }
         public T TryCast<T>() where T : class => this as T;
         public T Cast<T>() where T : class => this as T ?? throw new InvalidCastException(GetType().Name + " is no " + typeof(T).Name);
     }

@@ -271,11 +271,15 @@ namespace S1API.Quests
             return entry;
         }
 
-        public void Begin() => State = QuestState.Active;
-        public void Complete() => State = QuestState.Completed;
+        internal Il2CppScheduleOne.Quests.Quest S1Quest { get; private set; }
+
+        public void Begin() { State = QuestState.Active; S1Quest.State = Il2CppScheduleOne.Quests.EQuestState.Active; }
+        public void Complete() { State = QuestState.Completed; S1Quest.State = Il2CppScheduleOne.Quests.EQuestState.Completed; }
 
         internal void Create()
         {
+            S1Quest = new Il2CppScheduleOne.Quests.Quest { title = Title };
+            Il2CppScheduleOne.Quests.Quest.Quests.Add(S1Quest);
             OnCreated();
             if (AutoBegin) Begin();
         }

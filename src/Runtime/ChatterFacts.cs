@@ -396,6 +396,27 @@ internal static partial class ChatterFacts
         return value == null ? 0f : Convert.ToSingle(value, CultureInfo.InvariantCulture);
     }
 
+    /// <summary>
+    /// The watcher's cash; only the local player's purse is known on this machine, so null for
+    /// anyone else.
+    /// </summary>
+    private static float? Cash(ChatterContext context) =>
+        context.Watcher != null && Il2CppScheduleOne.PlayerScripts.Player.Local != null
+        && context.Watcher.Pointer == Il2CppScheduleOne.PlayerScripts.Player.Local.Pointer
+            ? S1API.Money.Money.GetCashBalance()
+            : null;
+
+    /// <summary>
+    /// A player is busy while the police are after them or, for the local player, while any
+    /// screen (phone, menu, dialogue) holds the camera.
+    /// </summary>
+    internal static bool PlayerBusy(Il2CppScheduleOne.PlayerScripts.Player player) =>
+        PursuitLevel(player) > 0
+        || Il2CppScheduleOne.PlayerScripts.Player.Local != null
+        && player.Pointer == Il2CppScheduleOne.PlayerScripts.Player.Local.Pointer
+        && PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerCamera>.Instance is { } camera
+        && camera.activeUIElements.Count > 0;
+
     private static int? RankIndex()
     {
         var levels = NetworkSingleton<LevelManager>.Instance;

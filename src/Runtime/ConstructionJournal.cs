@@ -150,7 +150,7 @@ namespace Based.Runtime
         {
             // The hold takes the place of the phase line only while constructing, not while just
             // ordered.
-            if (Mod.HeldBy.Length > 0 && state.Stage == UpgradeStage.Constructing) return Hold();
+            if (Mod.HeldAt(site).Length > 0 && state.Stage == UpgradeStage.Constructing) return Hold(site);
             if (active == 0) return Text.T(page.OrderEntry);
             var title = Text.T(site.PhaseTitles[upgrade.Phases[active - 1].Id]);
             // Nights left are the upgrade's cycles minus those completed: 5 cycles with 3 done
@@ -159,7 +159,7 @@ namespace Based.Runtime
         }
 
         /// who has to go off the walls so the yard can proceed
-        private static string Hold() => Text.T("On hold: move {0} off the red walls.", Text.Items(Mod.HeldBy));
+        private static string Hold(SiteDefinition site) => Text.T("On hold: move {0} off the red walls.", Text.Items(Mod.HeldAt(site)));
 
         /// the journal line of an entry with nights left on it
         private static string Progress(string title, int nights)
@@ -215,7 +215,7 @@ namespace Based.Runtime
             // Held and RainedOut count only while constructing. Leaving that stage clears them, so
             // a later hold or rain shows up as new again.
             var seen = new Seen(state.Stage, state.CompletedCycles,
-                state.Stage == UpgradeStage.Constructing ? Mod.HeldBy : "",
+                state.Stage == UpgradeStage.Constructing ? Mod.HeldAt(site) : "",
                 state.Stage == UpgradeStage.Constructing && state.WasRainedOut());
             var key = (site, page.UpgradeId);
 

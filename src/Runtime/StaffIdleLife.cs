@@ -263,6 +263,16 @@ internal static partial class StaffIdleLife
     /// <summary>Factor applied to every duration.</summary>
     private static float Scale => 1f;
 
+    /// <summary>Why the employee cannot idle now, or null when he is free: idle life is for
+    /// conscious employees who still work here and wait outside with nothing to do.</summary>
+    private static string Blocked(Employee employee)
+    {
+        if (employee.Fired) return "he was fired";
+        if (!employee.IsConscious) return "he is not conscious";
+        if (employee.WaitOutside == null || !employee.WaitOutside.Active) return "he has work";
+        return null;
+    }
+
     /// <summary>One employee's tick: a blocked employee ends his activity; a free one
     /// settles first, then runs out his activity or picks the next one.</summary>
     private static void Step(Employee employee, Waiter waiter, float now)

@@ -218,6 +218,28 @@ internal static partial class StaffRescue
         w.Since = Time.unscaledTime;
     }
 
+    /// <summary>
+    /// Why the employee is stuck, or null. One off the NavMesh is stuck; so is one waiting
+    /// outside more than IdleReach from an idle point that no path reaches within MaxRise of it.
+    /// With Actually Working Employees loaded, an employee on a live work walk is left to it.
+    /// </summary>
+    private static string? Stuck(Il2CppScheduleOne.Employees.Employee employee)
+    {
+        NavMeshAgent agent = employee.Movement?._agent;
+        if (agent == null || !agent.enabled) return null;
+        if (!agent.isOnNavMesh) return "stands off the NavMesh";
+        if (AweLoaded() && agent.hasPath) return null;
+        Transform? spot = employee.WaitOutside?.IdlePoint;
+        if (spot == null || !employee.WaitOutside.Active) return null;
+        Vector3 where = employee.transform.position;
+        if (Vector3.Distance(where, spot.position) <= IdleReach) return null;
+        var path = new NavMeshPath();
+        var filter = new NavMeshQueryFilter { agentTypeID = agent.agentTypeID, areaMask = NavMesh.AllAreas };
+        bool reached = NavMesh.CalculatePath(where, spot.position, filter, path) && path.status == NavMeshPathStatus.PathComplete
+            && path.corners.Length > 0 && Mathf.Abs(path.corners[path.corners.Length - 1].y - spot.position.y) <= MaxRise;
+        return reached ? null : "cannot reach its idle point";
+    }
+
     private static void Rescue(Il2CppScheduleOne.Employees.Employee employee,
         Il2CppScheduleOne.Property.Property property, string stuck)
     {

@@ -90,7 +90,7 @@ namespace Based.Runtime
             // go ahead without them.
             bool ready = Player.Local != null
                 && PlayerSingleton<JournalApp>.InstanceExists
-                && PlayerSingleton<ContactsApp.ContactsApp>.InstanceExists;
+                && PlayerSingleton<Il2CppScheduleOne.UI.Phone.ContactsApp.ContactsApp>.InstanceExists;
 
             foreach (SiteDefinition site in sites)
             {
@@ -249,7 +249,7 @@ namespace Based.Runtime
             catch (InvalidOperationException caught)
             {
                 Mod.Log("Payment " + payment.PermitId + " refused: " + caught.Message);
-                Based.UI.Notices.Send(Based.UI.Text.T(site.PropertyName), caught.Message, null, 8f);
+                Based.UI.Notices.Send(Based.UI.Text.T(site.PropertyName), caught.Message, null, 8f, false);
             }
         }
 
