@@ -99,10 +99,6 @@ namespace Il2CppFishNet.Connection
         public static dynamic LayerToName(params object[] args) {  return default; }
         public static dynamic NameToLayer(params object[] args) {  return default; }
     }
-    public partial class NPCManager : UnityEngine.MonoBehaviour
-    {
-        public static dynamic NPCRegistry { get; set; }
-    }
     public partial class PivotDoor : UnityEngine.MonoBehaviour
     {
         public dynamic DoorTransform { get; set; }
@@ -133,20 +129,16 @@ namespace Il2CppInterop.Runtime
     public partial class BrickPress
     {
     }
-    public partial class BuildManager
+    public partial class BuildManager : UnityEngine.MonoBehaviour
     {
-        public dynamic currentBuildHandler { get; set; }
-        public dynamic isBuilding { get; set; }
+        public UnityEngine.GameObject currentBuildHandler { get; set; }
+        public bool isBuilding { get; set; }
     }
     public partial class Cauldron
     {
     }
     public partial class ChemistryStation
     {
-    }
-    public partial class ControlledDialogueHandler
-    {
-        public static dynamic ModifyChoiceList { get; set; }
     }
     public partial class CurfewManager
     {
@@ -164,7 +156,6 @@ namespace Il2CppInterop.Runtime
     {
         public System.Collections.Generic.List<dynamic> Deliveries { get; } = new System.Collections.Generic.List<dynamic>();
     }
-    public enum DialogueCanvas { DisplayDialogueNode, }
     public partial class DryingRack
     {
     }
@@ -266,7 +257,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public string DialogueNodeLabel { get; set; }
         public string DialogueText { get; set; }
         public string Guid { get; set; }
-        public dynamic Position { get; set; }
+        public global::UnityEngine.Vector2 Position { get; set; }
     }
     public partial class Grid
     {
@@ -281,10 +272,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public enum GridItemLoader { LoadAndCreate, }
     public partial class NodeLinkData
     {
-    }
-    public partial class NPCManager
-    {
-        public static dynamic GetNPC(params object[] args) {  return default; }
     }
     public partial class PropertyData
     {
@@ -462,8 +449,14 @@ namespace Il2CppScheduleOne.DevUtilities
     {
         public static dynamic NameToLayer(params object[] args) {  return default; }
     }
+    public partial struct LOD
+    {
+        public global::UnityEngine.Renderer[] renderers;
+    }
     public partial class LODGroup : UnityEngine.MonoBehaviour
     {
+        public LOD[] LODs { get; set; } = new LOD[0];
+        public LOD[] GetLODs() => LODs;
     }
     public partial class MixIngredientItemCreator : UnityEngine.MonoBehaviour
     {
@@ -524,20 +517,7 @@ namespace Il2CppScheduleOne.DevUtilities
 }
 namespace Il2CppScheduleOne.Dialogue
 {
-    public partial class Conversation : UnityEngine.MonoBehaviour
-    {
-        public dynamic SetAllowExit(params object[] args) {  return default; }
-        public global::Il2CppSystem.Collections.Generic.List<global::Il2CppInterop.Runtime.InteropTypes.Arrays.DialogueNodeData> DialogueNodeData { get; set; }
-        public string name { get; set; }
-        public global::Il2CppSystem.Collections.Generic.List<global::Il2CppInterop.Runtime.InteropTypes.Arrays.NodeLinkData> NodeLinks { get; set; }
-    }
-    public partial class DialogueChoiceData : UnityEngine.MonoBehaviour
-    {
-        public dynamic GetCopy() {  return default; }
-        public string ChoiceLabel { get; set; }
-        public string ChoiceText { get; set; }
-        public string Guid { get; set; }
-    }
+
     public partial class DialogueController : UnityEngine.MonoBehaviour
     {
         public global::Il2CppScheduleOne.Interaction.InteractableObject _interactable { get; set; }
@@ -548,7 +528,7 @@ namespace Il2CppScheduleOne.Dialogue
         public partial class DialogueChoice
         {
             public bool Enabled { get; set; } = true;
-            public dynamic Conversation { get; set; }
+            public Conversation Conversation { get; set; }
             public int Priority { get; set; }
             public UnityEngine.Events.UnityEvent onChoosen { get; set; } = new UnityEngine.Events.UnityEvent();
             public string ChoiceText { get; set; }
@@ -564,16 +544,7 @@ namespace Il2CppScheduleOne.Dialogue
         public override bool CheckChoice(string choiceLabel, out string invalidReason) => base.CheckChoice(choiceLabel, out invalidReason);
         public override void ModifyChoiceList(string dialogueLabel, ref Il2CppSystem.Collections.Generic.List<DialogueChoiceData> existingChoices) { }
     }
-    public partial class DialogueHandler : UnityEngine.MonoBehaviour
-    {
-        public dynamic StartDialogue(params object[] args) {  return default; }
-        public dynamic dialogueContainers { get; set; }
-        public global::UnityEngine.Events.UnityEvent onConversationStart { get; set; } = new global::UnityEngine.Events.UnityEvent();
-        public static dynamic ShowNode { get; set; }
-    }
-    public partial class NPCEvent_LocationDialogue : UnityEngine.MonoBehaviour
-    {
-    }
+
     public partial class SaveManager : UnityEngine.MonoBehaviour
     {
         public static dynamic Save { get; set; }
@@ -701,6 +672,8 @@ namespace Il2CppScheduleOne.NPCs
         public bool IsMoving => _agent != null && _agent.hasPath;
         public void Warp(global::UnityEngine.Vector3 position) { transform.position = position; _agent?.ResetPath(); }
         public void Stop() => _agent?.ResetPath();
+        public void FacePoint(global::UnityEngine.Vector3 point, float lerpTime = 0.5f) { }
+        public void SetDestination(global::UnityEngine.Vector3 position, object callback, float maximumDistanceForSuccess, float cacheMaxDistSqr) { }
     }
     public partial class NPC : UnityEngine.MonoBehaviour
     {
@@ -710,10 +683,10 @@ namespace Il2CppScheduleOne.NPCs
         public dynamic SetEquippable_Client(params object[] args) {  return default; }
         public dynamic SetVisible(params object[] args) {  return default; }
         public dynamic Unequip(params object[] args) {  return default; }
-        public dynamic Avatar { get; set; }
-        public dynamic ID { get; set; }
-        public dynamic isVisible { get; set; }
-        public dynamic Movement { get; set; }
+        public global::Il2CppScheduleOne.AvatarFramework.Avatar Avatar { get; set; } = new global::Il2CppScheduleOne.AvatarFramework.Avatar();
+        public string ID { get; set; }
+        public bool isVisible { get; set; } = true;
+        public NPCMovement Movement { get; set; }
     }
     public partial class NPCScheduleManager : UnityEngine.MonoBehaviour
     {
@@ -1049,6 +1022,7 @@ namespace UnityEngine
     }
     public partial class SkinnedMeshRenderer
     {
+        public void BakeMesh(Mesh mesh, bool useScale) { }
         public global::UnityEngine.Transform[] bones { get; set; }
         public global::UnityEngine.Transform rootBone { get; set; }
         public dynamic shadowCastingMode { get; set; }
@@ -1386,10 +1360,7 @@ namespace UnityEngine
         public dynamic rect { get; set; }
         public dynamic sizeDelta { get; set; }
     }
-    public partial class RenderMode
-    {
-        public static dynamic ScreenSpaceCamera { get; set; }
-    }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public partial class RenderTexture
     {
         public RenderTexture() { }
@@ -1439,9 +1410,9 @@ namespace UnityEngine
         public static dynamic ambientGroundColor { get; set; }
         public static dynamic ambientSkyColor { get; set; }
     }
-    public partial class ScriptableObject
+    public partial class ScriptableObject : Object
     {
-        public static dynamic CreateInstance<T0>() {  return default; }
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
     public partial class TextAsset : Object
     {

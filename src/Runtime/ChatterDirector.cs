@@ -743,6 +743,45 @@ namespace Based.Runtime
         }
 
         /// <summary>
+        /// What the next line is about, said by the employee looked at: greetings still owed on a
+        /// return come first, then the most urgent waiting event, then a stare (the player within
+        /// StareDistance looking for StareTime), a pair line once the pair gap is over and a
+        /// colleague stands within PairRadius, lingering once the player has stayed LingerAfter
+        /// without a line for a full gap, and last an ordinary look at idle staff or at their work.
+        /// </summary>
+        private static Pick? PickTrigger(Base place, Watcher watcher, Player player, Employee best, float now, float scale, float playerGap)
+        {
+            if (watcher.ReturnRound > 0)
+                return new Pick("return", best);
+            var due = DueEvent(place, now);
+            if (due != null)
+                return new Pick(due, best);
+            if (watcher.LookingSince.TryGetValue(best.Pointer, out float since) && now - since >= StareTime
+                && Vector3.Distance(player.transform.position, best.transform.position) <= StareDistance)
+                return new Pick("stare", best);
+            if (now >= place.NextPair && place.Staff.Any(e => e != null && e.Pointer != best.Pointer && CanSpeak(e)
+                && Vector3.Distance(e.transform.position, best.transform.position) <= PairRadius))
+                return new Pick("pair", best);
+            if (now - watcher.ArrivedAt >= LingerAfter * scale && now - watcher.LastBubble >= playerGap)
+                return new Pick("linger", best);
+            return new Pick(best.WaitOutside != null && best.WaitOutside.Active ? "look" : "work", best);
+        }
+
+        /// <summary>
+        /// Who answers the speaker: the nearest colleague within ReplyRadius who can speak and
+        /// stands still; the one the speaker answered only when nobody else is there.
+        /// </summary>
+        private static Employee? Responder(Base place, Employee speaker, Employee? before = null)
+        {
+            return place.Staff
+                .Where(e => e != null && e.Pointer != speaker.Pointer && CanSpeak(e) && !Walking(e)
+                    && Vector3.Distance(e.transform.position, speaker.transform.position) <= ReplyRadius)
+                .OrderBy(e => before != null && e.Pointer == before.Pointer)
+                .ThenBy(e => Vector3.Distance(e.transform.position, speaker.transform.position))
+                .FirstOrDefault();
+        }
+
+        /// <summary>
         /// Books a said line against its trigger: return greetings count down, a pair line
         /// schedules the next pair, enter and arrive mark the visit, and a matching event is
         /// removed.

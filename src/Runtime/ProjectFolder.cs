@@ -459,6 +459,19 @@ internal static partial class ProjectFolder
 
     private static nint _placing;
 
+    // Follows the game's wall placement of a carried folder: the build handler that places it is noted when it
+    // starts and dropped when it ends or no folder is carried any more.
+    private static void SyncPlacement(bool carried)
+    {
+        BuildManager? manager = NetworkSingleton<BuildManager>.Instance;
+        nint handle = carried && manager != null && manager.isBuilding && manager.currentBuildHandler != null
+            ? manager.currentBuildHandler.Pointer : IntPtr.Zero;
+        if (handle == _placing)
+            return;
+        Mod.Log(handle != IntPtr.Zero ? "Project folder placement started." : "Project folder placement ended.");
+        _placing = handle;
+    }
+
     // Every tick: a pending gift is handed over once the upgrade has started, folders that left the wall are
     // dropped, the plan boards are updated and a carried folder listens for its click.
     internal static void Tick()

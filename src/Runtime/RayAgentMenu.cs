@@ -15,6 +15,31 @@ internal static class RayAgentMenu
 
     internal static void Reset() { Reported.Clear(); }
 
+    /// <summary>
+    /// Whether Based's entry goes into the choice list being built: only into the opening node of
+    /// Ray's own controller that the entry was bound to, and not while a conversation of his
+    /// schedule stands in for his menu.
+    /// </summary>
+    internal static bool Accepts(string what, DialogueController? ours, DialogueController? controller, string nodeLabel)
+    {
+        if (ours == null || controller == null || controller.Pointer != ours.Pointer || nodeLabel != "ENTRY")
+        {
+            return false;
+        }
+        if (!IsRay(controller))
+        {
+            Once("not-ray:" + what, what + " left out: the bound controller is no longer Ray's.", true);
+            return false;
+        }
+        Conversation? active = controller.GetComponent<DialogueHandler>()?.CurrentConversation;
+        if (active != null && IsScheduleOverride(controller, active))
+        {
+            Once("override:" + what, what + " left out while Ray's schedule holds his conversation.", false);
+            return false;
+        }
+        return true;
+    }
+
     private static bool IsRay(DialogueController controller)
     {
         NPC? npc = controller.GetComponentInParent<NPC>();

@@ -25,6 +25,56 @@ internal static class RayMenuGuard
 
     internal static void Reset() { Pending.Clear(); _pendingController = 0; _pendingFrame = -1; }
 
+    /// <summary>
+    /// Notes an entry Based put into a choice list, so the display that follows in the same frame
+    /// can check it is still there.
+    /// </summary>
+    internal static void Added(DialogueController controller, DialogueChoiceData entry)
+    {
+        if (_pendingFrame != Time.frameCount || _pendingController != controller.Pointer)
+        {
+            Pending.Clear();
+        }
+        Pending.Add(entry);
+        _pendingController = controller.Pointer;
+        _pendingFrame = Time.frameCount;
+    }
+
+    /// <summary>
+    /// Before the node is displayed: Based's entries of this frame that are gone from the list are
+    /// put back; the first time, the patches that drop them are looked for and removed.
+    /// </summary>
+    internal static void BeforeDisplay(DialogueHandler diag, Il2List choices)
+    {
+        if (Pending.Count == 0 || _pendingFrame != Time.frameCount)
+        {
+            Pending.Clear();
+            return;
+        }
+        var controller = diag.GetComponent<DialogueController>();
+        if (controller == null || controller.Pointer != _pendingController)
+        {
+            return;
+        }
+        var missing = Pending.Where(entry => !choices.ToArray().Any(c => c?.ChoiceLabel == entry.ChoiceLabel)).ToList();
+        Pending.Clear();
+        if (missing.Count == 0)
+        {
+            return;
+        }
+        string labels = string.Join(", ", missing.Select(m => m.ChoiceLabel));
+        if (!_cleared)
+        {
+            _cleared = true;
+            RemoveDroppingPatches(diag, controller, missing, labels);
+        }
+        foreach (var entry in missing)
+        {
+            choices.Insert(Math.Max(0, choices.Count - 1), entry);
+        }
+        Mod.Log($"Ray's menu: put back {labels}.");
+    }
+
     private static void RemoveDroppingPatches(
         DialogueHandler diag,
         DialogueController? controller,

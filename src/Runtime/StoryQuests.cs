@@ -168,6 +168,34 @@ namespace Based.Runtime
         }
 
         /// <summary>
+        /// Adds the payment choice to the vendor once, and again when the vendor's object changed,
+        /// and offers it only while the story waits at the payment's step and the permit is unpaid.
+        /// </summary>
+        private static void RefreshChoice(SiteDefinition site, SiteStory story, StoryPayment payment)
+        {
+            var npc = S1API.Entities.NPC.Get(site.VendorNpcId);
+            if (npc == null)
+            {
+                return;
+            }
+
+            var key = (site, payment.ContainerId);
+            if (!Choices.TryGetValue(key, out var bound) || bound.Npc != npc.gameObject.Pointer)
+            {
+                bound = AddChoice(site, payment, npc);
+                if (bound == null)
+                {
+                    return;
+                }
+
+                Choices[key] = bound;
+            }
+
+            bound.Choice.Enabled = Mod.Engine.GetUpgrade(site.Base.Id, story.UpgradeId).StoryStep == payment.OpenAt
+                && Mod.Engine.GetUpgrade(site.Base.Id, payment.PermitId).Stage != UpgradeStage.Complete;
+        }
+
+        /// <summary>
         /// Adds a payment choice to the vendor's dialogue. Returns null
         /// when the vendor's dialogue cannot take one.
         /// </summary>
