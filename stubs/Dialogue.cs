@@ -49,6 +49,10 @@ namespace Il2CppScheduleOne.Dialogue
         }
 
         public void EndDialogue() => CurrentConversation = null;
+
+        /// <summary>The player's click that moves the conversation on: it ends a one-node one.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void ContinueSubmitted() => EndDialogue();
     }
 
     public partial class ControlledDialogueHandler : DialogueHandler
@@ -67,6 +71,7 @@ namespace Il2CppScheduleOne.UI
     public partial class DialogueCanvas : UnityEngine.MonoBehaviour
     {
         public List<string> Shown { get; } = new();
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void DisplayDialogueNode(Il2CppScheduleOne.Dialogue.DialogueHandler diag, Il2CppInterop.Runtime.InteropTypes.Arrays.DialogueNodeData node, string dialogueText, ChoiceList choices)
         {
             Shown.Clear();

@@ -266,19 +266,35 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public partial class GridItemData
     {
         public string GridGUID { get; set; }
-        public dynamic GUID { get; set; }
-        public dynamic OriginCoordinate { get; set; }
+        public string GUID { get; set; }
+        public global::UnityEngine.Vector2 OriginCoordinate { get; set; }
     }
-    public enum GridItemLoader { LoadAndCreate, }
+    /// <summary>Places a saved grid item onto the grid its data names.</summary>
+    public partial class GridItemLoader
+    {
+        public static readonly global::System.Collections.Generic.List<GridItemData> Loaded = new global::System.Collections.Generic.List<GridItemData>();
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void LoadAndCreate(GridItemData data) => Loaded.Add(data);
+    }
+    public partial class DynamicSaveData
+    {
+        public string DataType { get; set; }
+        public string BaseData { get; set; }
+    }
     public partial class NodeLinkData
     {
     }
     public partial class PropertyData
     {
-        public dynamic Objects { get; set; }
-        public dynamic PropertyCode { get; set; }
+        public DynamicSaveData[] Objects { get; set; }
+        public string PropertyCode { get; set; }
     }
-    public enum PropertyLoader { Load, }
+    /// <summary>Reads a property's saved objects.</summary>
+    public partial class PropertyLoader
+    {
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void Load(PropertyData propertyData, string containerPath) { }
+    }
     /// <summary>Ambient plus directional light, evaluated per normal (lit side only).</summary>
     public partial struct SphericalHarmonicsL2
     {
@@ -404,11 +420,16 @@ namespace Il2CppScheduleOne.AvatarFramework.Emotions
 }
 namespace Il2CppScheduleOne.Building
 {
-    public enum BuildStart_Surface { CreateGhostModel, }
+    public partial class BuildStart_Surface : UnityEngine.MonoBehaviour
+    {
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual SurfaceItem CreateGhostModel(global::Il2CppScheduleOne.ItemFramework.BuildableItemDefinition itemDefinition)
+            => new UnityEngine.GameObject("Ghost").AddComponent<SurfaceItem>();
+    }
     public partial class BuildUpdate_Surface : UnityEngine.MonoBehaviour
     {
         public global::UnityEngine.GameObject GhostModel { get; set; }
-        public dynamic ItemInstance { get; set; }
+        public global::Il2CppInterop.Runtime.ItemInstance ItemInstance { get; set; }
         public bool validPosition { get; set; }
         public void LateUpdate() { }
     }
@@ -523,6 +544,12 @@ namespace Il2CppScheduleOne.Dialogue
         public global::Il2CppScheduleOne.Interaction.InteractableObject _interactable { get; set; }
         public System.Collections.Generic.List<DialogueChoice> Choices { get; } = new();
         public void AddDialogueChoice(DialogueChoice choice, int priority = 0) { choice.Priority = priority; Choices.Add(choice); }
+        /// <summary>What the game does when the player picks an added choice: its listeners run and its conversation starts.</summary>
+        public void Choose(DialogueChoice choice)
+        {
+            choice.onChoosen.Invoke();
+            if (choice.Conversation != null) GetComponent<DialogueHandler>()?.StartDialogue(choice.Conversation);
+        }
         public virtual bool CheckChoice(string choiceLabel, out string invalidReason) { invalidReason = ""; return true; }
         public virtual void ModifyChoiceList(string dialogueLabel, ref Il2CppSystem.Collections.Generic.List<DialogueChoiceData> existingChoices) { }
         public partial class DialogueChoice
@@ -538,6 +565,7 @@ namespace Il2CppScheduleOne.Dialogue
     public partial class DialogueController_Fixer : DialogueController
     {
         public override bool CheckChoice(string choiceLabel, out string invalidReason) => base.CheckChoice(choiceLabel, out invalidReason);
+        public override void ModifyChoiceList(string dialogueLabel, ref Il2CppSystem.Collections.Generic.List<DialogueChoiceData> existingChoices) { }
     }
     public partial class DialogueController_Employee : DialogueController
     {
@@ -547,7 +575,11 @@ namespace Il2CppScheduleOne.Dialogue
 
     public partial class SaveManager : UnityEngine.MonoBehaviour
     {
-        public static dynamic Save { get; set; }
+        public int Saves { get; private set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void Save() => Saves++;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void Save(string saveFolderPath) => Saves++;
     }
 }
 namespace Il2CppScheduleOne.Economy
@@ -574,7 +606,6 @@ namespace Il2CppScheduleOne.Economy
     }
     public partial class SupplierStash : UnityEngine.MonoBehaviour
     {
-        public dynamic GetInstanceID() {  return default; }
         public dynamic IntObj { get; set; }
         public dynamic Storage { get; set; }
     }
@@ -604,7 +635,8 @@ namespace Il2CppScheduleOne.Employees
         public void SetAnimationBool_Networked(global::Il2CppFishNet.Connection.NetworkConnection conn, string id, bool value) { }
         public void Unequip(global::Il2CppFishNet.IEquippedItemHandler handler) { }
         public global::Il2CppScheduleOne.Property.Property AssignedProperty { get; set; }
-        public dynamic AssignProperty { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void AssignProperty(global::Il2CppScheduleOne.Property.Property prop) => AssignedProperty = prop;
         public global::Il2CppScheduleOne.AvatarFramework.Avatar Avatar { get; set; } = new global::Il2CppScheduleOne.AvatarFramework.Avatar();
         public float DailyWage { get; set; } = 200f;
         public dynamic DialogueHandler { get; set; }
@@ -616,7 +648,8 @@ namespace Il2CppScheduleOne.Employees
     public partial class EmployeeManager : UnityEngine.MonoBehaviour
     {
         public global::Il2CppSystem.Collections.Generic.List<Employee> AllEmployees { get; } = new global::Il2CppSystem.Collections.Generic.List<Employee>();
-        public static dynamic CreateEmployee_Server { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void CreateEmployee_Server(global::Il2CppScheduleOne.Property.Property property, global::Il2CppInterop.Runtime.EEmployeeType type) { }
     }
     public partial class Packager : UnityEngine.MonoBehaviour
     {
@@ -631,8 +664,8 @@ namespace Il2CppScheduleOne.GameTime
         public int ElapsedDays { get; set; }
         public EDay CurrentDay => (EDay)(ElapsedDays % 7);
         public static int GetMinSumFrom24HourTime(int time) => time / 100 * 60 + time % 100;
-        public static dynamic Instance { get; set; }
-        public static dynamic InstanceExists { get; set; }
+        public static TimeManager Instance { get; set; }
+        public static bool InstanceExists => Instance != null;
     }
 }
 namespace Il2CppScheduleOne.ItemFramework
@@ -756,6 +789,8 @@ namespace Il2CppScheduleOne.Product
     {
         public System.Collections.Generic.List<dynamic> ValidMixIngredients { get; } = new System.Collections.Generic.List<dynamic>();
         public static dynamic DiscoveredProducts { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void Start() { }
     }
 }
 namespace Il2CppScheduleOne.Property
@@ -777,7 +812,7 @@ namespace Il2CppScheduleOne.Property
     }
     public partial class PropertyManager : UnityEngine.MonoBehaviour
     {
-        public dynamic GetProperty(params object[] args) {  return default; }
+        public Property GetProperty(string code) => global::System.Linq.Enumerable.FirstOrDefault(Property.Properties.ToArray(), p => p != null && p.PropertyCode == code);
     }
 }
 namespace Il2CppScheduleOne.Trash
@@ -818,11 +853,18 @@ namespace MelonLoader
 }
 namespace Personnel
 {
-    public partial class API : UnityEngine.MonoBehaviour
+    /// <summary>The Personnel library's registry of NPC definitions, which S1API's custom NPCs take by id.</summary>
+    public static partial class API
     {
-        public static dynamic ApplyAppearance(params object[] args) {  return default; }
-        public static dynamic Register(params object[] args) {  return default; }
-        public static dynamic TryGet(object a0, out dynamic a1) { a1 = default; return default; }
+        private static readonly System.Collections.Generic.Dictionary<string, global::Personnel.Model.NpcDef> Definitions = new System.Collections.Generic.Dictionary<string, global::Personnel.Model.NpcDef>();
+        public static bool Register(global::Personnel.Model.NpcDef definition)
+        {
+            if (definition == null || string.IsNullOrEmpty(definition.Id) || Definitions.ContainsKey(definition.Id)) return false;
+            Definitions[definition.Id] = definition;
+            return true;
+        }
+        public static bool TryGet(string id, out global::Personnel.Model.NpcDef definition) => Definitions.TryGetValue(id ?? "", out definition);
+        public static bool ApplyAppearance(global::Il2CppScheduleOne.AvatarFramework.Avatar avatar, global::Personnel.Model.NpcDef definition) => avatar != null && definition?.Appearance != null;
     }
     public partial class BoneDistortion : UnityEngine.MonoBehaviour
     {
@@ -839,8 +881,10 @@ namespace Personnel
         public global::System.Collections.Generic.List<string> Items { get; set; }
         public string StashDeadDrop { get; set; }
     }
-    public partial class PersonnelNpc : global::S1API.Entities.NPC
+    /// <summary>A custom NPC whose definition Personnel holds under DefId.</summary>
+    public abstract partial class PersonnelNpc : global::S1API.Entities.NPC
     {
+        protected PersonnelNpc() : base(null) { ID = DefId; gameObject.name = DefId; }
         protected virtual string DefId { get; set; }
     }
 }
@@ -908,14 +952,15 @@ namespace S1API.Entities
         public dynamic IsPlayerOwned { get; set; }
         public dynamic VehicleName { get; set; }
     }
-    public partial class LoadingScreen
+    public partial class LoadingScreen : UnityEngine.MonoBehaviour
     {
-        public static dynamic Instance { get; set; }
-        public dynamic IsOpen { get; set; }
+        public static LoadingScreen Instance { get; set; }
+        public bool IsOpen { get; set; }
     }
-    public partial class LoadManager
+    public partial class LoadManager : UnityEngine.MonoBehaviour
     {
-        public static dynamic Instance { get; set; }
+        public static LoadManager Instance { get; set; }
+        public bool IsGameLoaded { get; set; }
     }
     public partial class VariableDatabase
     {
@@ -941,7 +986,6 @@ namespace UnityEngine
     public partial class Light : UnityEngine.MonoBehaviour
     {
         public dynamic color { get; set; }
-        public bool enabled { get; set; }
         public float innerSpotAngle { get; set; }
         public float intensity { get; set; }
         public float range { get; set; }
@@ -966,16 +1010,11 @@ namespace UnityEngine
         public dynamic SetTextureOffset(params object[] args) {  return default; }
         public dynamic SetTextureScale(params object[] args) {  return default; }
         public dynamic globalIlluminationFlags { get; set; }
-        public global::UnityEngine.HideFlags hideFlags { get; set; }
         public global::UnityEngine.Texture2D mainTexture { get; set; }
-        public string name { get; set; }
         public int renderQueue { get; set; }
         public dynamic shader { get; set; }
     }
-    public partial class Mathf
-    {
-        public static dynamic Atan(params object[] args) {  return default; }
-    }
+
     public partial struct Matrix4x4
     {
         public dynamic GetColumn(params object[] args) {  return default; }
@@ -987,12 +1026,6 @@ namespace UnityEngine
     }
     public partial class MeshRenderer
     {
-        public dynamic SetPropertyBlock(params object[] args) {  return default; }
-        public dynamic bounds { get; set; }
-        public dynamic lightProbeUsage { get; set; }
-        public dynamic shadowCastingMode { get; set; }
-        public dynamic sharedMaterial { get; set; }
-        public dynamic sharedMaterials { get; set; }
     }
     public partial class Object
     {
@@ -1017,7 +1050,6 @@ namespace UnityEngine
     public partial class Shader : UnityEngine.MonoBehaviour
     {
         public static dynamic Find(params object[] args) {  return default; }
-        public global::UnityEngine.HideFlags hideFlags { get; set; }
         public dynamic isSupported { get; set; }
     }
     public partial class SkinnedMeshRenderer
@@ -1025,14 +1057,11 @@ namespace UnityEngine
         public void BakeMesh(Mesh mesh, bool useScale) { }
         public global::UnityEngine.Transform[] bones { get; set; }
         public global::UnityEngine.Transform rootBone { get; set; }
-        public dynamic shadowCastingMode { get; set; }
-        public dynamic sharedMaterials { get; set; }
         public dynamic sharedMesh { get; set; }
         public bool updateWhenOffscreen { get; set; }
     }
     public partial class Sprite : UnityEngine.MonoBehaviour
     {
-        public global::UnityEngine.HideFlags hideFlags { get; set; }
         public Texture2D texture { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite { texture = texture };
     }
@@ -1047,8 +1076,6 @@ namespace UnityEngine
         public int anisoLevel { get; set; }
         public dynamic filterMode { get; set; }
         public dynamic height { get; set; }
-        public global::UnityEngine.HideFlags hideFlags { get; set; }
-        public string name { get; set; }
         public dynamic width { get; set; }
         public dynamic wrapMode { get; set; }
     }
@@ -1128,7 +1155,6 @@ namespace UnityEngine
     {
         public dynamic RecalculateBounds() {  return default; }
         public dynamic bounds { get; set; }
-        public string name { get; set; }
         public dynamic normals { get; set; }
         public int[] triangles { get; set; }
         public dynamic uv { get; set; }
@@ -1141,7 +1167,6 @@ namespace UnityEngine
     public partial class Mesh : UnityEngine.MonoBehaviour
     {
         public dynamic bindposes { get; set; }
-        public global::UnityEngine.HideFlags hideFlags { get; set; }
     }
 }
 namespace UnityEngine
@@ -1200,7 +1225,6 @@ namespace UnityEngine
     {
         public dynamic channels { get; set; }
         public dynamic frequency { get; set; }
-        public global::UnityEngine.HideFlags hideFlags { get; set; }
         public dynamic length { get; set; }
     }
 }
@@ -1233,7 +1257,6 @@ namespace UnityEngine
 {
     public partial class Animator : UnityEngine.MonoBehaviour
     {
-        public bool enabled { get; set; }
     }
 }
 namespace Il2CppFishNet.Connection
@@ -1353,7 +1376,6 @@ namespace UnityEngine
         public dynamic SetParent(params object[] args) {  return default; }
         public dynamic anchorMax { get; set; }
         public dynamic anchorMin { get; set; }
-        public dynamic childCount { get; set; }
         public dynamic offsetMax { get; set; }
         public dynamic offsetMin { get; set; }
         public dynamic pivot { get; set; }

@@ -39,17 +39,36 @@ namespace S1API.Entities.Dialogue
 
     public sealed class NPCDialogue
     {
+        private readonly NPC _npc;
         private readonly Dictionary<string, List<Action>> _choiceHandlers = new Dictionary<string, List<Action>>();
         private readonly List<Action> _conversationStart = new List<Action>();
+        private bool _inProgress;
+        internal NPCDialogue(NPC npc) { _npc = npc; }
         public Dictionary<string, DialogueContainerBuilder> Containers { get; } = new Dictionary<string, DialogueContainerBuilder>();
         public string ContainerOnInteract { get; private set; }
-        public bool IsDialogueInProgress { get; private set; }
+        private Il2CppScheduleOne.Dialogue.DialogueHandler Handler => _npc.gameObject.GetComponent<Il2CppScheduleOne.Dialogue.DialogueHandler>();
+        public bool IsDialogueInProgress => _inProgress || (Handler?.IsDialogueInProgress ?? false);
 
+        /// <summary>Builds the container and registers it with the NPC's game dialogue as a conversation of that name.</summary>
         public void BuildAndRegisterContainer(string id, Action<DialogueContainerBuilder> build)
         {
             var builder = new DialogueContainerBuilder();
             build?.Invoke(builder);
             Containers[id] = builder;
+            var handler = Handler;
+            if (handler == null) return;
+            var conversation = UnityEngine.ScriptableObject.CreateInstance<Il2CppScheduleOne.Dialogue.Conversation>();
+            conversation.name = id;
+            conversation.SetAllowExit(builder.AllowExit);
+            foreach (var node in builder.Nodes)
+                conversation.DialogueNodeData.Add(new Il2CppInterop.Runtime.InteropTypes.Arrays.DialogueNodeData
+                {
+                    Guid = Guid.NewGuid().ToString(), DialogueNodeLabel = node.Label, DialogueText = node.Text,
+                    choices = node.Choices.Items.Select(c => new Il2CppScheduleOne.Dialogue.DialogueChoiceData { Guid = Guid.NewGuid().ToString(), ChoiceLabel = c.Label, ChoiceText = c.Text }).ToArray(),
+                });
+            for (int i = handler.dialogueContainers.Count - 1; i >= 0; i--)
+                if (handler.dialogueContainers[i].name == id) handler.dialogueContainers.RemoveAt(i);
+            handler.dialogueContainers.Add(conversation);
         }
 
         public bool UseContainerOnInteract(string id)
@@ -70,7 +89,7 @@ namespace S1API.Entities.Dialogue
         /// <summary>What the game does when the player talks to the NPC.</summary>
         public void StartConversation()
         {
-            IsDialogueInProgress = true;
+            _inProgress = true;
             foreach (var handler in _conversationStart.ToArray()) handler();
         }
 
@@ -81,7 +100,7 @@ namespace S1API.Entities.Dialogue
                 foreach (var handler in handlers.ToArray()) handler();
         }
 
-        public void End() { IsDialogueInProgress = false; ContainerOnInteract = null; }
+        public void End() { _inProgress = false; ContainerOnInteract = null; Handler?.EndDialogue(); }
     }
 }
 
@@ -109,12 +128,26 @@ namespace S1API.Entities
         public static bool CustomNpcsReady { get; set; } = true;
         public static NPC Get(string id) => All.FirstOrDefault(npc => npc.ID == id);
 
+        /// <summary>
+        /// What S1API does when a save loads: every concrete NPC class of the loaded mods gets its
+        /// one instance.
+        /// </summary>
+        public static void SpawnCustomNpcs()
+        {
+            foreach (var type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return Type.EmptyTypes; } })
+                .Where(t => typeof(NPC).IsAssignableFrom(t) && t != typeof(NPC) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
+            {
+                if (All.Any(npc => npc.GetType() == type)) continue;
+                Activator.CreateInstance(type);
+            }
+        }
+
         public NPC() : this(null) { }
         public NPC(string id)
         {
             ID = id;
             gameObject = new GameObject(id ?? GetType().Name);
-            Dialogue = new NPCDialogue();
+            Dialogue = new NPCDialogue(this);
             Movement = new NPCMovement(this);
             All.Add(this);
         }

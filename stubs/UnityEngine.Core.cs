@@ -243,6 +243,7 @@ namespace UnityEngine
         public static float Cos(float v) => (float)Math.Cos(v);
         public static float Tan(float v) => (float)Math.Tan(v);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
+        public static float Atan(float v) => (float)Math.Atan(v);
         public static float Acos(float v) => (float)Math.Acos(v);
         public static float Asin(float v) => (float)Math.Asin(v);
         public static float Pow(float a, float b) => (float)Math.Pow(a, b);

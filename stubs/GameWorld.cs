@@ -1,0 +1,82 @@
+// Stand-in for the running game at the moment a save is loaded in the Main scene: the network
+// session (this machine as host, or as a client of another host), the loaded flags, the local
+// player, the game's properties and the NPCs the mod talks to, each with its dialogue components.
+// A host of the mod (the example or a test) calls Load as the game would have done by then.
+using System.Linq;
+using Il2CppFishNet;
+using Il2CppFishNet.Connection;
+using Il2CppFishNet.Managing;
+using Il2CppScheduleOne.Dialogue;
+using Il2CppScheduleOne.NPCs;
+using Il2CppScheduleOne.PlayerScripts;
+using UnityEngine;
+using GameProperty = Il2CppScheduleOne.Property.Property;
+
+namespace Il2CppScheduleOne
+{
+    public static class GameWorld
+    {
+        /// <summary>The game's NPCs that the mod looks up by id.</summary>
+        public static readonly string[] NpcIds = { "ray_hoffman", "ming", "donna_martin" };
+
+        /// <summary>The game's properties by code and name.</summary>
+        public static readonly (string Code, string Name)[] PropertyList =
+        {
+            ("bungalow", "Bungalow"), ("sweatshop", "Sweatshop"), ("motelroom", "Motel Room"), ("storageunit", "Storage Unit"), ("barn", "Barn"),
+        };
+
+        public static void Load(bool host = true)
+        {
+            var network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            network.IsServer = host;
+            network.IsClient = true;
+            network.ClientManager.Connection = new GameObject("Connection").AddComponent<NetworkConnection>();
+            network.ClientManager.Connection.ClientId = host ? 0 : 1;
+            InstanceFinder.NetworkManager = network;
+
+            var player = new GameObject("Player").AddComponent<Player>();
+            player.PlayerName = "Player";
+            player.PlayerCode = host ? "76561190000000001" : "76561190000000002";
+            player.Connection = network.ClientManager.Connection;
+            Player.Local = player;
+            Player.PlayerList.Add(player);
+            DevUtilities.PlayerSingleton<PlayerCamera>.Instance = player.gameObject.AddComponent<PlayerCamera>();
+            DevUtilities.PlayerSingleton<PlayerInventory>.Instance = player.gameObject.AddComponent<PlayerInventory>();
+
+            foreach (var (code, name) in PropertyList)
+            {
+                var property = new GameObject(name).AddComponent<GameProperty>();
+                property.PropertyCode = code;
+                property.PropertyName = name;
+                GameProperty.Properties.Add(property);
+            }
+            DevUtilities.Singleton<Il2CppScheduleOne.Property.PropertyManager>.Instance = new GameObject("PropertyManager").AddComponent<Il2CppScheduleOne.Property.PropertyManager>();
+            GameTime.TimeManager.Instance = new GameObject("TimeManager").AddComponent<GameTime.TimeManager>();
+            new GameObject("DialogueCanvas").AddComponent<UI.DialogueCanvas>();
+
+            foreach (string id in NpcIds)
+                if (S1API.Entities.NPC.Get(id) == null) new S1API.Entities.NPC(id);
+            S1API.Entities.NPC.SpawnCustomNpcs();
+            foreach (var npc in S1API.Entities.NPC.All)
+            {
+                var game = npc.gameObject.GetComponent<NPC>() ?? npc.gameObject.AddComponent<NPC>();
+                game.ID = npc.ID;
+                game.Movement ??= npc.gameObject.AddComponent<NPCMovement>();
+                game.Movement._agent ??= npc.gameObject.AddComponent<UnityEngine.AI.NavMeshAgent>();
+                if (npc.gameObject.GetComponent<DialogueHandler>() == null) npc.gameObject.AddComponent<DialogueHandler>();
+                if (npc.gameObject.GetComponent<DialogueController>() == null) npc.gameObject.AddComponent<DialogueController>();
+                if (!NPCManager.NPCRegistry.Contains(game)) NPCManager.NPCRegistry.Add(game);
+            }
+
+            S1API.Entities.LoadManager.Instance = new GameObject("LoadManager").AddComponent<S1API.Entities.LoadManager>();
+            S1API.Entities.LoadManager.Instance.IsGameLoaded = true;
+        }
+
+        /// <summary>The player buys a property.</summary>
+        public static void Own(string code)
+        {
+            var property = GameProperty.Properties.ToArray().First(p => p.PropertyCode == code);
+            if (!GameProperty.OwnedProperties.Contains(property)) GameProperty.OwnedProperties.Add(property);
+        }
+    }
+}
