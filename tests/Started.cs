@@ -1,0 +1,57 @@
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.Dialogue;
+using MelonLoader;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Based.Tests;
+
+/// <summary>
+/// The program as the loader starts it, once for all tests: the game's world loaded, a start
+/// without the required mods (its notices recorded), then the start with them.
+/// </summary>
+public sealed class Started
+{
+    public readonly List<string> NoticeChoices = new();
+    public readonly Mod Mod;
+
+    public Started()
+    {
+        GameWorld.Load(host: true);
+        var off = new Mod();
+        MelonBase.RegisteredMelons.Add(off);
+        off.HarmonyInstance.PatchAll(typeof(Mod).Assembly);
+        off.OnInitializeMelon();
+        off.OnSceneWasLoaded(1, "Main");
+        Frames(3);
+        foreach (var npc in S1API.Entities.NPC.All)
+            foreach (var choice in npc.gameObject.GetComponent<DialogueController>()?.Choices ?? new())
+                NoticeChoices.Add(npc.ID + ": " + choice.ChoiceText);
+        MelonBase.RegisteredMelons.Remove(off);
+
+        foreach (string name in new[] { "S1API", "MapExpansions" })
+            MelonBase.RegisteredMelons.Add(new LoadedMod { Info = new MelonBase.MelonInfo { Name = name, Version = "1.2.0" } });
+        Mod = new Mod();
+        MelonBase.RegisteredMelons.Add(Mod);
+        Mod.OnInitializeMelon();
+        Mod.OnSceneWasLoaded(1, "Main");
+        Frames(3);
+    }
+
+    /// <summary>Runs frames of half a second, as the game would.</summary>
+    public void Frames(int count)
+    {
+        for (int i = 0; i < count; i++)
+        {
+            UnityEngine.Time.Step(0.5f);
+            foreach (var melon in MelonBase.RegisteredMelons.OfType<MelonMod>()) { melon.OnUpdate(); melon.OnLateUpdate(); }
+            MelonCoroutines.Tick();
+        }
+    }
+
+    private sealed class LoadedMod : MelonMod { }
+}
+
+[CollectionDefinition("started")]
+public sealed class StartedCollection : ICollectionFixture<Started> { }
