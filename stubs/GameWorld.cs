@@ -52,6 +52,7 @@ namespace Il2CppScheduleOne
             }
             DevUtilities.Singleton<Il2CppScheduleOne.Property.PropertyManager>.Instance = new GameObject("PropertyManager").AddComponent<Il2CppScheduleOne.Property.PropertyManager>();
             GameTime.TimeManager.Instance = new GameObject("TimeManager").AddComponent<GameTime.TimeManager>();
+            DevUtilities.NetworkSingleton<S1API.Entities.VariableDatabase>.Instance = new GameObject("VariableDatabase").AddComponent<S1API.Entities.VariableDatabase>();
             new GameObject("DialogueCanvas").AddComponent<UI.DialogueCanvas>();
 
             foreach (string id in NpcIds)

@@ -962,7 +962,7 @@ namespace S1API.Entities
         public static LoadManager Instance { get; set; }
         public bool IsGameLoaded { get; set; }
     }
-    public partial class VariableDatabase
+    public partial class VariableDatabase : UnityEngine.MonoBehaviour
     {
         private readonly System.Collections.Generic.Dictionary<string, string> _values = new System.Collections.Generic.Dictionary<string, string>();
         public void SetVariableValue(string variableName, string value) => _values[variableName] = value;

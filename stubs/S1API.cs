@@ -210,6 +210,8 @@ namespace S1API.GameTime
         {
             OnSleepStart?.Invoke();
             ElapsedDays++;
+            var variables = Il2CppScheduleOne.DevUtilities.NetworkSingleton<S1API.Entities.VariableDatabase>.Instance;
+            variables?.SetVariableValue("Sleep_Count", (variables.GetValue<float>("Sleep_Count") + 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
             OnSleepEnd?.Invoke(minutesSlept);
         }
     }
@@ -263,7 +265,32 @@ namespace S1API.Internal.Abstraction
 
 namespace S1API.Saveables
 {
-    public static class NamespaceMarker { }
+    using S1API.Internal.Abstraction;
+
+    /// <summary>
+    /// What S1API does with the mods' saveables: when a save loads, every Saveable class of the
+    /// loaded mods gets one instance, loaded from the save's data or created new; saving collects
+    /// each instance's fields by class name.
+    /// </summary>
+    public static class Saves
+    {
+        public static readonly List<Saveable> Loaded = new List<Saveable>();
+
+        public static void Load(Dictionary<string, Dictionary<string, string>> data = null)
+        {
+            Loaded.Clear();
+            foreach (var type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return Type.EmptyTypes; } })
+                .Where(t => typeof(Saveable).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
+            {
+                var saveable = (Saveable)Activator.CreateInstance(type);
+                Loaded.Add(saveable);
+                if (data != null && data.TryGetValue(type.FullName, out var fields)) saveable.Load(fields);
+                else saveable.CreateNew();
+            }
+        }
+
+        public static Dictionary<string, Dictionary<string, string>> Save() => Loaded.ToDictionary(s => s.GetType().FullName, s => s.Save());
+    }
 }
 
 namespace S1API.Quests.Constants

@@ -36,8 +36,20 @@ public sealed class Started
         MelonBase.RegisteredMelons.Add(Mod);
         Mod.OnInitializeMelon();
         Mod.OnSceneWasLoaded(1, "Main");
+        S1API.Saveables.Saves.Load();
         Frames(3);
     }
+
+    /// <summary>Back to the menu and into a new game: the session starts from a fresh engine.</summary>
+    public void Fresh()
+    {
+        Mod.OnSceneWasLoaded(0, "Menu");
+        Mod.OnSceneWasLoaded(1, "Main");
+        S1API.Saveables.Saves.Load();
+        Frames(2);
+    }
+
+    internal static Content.SiteDefinition Site(string baseId) => Mod.Sites.First(s => s.Base.Id == baseId);
 
     /// <summary>Runs frames of half a second, as the game would.</summary>
     public void Frames(int count)

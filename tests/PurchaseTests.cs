@@ -1,0 +1,98 @@
+using Based.Core;
+using Il2CppScheduleOne;
+using S1API.Money;
+using Xunit;
+
+namespace Based.Tests;
+
+/// <summary>Buying, undoing and building through the night, as the vendor's plan calls Mod.</summary>
+[Collection("started")]
+public class PurchaseTests
+{
+    private readonly Started _started;
+    public PurchaseTests(Started started) { _started = started; _started.Fresh(); }
+
+    private static UpgradeStage Stage(string baseId, string upgradeId) => Mod.Engine.GetUpgrade(baseId, upgradeId).Stage;
+
+    private static void Cash(float amount) => Money.ChangeCashBalance(amount - Money.GetCashBalance());
+
+    [Fact]
+    public void BuyingRightsThenConstructionDebitsTheCashAndStartsTheBuild()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        GameWorld.Own("sweatshop");
+        Cash(10000);
+        Assert.Equal("", Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Rights));
+        Assert.Equal(UpgradeStage.RightsOwned, Stage(ming.Base.Id, ming.UpgradeId));
+        Assert.Equal("", Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Construction));
+        Assert.Equal(UpgradeStage.Constructing, Stage(ming.Base.Id, ming.UpgradeId));
+        Assert.Equal(10000 - ming.Upgrade.RightsPrice - ming.Upgrade.ConstructionPrice, Money.GetCashBalance());
+    }
+
+    [Fact]
+    public void PurchasesAreRefusedWithTheirOwnReasons()
+    {
+        var storage = Started.Site("ray.storageunit");
+        Il2CppScheduleOne.Property.Property.OwnedProperties.Clear();
+        Assert.Equal(storage.BuyFirst, Mod.Purchase(storage, storage.UpgradeId, PurchaseKind.Rights));
+
+        GameWorld.Own("storageunit");
+        Cash(1);
+        Assert.Equal("", Mod.Purchase(storage, storage.UpgradeId, PurchaseKind.Rights));
+        Assert.Equal(UpgradeStage.RightsMissing, Stage(storage.Base.Id, storage.UpgradeId));
+        Assert.Equal(1, Money.GetCashBalance());
+
+        Cash(100000);
+        string loft = storage.Base.Upgrades[1].Id;
+        Mod.Purchase(storage, loft, PurchaseKind.Construction);
+        Assert.Equal(UpgradeStage.RightsMissing, Stage(storage.Base.Id, loft));
+        Assert.Equal(100000, Money.GetCashBalance());
+    }
+
+    [Fact]
+    public void SleepMovesTheBuildThroughItsPhasesAndAppliesItsWorldState()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        GameWorld.Own("sweatshop");
+        Cash(10000);
+        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Rights);
+        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Construction);
+        S1API.GameTime.TimeManager.Sleep();
+        _started.Frames(1);
+        Assert.Equal("breakthrough", MapExpansions.MapExpansionsApi.GetWorldState("based_ming_upper"));
+        for (int night = 1; night < ming.Upgrade.ConstructionCycles; night++) { S1API.GameTime.TimeManager.Sleep(); _started.Frames(1); }
+        Assert.Equal(UpgradeStage.Complete, Stage(ming.Base.Id, ming.UpgradeId));
+        Assert.Equal("complete", MapExpansions.MapExpansionsApi.GetWorldState("based_ming_upper"));
+    }
+
+    [Fact]
+    public void UndoOfABuildWithMissingPartsRefundsItsPrice()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        GameWorld.Own("sweatshop");
+        Cash(10000);
+        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Rights);
+        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Construction);
+        for (int night = 0; night < ming.Upgrade.ConstructionCycles; night++) { S1API.GameTime.TimeManager.Sleep(); _started.Frames(1); }
+        float before = Money.GetCashBalance();
+        Mod.Undo(ming, ming.UpgradeId);
+        Assert.Equal(UpgradeStage.RightsOwned, Stage(ming.Base.Id, ming.UpgradeId));
+        Assert.Equal(before + ming.Upgrade.ConstructionPrice, Money.GetCashBalance());
+    }
+
+    [Fact]
+    public void AFailureStopsPurchasesUndoAndTheNight()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        GameWorld.Own("sweatshop");
+        Cash(10000);
+        Mod.Fail("a test", new System.InvalidOperationException("broken"));
+        string paused = Based.UI.Text.T("Construction paused because the expansion could not be applied.");
+        Assert.Equal(paused, Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Rights));
+        Assert.Equal(paused, Mod.Undo(ming, ming.UpgradeId));
+        long revision = Mod.Engine.Revision;
+        S1API.GameTime.TimeManager.Sleep();
+        Assert.Equal(revision, Mod.Engine.Revision);
+        Assert.Equal(10000, Money.GetCashBalance());
+    }
+}
