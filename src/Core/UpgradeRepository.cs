@@ -38,7 +38,7 @@ public sealed class UpgradeState
     public long RainDelayedCycle { get; set; }
     public int Tips { get; set; }
     public bool Discovered { get; set; }
-    public long NoticeCycle { get; set; }
+    public long NoticeCycle { get; set; } = -1;
     public int StoryStep { get; set; }
     public List<string> SeenBy { get; set; } = new();
     public bool WasRainedOut() => RainDelayed;

@@ -1,0 +1,117 @@
+using Based.Core;
+using Based.Runtime;
+using Il2CppFishNet;
+using Il2CppFishNet.Connection;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.Dialogue;
+using Newtonsoft.Json;
+using S1API.Money;
+using Xunit;
+
+namespace Based.Tests;
+
+/// <summary>Saves, the Harmony patches and host/client sync over the bus.</summary>
+[Collection("started")]
+public class SyncTests
+{
+    private readonly Started _started;
+    public SyncTests(Started started) { _started = started; _started.Fresh(); }
+
+    private static void BuyMingRights()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        GameWorld.Own("sweatshop");
+        Money.ChangeCashBalance(10000 - Money.GetCashBalance());
+        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Rights);
+    }
+
+    [Fact]
+    public void TheStateIsSavedWithItsIdentityAndRestoredOnLoad()
+    {
+        BuyMingRights();
+        var saved = S1API.Saveables.Saves.Save();
+        string json = saved[typeof(Based.Persistence.BasedSave).FullName]["based_state"];
+        Assert.Contains("\"SaveId\":\"" + Based.Persistence.BasedSave.SaveId + "\"", json);
+
+        _started.Fresh();
+        Assert.Equal(UpgradeStage.RightsMissing, Mod.Engine.GetUpgrade("ming.sweatshop", "ming.restaurant-wing").Stage);
+        S1API.Saveables.Saves.Load(saved);
+        Assert.Equal(UpgradeStage.RightsOwned, Mod.Engine.GetUpgrade("ming.sweatshop", "ming.restaurant-wing").Stage);
+    }
+
+    [Fact]
+    public void SavingIsCancelledWhileTheModHasFailed()
+    {
+        var game = new UnityEngine.GameObject("SaveManager").AddComponent<SaveManager>();
+        game.Save();
+        Mod.Fail("a test", new System.InvalidOperationException("broken"));
+        game.Save("slot");
+        Assert.Equal(1, game.Saves);
+    }
+
+    [Fact]
+    public void AContinueClickIsSwallowedWhileThePlanHoldsTheConversation()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        GameWorld.Own("sweatshop");
+        _started.Frames(3);
+        var npc = S1API.Entities.NPC.Get("ming");
+        var controller = npc.gameObject.GetComponent<DialogueController>();
+        controller.Choose(controller.Choices.Last(c => c.Conversation.name == ming.VendorContainerId && c.Enabled));
+        _started.Frames(1);
+        Assert.Same(ming, Based.UI.BuildPlan.Site);
+        var handler = npc.gameObject.GetComponent<DialogueHandler>();
+        handler.ContinueSubmitted();
+        Assert.True(handler.IsDialogueInProgress);
+        Mod.EndPlan();
+        Assert.Null(Based.UI.BuildPlan.Site);
+        Assert.False(handler.IsDialogueInProgress);
+    }
+
+    [Fact]
+    public void TheHostAnswersAClientRequestWithASnapshot()
+    {
+        BuyMingRights();
+        var peer = new UnityEngine.GameObject("Peer").AddComponent<NetworkConnection>();
+        peer.ClientId = 2;
+        InstanceFinder.ServerManager.Clients[2] = peer;
+        try
+        {
+            InstanceFinder.ServerManager.Deliver<BasedClientPacket>(peer, "BASED-STATE1:{\"Kind\":\"request\"}");
+            string snapshot = Assert.Single(peer.Outbox);
+            Assert.StartsWith("BASED-STATE1:", snapshot);
+            Assert.Contains("\"Kind\":\"snapshot\"", snapshot);
+            Assert.Contains("\"Revision\":" + Mod.Engine.Revision, snapshot);
+
+            InstanceFinder.ServerManager.Deliver<BasedClientPacket>(peer, "OTHER:{\"Kind\":\"request\"}");
+            Assert.Single(peer.Outbox);
+        }
+        finally { InstanceFinder.ServerManager.Clients.Remove(2); }
+    }
+
+    [Fact]
+    public void AClientTakesANewerSnapshotAndIgnoresAnOlderOne()
+    {
+        var state = Mod.Engine.ExportState();
+        state.Revision = 40;
+        state.Upgrades.First(u => u.UpgradeId == "ming.restaurant-wing").Stage = UpgradeStage.RightsOwned;
+        state.Upgrades.First(u => u.UpgradeId == "ming.restaurant-wing").RightsPaid = 1000;
+        string Packet(BasedState s) => "BASED-STATE1:" + JsonConvert.SerializeObject(new { Kind = "snapshot", SaveId = "host-save", Revision = s.Revision, State = s });
+        InstanceFinder.NetworkManager.IsServer = false;
+        try
+        {
+            InstanceFinder.NetworkManager.ClientManager.Deliver<BasedHostPacket>(Packet(state));
+            Assert.Equal(40, Mod.Engine.Revision);
+            Assert.Equal("host-save", Based.Persistence.BasedSave.SaveId);
+
+            var older = Mod.Engine.ExportState();
+            older.Revision = 5;
+            older.Upgrades.First(u => u.UpgradeId == "ming.restaurant-wing").Stage = UpgradeStage.RightsMissing;
+            older.Upgrades.First(u => u.UpgradeId == "ming.restaurant-wing").RightsPaid = 0;
+            InstanceFinder.NetworkManager.ClientManager.Deliver<BasedHostPacket>(Packet(older));
+            Assert.Equal(40, Mod.Engine.Revision);
+            Assert.Equal(UpgradeStage.RightsOwned, Mod.Engine.GetUpgrade("ming.sweatshop", "ming.restaurant-wing").Stage);
+        }
+        finally { InstanceFinder.NetworkManager.IsServer = true; }
+    }
+}
