@@ -42,6 +42,8 @@ namespace Il2CppScheduleOne
             Player.PlayerList.Add(player);
             DevUtilities.PlayerSingleton<PlayerCamera>.Instance = player.gameObject.AddComponent<PlayerCamera>();
             DevUtilities.PlayerSingleton<PlayerInventory>.Instance = player.gameObject.AddComponent<PlayerInventory>();
+            DevUtilities.PlayerSingleton<UI.Phone.JournalApp>.Instance = player.gameObject.AddComponent<UI.Phone.JournalApp>();
+            DevUtilities.PlayerSingleton<UI.Phone.ContactsApp.ContactsApp>.Instance = player.gameObject.AddComponent<UI.Phone.ContactsApp.ContactsApp>();
 
             foreach (var (code, name) in PropertyList)
             {
@@ -51,7 +53,7 @@ namespace Il2CppScheduleOne
                 GameProperty.Properties.Add(property);
             }
             DevUtilities.Singleton<Il2CppScheduleOne.Property.PropertyManager>.Instance = new GameObject("PropertyManager").AddComponent<Il2CppScheduleOne.Property.PropertyManager>();
-            GameTime.TimeManager.Instance = new GameObject("TimeManager").AddComponent<GameTime.TimeManager>();
+            GameTime.TimeManager.Instance = DevUtilities.NetworkSingleton<GameTime.TimeManager>.Instance = new GameObject("TimeManager").AddComponent<GameTime.TimeManager>();
             DevUtilities.NetworkSingleton<S1API.Entities.VariableDatabase>.Instance = new GameObject("VariableDatabase").AddComponent<S1API.Entities.VariableDatabase>();
             new GameObject("DialogueCanvas").AddComponent<UI.DialogueCanvas>();
 
@@ -64,8 +66,10 @@ namespace Il2CppScheduleOne
                 game.ID = npc.ID;
                 game.Movement ??= npc.gameObject.AddComponent<NPCMovement>();
                 game.Movement._agent ??= npc.gameObject.AddComponent<UnityEngine.AI.NavMeshAgent>();
+                (npc.gameObject.GetComponent<Il2CppFishNet.Object.NetworkObject>() ?? npc.gameObject.AddComponent<Il2CppFishNet.Object.NetworkObject>()).IsSpawned = true;
                 if (npc.gameObject.GetComponent<DialogueHandler>() == null) npc.gameObject.AddComponent<DialogueHandler>();
-                if (npc.gameObject.GetComponent<DialogueController>() == null) npc.gameObject.AddComponent<DialogueController>();
+                var controller = npc.gameObject.GetComponent<DialogueController>() ?? npc.gameObject.AddComponent<DialogueController>();
+                controller._interactable ??= npc.gameObject.AddComponent<Interaction.InteractableObject>();
                 if (!NPCManager.NPCRegistry.Contains(game)) NPCManager.NPCRegistry.Add(game);
             }
 

@@ -117,7 +117,7 @@ namespace Il2CppFishNet.Object
 {
     public partial class NetworkObject : UnityEngine.MonoBehaviour
     {
-        public dynamic IsSpawned { get; set; }
+        public bool IsSpawned { get; set; }
     }
 }
 namespace Il2CppInterop.Runtime

@@ -347,7 +347,7 @@ namespace S1API.Quests
 
     public static class QuestManager
     {
-        internal static List<Quest> Quests { get; } = new List<Quest>();
+        public static List<Quest> Quests { get; } = new List<Quest>();
 
         public static Quest CreateQuest(Type questType)
         {

@@ -546,7 +546,24 @@ namespace UnityEngine
     /// <summary>No game assets are packed here: loads give null and searches give the live objects.</summary>
     public static partial class Resources
     {
-        public static T Load<T>(string path) where T : Object => null;
+        /// <summary>The game's own resources: avatar parts and equippables are there as blank placeholders.</summary>
+        private static readonly string[] GameFolders = { "Avatar/", "equippables/" };
+        private static readonly Dictionary<string, Object> Loaded = new();
+
+        public static T Load<T>(string path) where T : Object
+        {
+            if (path == null || !GameFolders.Any(f => path.StartsWith(f, StringComparison.OrdinalIgnoreCase))) return null;
+            if (!Loaded.TryGetValue(path, out var asset))
+            {
+                string name = path.Substring(path.LastIndexOf('/') + 1);
+                asset = typeof(T) == typeof(GameObject) ? new GameObject(name)
+                    : typeof(Component).IsAssignableFrom(typeof(T)) ? new GameObject(name).AddComponent(typeof(T))
+                    : (Object)Activator.CreateInstance(typeof(T));
+                asset.name = name;
+                Loaded[path] = asset;
+            }
+            return asset as T;
+        }
         public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<T> FindObjectsOfTypeAll<T>() where T : Object
             => new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<T>(Object.FindObjectsOfType<T>());
         public static object UnloadUnusedAssets() => null;

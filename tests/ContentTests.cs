@@ -1,0 +1,95 @@
+using System.Security.Cryptography;
+using System.Text;
+using Based.Core;
+using Il2CppScheduleOne;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using MapExpansions;
+using S1API.Money;
+using Xunit;
+
+namespace Based.Tests;
+
+/// <summary>The building sites: their world dressing, crews, quests and the storage grid move.</summary>
+[Collection("started")]
+public class ContentTests
+{
+    private readonly Started _started;
+    public ContentTests(Started started) { _started = started; _started.Fresh(); }
+
+    private void Build(string baseId, string upgradeId, string property)
+    {
+        var site = Started.Site(baseId);
+        GameWorld.Own(property);
+        Money.ChangeCashBalance(100000 - Money.GetCashBalance());
+        if (site.UpgradeOf(upgradeId).RightsPrice > 0) Assert.Equal("", Mod.Purchase(site, upgradeId, PurchaseKind.Rights));
+        if (!site.UpgradeOf(upgradeId).IsPermit) Assert.Equal("", Mod.Purchase(site, upgradeId, PurchaseKind.Construction));
+    }
+
+    private void Nights(int count)
+    {
+        for (int night = 0; night < count; night++) { S1API.GameTime.TimeManager.Sleep(); _started.Frames(2); }
+    }
+
+    [Fact]
+    public void FinishedBuildsOfTheStorageUnitAndTheMotelApplyTheirWorldStates()
+    {
+        var storage = Started.Site("ray.storageunit");
+        Build(storage.Base.Id, storage.Base.Upgrades[0].Id, "storageunit");
+        Build(storage.Base.Id, storage.Base.Upgrades[1].Id, "storageunit");
+        var motel = Started.Site("donna.motelroom");
+        Build(motel.Base.Id, motel.UpgradeId, "motelroom");
+        _started.Frames(1);
+        Assert.Equal("felling", MapExpansionsApi.GetWorldState("based_motel_annex"));
+        Nights(4);
+        Assert.Equal("a-complete", MapExpansionsApi.GetWorldState("based_storage_upper"));
+        Assert.Equal("complete", MapExpansionsApi.GetWorldState("based_motel_annex"));
+        Assert.True(MapExpansionsApi.IsWorldStateApplied("based_motel_annex"));
+    }
+
+    [Fact]
+    public void TheCrewWorksOnTheSiteOnlyWhileTheBuildRunsInWorkingHours()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 1000;
+        Build(ming.Base.Id, ming.UpgradeId, "sweatshop");
+        Nights(1);
+        Assert.Equal(3, ming.Crew.ActiveCount);
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 2000;
+        _started.Frames(3);
+        Assert.Equal(0, ming.Crew.ActiveCount);
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 1000;
+        Nights(ming.Upgrade.ConstructionCycles);
+        Assert.Equal(0, ming.Crew.ActiveCount);
+    }
+
+    [Fact]
+    public void TheSiteQuestFollowsTheStagesOfItsBuild()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        Build(ming.Base.Id, ming.UpgradeId, "sweatshop");
+        _started.Frames(3);
+        var quest = S1API.Quests.QuestManager.Quests.Last(q => q.Name == "Expansion: Sweatshop");
+        Assert.Equal(S1API.Quests.Constants.QuestState.Active, quest.State);
+        Assert.Equal(S1API.Quests.Constants.QuestState.Completed, quest.QuestEntries[0].State);
+        Assert.Equal(S1API.Quests.Constants.QuestState.Active, quest.QuestEntries[1].State);
+        Nights(ming.Upgrade.ConstructionCycles);
+        _started.Frames(3);
+        Assert.Equal(S1API.Quests.Constants.QuestState.Completed, quest.State);
+        Assert.All(quest.QuestEntries, e => Assert.Equal(S1API.Quests.Constants.QuestState.Completed, e.State));
+    }
+
+    private static Guid Grid(string extensionId) =>
+        new(MD5.HashData(Encoding.UTF8.GetBytes("mapexpansions/based_storage_upper/grid/" + extensionId)));
+
+    [Fact]
+    public void SavedItemsOfARemovedStorageFloorMoveOntoTheUpperGridWhenTheSaveLoads()
+    {
+        var loft = new DynamicSaveData { DataType = "ShelfData", BaseData = "{\"GUID\":\"item-1\",\"GridGUID\":\"" + Grid("storage-loft-floor") + "\",\"OriginCoordinate\":{\"x\":3,\"y\":4}}" };
+        var elsewhere = new DynamicSaveData { DataType = "ShelfData", BaseData = "{\"GUID\":\"item-2\",\"GridGUID\":\"" + Guid.NewGuid() + "\",\"OriginCoordinate\":{\"x\":3,\"y\":4}}" };
+        new PropertyLoader().Load(new PropertyData { PropertyCode = "storageunit", Objects = new[] { loft, elsewhere } }, "save");
+        Assert.Contains("\"GridGUID\":\"" + Grid("storage-east-floor") + "\"", loft.BaseData);
+        Assert.Contains("\"x\":14", loft.BaseData);
+        Assert.Contains("\"y\":4", loft.BaseData);
+        Assert.DoesNotContain(Grid("storage-east-floor").ToString(), elsewhere.BaseData);
+    }
+}
