@@ -50,6 +50,10 @@ namespace Il2CppScheduleOne.Dialogue
 
         public void EndDialogue() => CurrentConversation = null;
 
+        /// <summary>The speech bubble over the NPC: its text until it times out.</summary>
+        public string WorldspaceText { get; private set; }
+        public void ShowWorldspaceDialogue(string text, float duration) => WorldspaceText = text;
+
         /// <summary>The player's click that moves the conversation on: it ends a one-node one.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void ContinueSubmitted() => EndDialogue();

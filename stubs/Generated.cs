@@ -639,9 +639,9 @@ namespace Il2CppScheduleOne.Employees
         public virtual void AssignProperty(global::Il2CppScheduleOne.Property.Property prop) => AssignedProperty = prop;
         public global::Il2CppScheduleOne.AvatarFramework.Avatar Avatar { get; set; } = new global::Il2CppScheduleOne.AvatarFramework.Avatar();
         public float DailyWage { get; set; } = 200f;
-        public dynamic DialogueHandler { get; set; }
+        public global::Il2CppScheduleOne.Dialogue.DialogueHandler DialogueHandler { get; set; }
         public bool Fired { get; set; }
-        public dynamic GUID { get; set; }
+        public global::System.Guid GUID { get; set; } = global::System.Guid.NewGuid();
         public bool IsConscious { get; set; } = true;
         public global::Il2CppScheduleOne.NPCs.NPCMovement Movement { get; set; }
     }

@@ -1,6 +1,7 @@
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.Dialogue;
 using MelonLoader;
+using MelonLoader.Utils;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,6 +19,12 @@ public sealed class Started
 
     public Started()
     {
+        // A player's own chatter packs, one of them broken, in the user-data folder the loader names.
+        MelonEnvironment.UserDataDirectory = Path.Combine(Path.GetTempPath(), "Based-Tests-" + Guid.NewGuid().ToString("N"));
+        string packs = Path.Combine(MelonEnvironment.UserDataDirectory, "Based", "Chatter");
+        Directory.CreateDirectory(packs);
+        File.WriteAllText(Path.Combine(packs, "mine.json"), "{\"lines\":[{\"key\":\"mine.hello\",\"on\":[\"look\"],\"text\":\"Howdy.\"}]}");
+        File.WriteAllText(Path.Combine(packs, "broken.json"), "{\"lines\":[");
         GameWorld.Load(host: true);
         var off = new Mod();
         MelonBase.RegisteredMelons.Add(off);
