@@ -56,6 +56,25 @@ namespace Il2CppScheduleOne
             GameTime.TimeManager.Instance = DevUtilities.NetworkSingleton<GameTime.TimeManager>.Instance = new GameObject("TimeManager").AddComponent<GameTime.TimeManager>();
             DevUtilities.NetworkSingleton<S1API.Entities.VariableDatabase>.Instance = new GameObject("VariableDatabase").AddComponent<S1API.Entities.VariableDatabase>();
             new GameObject("DialogueCanvas").AddComponent<UI.DialogueCanvas>();
+            var notices = new GameObject("Notifications").AddComponent<Il2CppInterop.Runtime.NotificationsManager>();
+            notices.EntryContainer = new GameObject("Entries").AddComponent<RectTransform>();
+            DevUtilities.Singleton<Il2CppInterop.Runtime.NotificationsManager>.Instance = notices;
+
+            // The game's items that the mod clones: wall artworks, friendly notes and mix ingredients.
+            var registry = DevUtilities.Singleton<Registry>.Instance = new GameObject("Registry").AddComponent<Registry>();
+            foreach (string id in new[] { "artworklines", "artworkmillie" })
+            {
+                var artwork = ScriptableObject.CreateInstance<ItemFramework.BuildableItemDefinition>();
+                artwork.ID = artwork.name = id;
+                artwork.BuiltItem = new GameObject(id).AddComponent<Building.SurfaceItem>();
+                registry.AddToRegistry(artwork);
+            }
+            foreach (string id in new[] { "friendlynote1", "motoroil", "paracetamol", "donut" })
+            {
+                var item = ScriptableObject.CreateInstance<DevUtilities.StorableItemDefinition>();
+                item.ID = item.name = id;
+                registry.AddToRegistry(item);
+            }
 
             foreach (string id in NpcIds)
                 if (S1API.Entities.NPC.Get(id) == null) new S1API.Entities.NPC(id);

@@ -173,7 +173,7 @@ namespace Il2CppInterop.Runtime
         public static dynamic ButtonCode { get; set; }
         public static dynamic IsTyping { get; set; }
     }
-    public partial class ItemDefinition : global::UnityEngine.Object
+    public partial class ItemDefinition : global::UnityEngine.ScriptableObject
     {
         public string ID { get; set; }
         public string Name { get; set; }
@@ -201,10 +201,25 @@ namespace Il2CppInterop.Runtime
     {
         public float LifetimeEarnings { get; set; }
     }
-    public partial class NotificationsManager
+    /// <summary>The game's notices: each one an entry under the container, laid out as the game's are.</summary>
+    public partial class NotificationsManager : UnityEngine.MonoBehaviour
     {
-        public dynamic SendNotification(params object[] args) {  return default; }
-        public dynamic EntryContainer { get; set; }
+        public UnityEngine.RectTransform EntryContainer { get; set; }
+        public void SendNotification(string title, string subtitle, UnityEngine.Sprite icon, float duration, bool playSound)
+        {
+            var entry = new UnityEngine.GameObject("Entry").AddComponent<UnityEngine.RectTransform>();
+            entry.sizeDelta = new UnityEngine.Vector2(330f, 60f);
+            entry.SetParent(EntryContainer, false);
+            var container = new UnityEngine.GameObject("Container").AddComponent<UnityEngine.RectTransform>();
+            container.sizeDelta = entry.sizeDelta;
+            container.SetParent(entry, false);
+            foreach (var (name, text) in new[] { ("Title", title), ("Subtitle", subtitle) })
+            {
+                var label = new UnityEngine.GameObject(name).AddComponent<TextMeshProUGUI>();
+                label.text = text;
+                label.transform.SetParent(container, false);
+            }
+        }
     }
     public partial class OverrideGhostMaterial : UnityEngine.MonoBehaviour
     {
@@ -237,12 +252,13 @@ namespace Il2CppInterop.Runtime
     {
         public static dynamic ClosestStaff(params object[] args) {  return default; }
     }
-    public partial class TextMeshProUGUI
+    public partial class TextMeshProUGUI : UnityEngine.MonoBehaviour
     {
         public string text { get; set; }
         public global::UnityEngine.RectTransform rectTransform { get; set; }
         public global::UnityEngine.Bounds textBounds { get; set; }
-        public dynamic GetPreferredValues(params object[] args) {  return default; }
+        /// <summary>Eight pixels a character at the notices' font size.</summary>
+        public global::UnityEngine.Vector2 GetPreferredValues(string text) => new global::UnityEngine.Vector2((text ?? "").Length * 8f, 20f);
     }
 }
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
@@ -479,9 +495,32 @@ namespace Il2CppScheduleOne.DevUtilities
         public LOD[] LODs { get; set; } = new LOD[0];
         public LOD[] GetLODs() => LODs;
     }
-    public partial class MixIngredientItemCreator : UnityEngine.MonoBehaviour
+    /// <summary>S1API's builder of a mix ingredient cloned from a registered item; Build registers the clone.</summary>
+    public partial class MixIngredientItemCreator
     {
-        public static dynamic CloneFrom(params object[] args) {  return default; }
+        private readonly StorableItemDefinition _clone;
+        private MixIngredientItemCreator(StorableItemDefinition clone) { _clone = clone; }
+
+        public static MixIngredientItemCreator CloneFrom(string sourceId)
+        {
+            var source = global::Il2CppScheduleOne.Registry.GetItem(sourceId) as StorableItemDefinition
+                ?? throw new System.ArgumentException("no item " + sourceId + " to clone");
+            return new MixIngredientItemCreator(UnityEngine.Object.Instantiate(source));
+        }
+
+        public MixIngredientItemCreator WithBasicInfo(string id, string name, string description, ItemCategory category)
+        {
+            _clone.ID = id; _clone.name = id; _clone.Name = name; _clone.Description = description; _clone.Category = category;
+            return this;
+        }
+
+        public MixIngredientItemCreator WithStoredItem(UnityEngine.GameObject model) { _clone.StoredItem = model.GetComponent<StoredItem>(); return this; }
+
+        public StorableItemDefinition Build()
+        {
+            global::Il2CppScheduleOne.DevUtilities.Singleton<global::Il2CppScheduleOne.Registry>.Instance.AddToRegistry(_clone);
+            return _clone;
+        }
     }
     public partial class NetworkSingleton<T> : UnityEngine.MonoBehaviour where T : class
     {
@@ -1372,15 +1411,13 @@ namespace UnityEngine
     }
     public partial class RectTransform : Transform
     {
-        public dynamic GetChild(params object[] args) {  return default; }
-        public dynamic SetParent(params object[] args) {  return default; }
-        public dynamic anchorMax { get; set; }
-        public dynamic anchorMin { get; set; }
-        public dynamic offsetMax { get; set; }
-        public dynamic offsetMin { get; set; }
-        public dynamic pivot { get; set; }
-        public dynamic rect { get; set; }
-        public dynamic sizeDelta { get; set; }
+        public Vector2 anchorMax { get; set; }
+        public Vector2 anchorMin { get; set; }
+        public Vector2 offsetMax { get; set; }
+        public Vector2 offsetMin { get; set; }
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 sizeDelta { get; set; }
+        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
     }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public partial class RenderTexture
