@@ -1,0 +1,93 @@
+using Based.Core;
+using Based.Runtime;
+using Based.UI;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.Dialogue;
+using Newtonsoft.Json.Linq;
+using S1API.Money;
+using Sideload.Api;
+using Xunit;
+using ChoiceList = Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Dialogue.DialogueChoiceData>;
+
+namespace Based.Tests;
+
+/// <summary>The plan on screen and on the wall, notices, the project folder and Ray's menus.</summary>
+[Collection("started")]
+public class PlanTests
+{
+    private readonly Started _started;
+    public PlanTests(Started started) { _started = started; _started.Fresh(); }
+
+    private void OpenMingPlan()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        GameWorld.Own("sweatshop");
+        _started.Frames(3);
+        var controller = S1API.Entities.NPC.Get("ming").gameObject.GetComponent<DialogueController>();
+        controller.Choose(controller.Choices.Last(c => c.Conversation.name == ming.VendorContainerId && c.Enabled));
+        _started.Frames(1);
+    }
+
+    [Fact]
+    public void TheVendorsPlanShowsTheSiteAndBuysThroughItsButtons()
+    {
+        OpenMingPlan();
+        SurfaceHandle plan = Surfaces.Mounted["based-build-plan"];
+        var state = JObject.Parse(plan.Call("plan.state", null));
+        Assert.Equal("ming.sweatshop", (string)state["site"]);
+        Assert.Equal("RightsMissing", (string)state["builds"][0]["stage"]);
+        Assert.NotEmpty(state["rooms"]);
+
+        Money.ChangeCashBalance(10000 - Money.GetCashBalance());
+        Assert.Equal("", plan.Call("plan.rights", "ming.restaurant-wing"));
+        _started.Frames(3);
+        var changed = plan.Emitted.Last(e => e.Key == "plan.changed");
+        Assert.Equal("RightsOwned", (string)JObject.Parse(changed.Value)["builds"][0]["stage"]);
+
+        plan.Call("plan.close", null);
+        Assert.Null(BuildPlan.Site);
+        Assert.False(Surfaces.Mounted.ContainsKey("based-build-plan"));
+    }
+
+    [Fact]
+    public void ANoticeIsShownAndItsBoxWidenedToItsText()
+    {
+        var manager = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppInterop.Runtime.NotificationsManager>.Instance;
+        string title = "A rather long construction notice title";
+        Assert.True(Notices.Send(title, "short", null, 5f, false));
+        var entry = manager.EntryContainer.GetChild(manager.EntryContainer.childCount - 1);
+        var frame = (UnityEngine.RectTransform)entry.Find("Container");
+        Assert.Equal(title, entry.Find("Container/Title").GetComponent<Il2CppInterop.Runtime.TextMeshProUGUI>().text);
+        Assert.True(frame.sizeDelta.x > 0f);
+        Assert.Equal(0f, frame.pivot.x);
+    }
+
+    [Fact]
+    public void EachSitesProjectFolderIsAnItemOfItsOwn()
+    {
+        foreach (var site in Mod.Sites)
+        {
+            var item = Registry.GetItem(site.FolderItemId) as Il2CppScheduleOne.ItemFramework.BuildableItemDefinition;
+            Assert.NotNull(item);
+            Assert.Same(site, ProjectFolder.SiteOf(site.FolderItemId));
+            Assert.Equal(1, item.StackLimit);
+        }
+    }
+
+    [Fact]
+    public void RaysMenuListsTheExpansionOnlyOnItsOpeningNodeForAnOwnedProperty()
+    {
+        GameWorld.Own("bungalow");
+        _started.Frames(3);
+        var ray = S1API.Entities.NPC.Get("ray_hoffman").gameObject.GetComponent<DialogueController>();
+        var opening = new ChoiceList();
+        opening.Add(new DialogueChoiceData { ChoiceLabel = "bye" });
+        ray.ModifyChoiceList("ENTRY", ref opening);
+        Assert.Contains(opening.ToArray(), c => c.ChoiceLabel == "based_ray_expand_offer");
+        Assert.Equal("bye", opening[opening.Count - 1].ChoiceLabel);
+
+        var other = new ChoiceList();
+        ray.ModifyChoiceList("PRICES", ref other);
+        Assert.Empty(other.ToArray());
+    }
+}
