@@ -466,11 +466,49 @@ namespace Il2CppScheduleOne.Core.Audio
 }
 namespace Il2CppScheduleOne.DevUtilities
 {
-    public partial class EnvironmentManager : UnityEngine.MonoBehaviour
+    /// <summary>The game's weather: a sequence of slots from 07:00, each with its transition, length and rain.</summary>
+    public partial class EnvironmentManager : NetworkSingleton<EnvironmentManager>
     {
-        public dynamic _currentWeatherSequence { get; set; }
-        public static dynamic Instance { get; set; }
-        public static dynamic InstanceExists { get; set; }
+        public WeatherSequence _currentWeatherSequence { get; set; }
+        public bool HasActiveWeatherVolumes() => _currentWeatherSequence != null;
+
+        /// <summary>The weather of the slot the time of day falls in, counted from 07:00.</summary>
+        public void GetCurrentWeather(out string primary, out string secondary, out float blend)
+        {
+            primary = secondary = null;
+            blend = 0f;
+            int time = global::Il2CppScheduleOne.GameTime.TimeManager.Instance?.CurrentTime ?? 700;
+            int minute = ((time / 100) * 60 + time % 100 - 420 + 1440) % 1440, start = 0;
+            foreach (var entry in _currentWeatherSequence?.WeatherProfiles.ToArray() ?? new WeatherSequenceEntry[0])
+            {
+                int end = start + entry.TransitionInTime + entry.ActiveTime;
+                if (minute < end) { primary = entry.Profile.Name; return; }
+                start = end;
+            }
+        }
+
+        public WeatherProfile GetWeatherProfile(string name) =>
+            global::System.Linq.Enumerable.FirstOrDefault(_currentWeatherSequence?.WeatherProfiles.ToArray() ?? new WeatherSequenceEntry[0], e => e.Profile.Name == name)?.Profile;
+    }
+    public partial class WeatherSequence
+    {
+        public string Id { get; set; }
+        public global::Il2CppSystem.Collections.Generic.List<WeatherSequenceEntry> WeatherProfiles { get; } = new global::Il2CppSystem.Collections.Generic.List<WeatherSequenceEntry>();
+    }
+    public partial class WeatherSequenceEntry
+    {
+        public int ActiveTime { get; set; }
+        public int TransitionInTime { get; set; }
+        public WeatherProfile Profile { get; set; } = new WeatherProfile();
+    }
+    public partial class WeatherProfile
+    {
+        public string Name { get; set; }
+        public RainSettings RainSettings { get; set; } = new RainSettings();
+    }
+    public partial class RainSettings
+    {
+        public bool IsActive { get; set; }
     }
     public partial class Equippable : UnityEngine.MonoBehaviour
     {

@@ -81,6 +81,39 @@ public class PurchaseTests
     }
 
     [Fact]
+    public void ARainyNightCostsABuildOpenToTheWeatherOneNightOnce()
+    {
+        var bungalow = Started.Site("ray.bungalow");
+        GameWorld.Own("bungalow");
+        Cash(100000);
+        Mod.Purchase(bungalow, bungalow.Base.Upgrades[0].Id, PurchaseKind.Rights);
+        string storey = bungalow.Base.Upgrades[1].Id;
+        Mod.Purchase(bungalow, storey, PurchaseKind.Construction);
+        S1API.GameTime.TimeManager.Sleep();
+        Assert.Equal(1, Mod.Engine.GetUpgrade(bungalow.Base.Id, storey).CompletedCycles);
+
+        var weather = new UnityEngine.GameObject("Environment").AddComponent<Il2CppScheduleOne.DevUtilities.EnvironmentManager>();
+        weather._currentWeatherSequence = new Il2CppScheduleOne.DevUtilities.WeatherSequence { Id = "storm" };
+        weather._currentWeatherSequence.WeatherProfiles.Add(new Il2CppScheduleOne.DevUtilities.WeatherSequenceEntry { ActiveTime = 1440 });
+        weather._currentWeatherSequence.WeatherProfiles[0].Profile.RainSettings.IsActive = true;
+        Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.DevUtilities.EnvironmentManager>.Instance = weather;
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 2200;
+        try
+        {
+            S1API.GameTime.TimeManager.Sleep();
+            Assert.Equal(1, Mod.Engine.GetUpgrade(bungalow.Base.Id, storey).CompletedCycles);
+            Assert.True(Mod.Engine.GetUpgrade(bungalow.Base.Id, storey).WasRainedOut());
+            S1API.GameTime.TimeManager.Sleep();
+            Assert.Equal(2, Mod.Engine.GetUpgrade(bungalow.Base.Id, storey).CompletedCycles);
+        }
+        finally
+        {
+            Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.DevUtilities.EnvironmentManager>.Instance = null;
+            Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 700;
+        }
+    }
+
+    [Fact]
     public void AFailureStopsPurchasesUndoAndTheNight()
     {
         var ming = Started.Site("ming.sweatshop");

@@ -85,6 +85,12 @@ public class SyncTests
 
             InstanceFinder.ServerManager.Deliver<BasedClientPacket>(peer, "OTHER:{\"Kind\":\"request\"}");
             Assert.Single(peer.Outbox);
+
+            // The client reports its progress on that snapshot; the add-on is told, a stale report is not passed on.
+            InstanceFinder.ServerManager.Deliver<BasedClientPacket>(peer, "BASED-STATE1:{\"Kind\":\"progress\",\"SaveId\":\"" + Based.Persistence.BasedSave.SaveId + "\",\"Revision\":" + Mod.Engine.Revision + "}");
+            Assert.Equal(Mod.Engine.Revision, MapExpansions.MapExpansionsApi.Progress[2]);
+            InstanceFinder.ServerManager.Deliver<BasedClientPacket>(peer, "BASED-STATE1:{\"Kind\":\"progress\",\"SaveId\":\"other\",\"Revision\":99}");
+            Assert.Equal(Mod.Engine.Revision, MapExpansions.MapExpansionsApi.Progress[2]);
         }
         finally { InstanceFinder.ServerManager.Clients.Remove(2); }
     }
