@@ -78,6 +78,33 @@ public class ContentTests
         Assert.All(quest.QuestEntries, e => Assert.Equal(S1API.Quests.Constants.QuestState.Completed, e.State));
     }
 
+    [Fact]
+    public void TheStorysPermitIsOfferedAtTheVendorWhileTheStoryWaitsAndPaysItOn()
+    {
+        var motel = Started.Site("donna.motelroom");
+        GameWorld.Own("motelroom");
+        var state = Mod.Engine.ExportState();
+        var cellar = state.Upgrades.First(u => u.UpgradeId == "donna.motel-cellar");
+        cellar.Stage = UpgradeStage.Complete;
+        cellar.CompletedCycles = motel.UpgradeOf(cellar.UpgradeId).ConstructionCycles;
+        cellar.ConstructionPaid = motel.UpgradeOf(cellar.UpgradeId).ConstructionPrice;
+        cellar.Discovered = true;
+        cellar.StoryStep = 1;
+        state.Revision++;
+        Mod.Restore(state);
+        _started.Frames(3);
+        var donna = S1API.Entities.NPC.Get("donna_martin").gameObject.GetComponent<Il2CppScheduleOne.Dialogue.DialogueController>();
+        var rent = donna.Choices.Last(c => c.ChoiceText == "Pay Mr. Vance's back rent ($1,994)");
+        Assert.True(rent.Enabled);
+
+        Money.ChangeCashBalance(5000 - Money.GetCashBalance());
+        donna.Choose(rent);
+        _started.Frames(3);
+        Assert.Equal(5000 - 1994, Money.GetCashBalance());
+        Assert.Equal(2, Mod.Engine.GetUpgrade(motel.Base.Id, "donna.motel-cellar").StoryStep);
+        Assert.False(rent.Enabled);
+    }
+
     private static Guid Grid(string extensionId) =>
         new(MD5.HashData(Encoding.UTF8.GetBytes("mapexpansions/based_storage_upper/grid/" + extensionId)));
 
