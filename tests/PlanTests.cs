@@ -75,6 +75,23 @@ public class PlanTests
     }
 
     [Fact]
+    public void TheForemanOffersTipsWhileTheBuildRunsAndACashTipIsPaidToTheBuild()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        GameWorld.Own("sweatshop");
+        Money.ChangeCashBalance(10000 - Money.GetCashBalance());
+        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Rights);
+        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Construction);
+        _started.Frames(3);
+        float cash = Money.GetCashBalance();
+        S1API.Entities.NPC.Get("based_ming_foreman").Dialogue.SelectChoice("based_tip_cash_0");
+        _started.Frames(2);
+        int tip = Mod.Engine.GetUpgrade(ming.Base.Id, ming.UpgradeId).Tips;
+        Assert.True(tip > 0);
+        Assert.Equal(cash - tip, Money.GetCashBalance());
+    }
+
+    [Fact]
     public void RaysMenuListsTheExpansionOnlyOnItsOpeningNodeForAnOwnedProperty()
     {
         GameWorld.Own("bungalow");
