@@ -16,13 +16,19 @@ namespace Based.Tests;
 public class StaffTests
 {
     private readonly Started _started;
-    public StaffTests(Started started) { _started = started; _started.Fresh(); }
+    public StaffTests(Started started)
+    {
+        _started = started;
+        NetworkSingleton<EmployeeManager>.Instance = new GameObject("EmployeeManager").AddComponent<EmployeeManager>();
+        foreach (var property in GameProperty.Properties.ToArray()) property.Employees.Clear();
+        _started.Fresh();
+    }
 
     private static GameProperty Property(string code) => GameProperty.Properties.ToArray().First(p => p.PropertyCode == code);
 
     private static Employee Hire(string code, Vector3 at)
     {
-        var manager = NetworkSingleton<EmployeeManager>.Instance ??= new GameObject("EmployeeManager").AddComponent<EmployeeManager>();
+        var manager = NetworkSingleton<EmployeeManager>.Instance;
         var employee = new GameObject("Employee").AddComponent<Employee>();
         employee.FirstName = "Bob";
         employee.DialogueHandler = employee.gameObject.AddComponent<Il2CppScheduleOne.Dialogue.DialogueHandler>();

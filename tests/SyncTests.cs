@@ -69,6 +69,15 @@ public class SyncTests
     }
 
     [Fact]
+    public void WithMapExpansions120TheWingRegistersTheSinkAsAFixtureAndItsMoveAsOptional()
+    {
+        var wing = MapExpansions.MapExpansionsApi.Registered["based_ming_upper"];
+        var complete = wing.WorldStates.First(w => w.Id == "complete");
+        Assert.Contains(complete.PropertyExtensions, e => e.Fixtures.Count > 0);
+        Assert.True(complete.Moves.First(m => m.Id == "room-sink").Optional);
+    }
+
+    [Fact]
     public void TheHostAnswersAClientRequestWithASnapshot()
     {
         BuyMingRights();
