@@ -184,6 +184,7 @@ namespace Il2CppInterop.Runtime
         public ItemDefinition Definition { get; set; }
         public string ID { get; set; }
         public int Quantity { get; set; } = 1;
+        public ItemInstance GetCopy(int overrideQuantity = -1) { var copy = (ItemInstance)MemberwiseClone(); if (overrideQuantity >= 0) copy.Quantity = overrideQuantity; return copy; }
     }
     public partial class LabOven
     {
@@ -813,10 +814,11 @@ namespace Il2CppScheduleOne.Persistence
 }
 namespace Il2CppScheduleOne.PlayerScripts
 {
-    public partial class HotbarSlot : UnityEngine.MonoBehaviour
+    public partial class HotbarSlot
     {
-        public dynamic ChangeQuantity(params object[] args) {  return default; }
-        public dynamic ItemInstance { get; set; }
+        public global::Il2CppInterop.Runtime.ItemInstance ItemInstance { get; set; }
+        public int Quantity { get; set; }
+        public void ChangeQuantity(int change) { Quantity += change; if (Quantity <= 0) { Quantity = 0; ItemInstance = null; } }
     }
     public partial class Player : UnityEngine.MonoBehaviour
     {
@@ -842,14 +844,27 @@ namespace Il2CppScheduleOne.PlayerScripts
         public void StartCameraShake(float intensity, float duration, bool decreaseOverTime) { }
         public System.Collections.Generic.List<string> activeUIElements => ActiveUIElements;
     }
+    /// <summary>The player's hotbar: eight slots, an item instance each, one of them equipped.</summary>
     public partial class PlayerInventory : UnityEngine.MonoBehaviour
     {
+        public PlayerInventory() { for (int i = 0; i < 8; i++) hotbarSlots.Add(new HotbarSlot()); }
         public global::System.Collections.Generic.List<global::Il2CppScheduleOne.PlayerScripts.HotbarSlot> hotbarSlots { get; } = new global::System.Collections.Generic.List<global::Il2CppScheduleOne.PlayerScripts.HotbarSlot>();
         public global::UnityEngine.Transform EquipContainer { get; set; }
-        public dynamic AddItemToInventory(params object[] args) {  return default; }
-        public dynamic CanItemFitInInventory(params object[] args) {  return default; }
-        public dynamic GetAmountOfItem(params object[] args) {  return default; }
-        public dynamic EquippedItem { get; set; }
+        public int EquippedItemSlotIndex { get; set; } = -1;
+        public global::Il2CppInterop.Runtime.ItemInstance EquippedItem => EquippedItemSlotIndex >= 0 ? hotbarSlots[EquippedItemSlotIndex].ItemInstance : null;
+        public bool CanItemFitInInventory(global::Il2CppInterop.Runtime.ItemInstance item, int quantity = 1) => item != null && hotbarSlots.Exists(s => s.ItemInstance == null);
+        public void AddItemToInventory(global::Il2CppInterop.Runtime.ItemInstance item)
+        {
+            var slot = hotbarSlots.Find(s => s.ItemInstance == null) ?? throw new System.InvalidOperationException("no free slot");
+            slot.ItemInstance = item;
+            slot.Quantity = item.Quantity;
+        }
+        public int GetAmountOfItem(string id)
+        {
+            int count = 0;
+            foreach (var slot in hotbarSlots) if (slot.ItemInstance != null && slot.ItemInstance.ID == id) count += slot.Quantity;
+            return count;
+        }
     }
 }
 namespace Il2CppScheduleOne.Product
@@ -857,10 +872,12 @@ namespace Il2CppScheduleOne.Product
     public partial class ProductDefinition : global::Il2CppInterop.Runtime.ItemDefinition
     {
         public global::Il2CppInterop.Runtime.EDrugType DrugType { get; set; }
+        public float MarketValue { get; set; }
     }
     public partial class ProductItemInstance : global::Il2CppInterop.Runtime.ItemInstance
     {
         public global::Il2CppInterop.Runtime.EQuality Quality { get; set; }
+        public int Amount { get; set; } = 1;
     }
     public partial class ProductManager : UnityEngine.MonoBehaviour
     {

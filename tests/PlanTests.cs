@@ -92,6 +92,24 @@ public class PlanTests
     }
 
     [Fact]
+    public void RaySellsACopyOfALostPlanAsTheSitesProjectFolder()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        GameWorld.Own("sweatshop");
+        Money.ChangeCashBalance(10000 - Money.GetCashBalance());
+        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Rights);
+        _started.Frames(3);
+        var ray = S1API.Entities.NPC.Get("ray_hoffman");
+        var controller = ray.gameObject.GetComponent<DialogueController>();
+        controller.Choose(controller.Choices.Last(c => c.ChoiceText == "I lost my building plans."));
+        float cash = Money.GetCashBalance();
+        ray.Dialogue.SelectChoice("based_ray_copy_" + ming.Base.Id);
+        var inventory = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerInventory>.Instance;
+        Assert.Equal(1, inventory.GetAmountOfItem(ming.FolderItemId));
+        Assert.Equal(cash - 200, Money.GetCashBalance());
+    }
+
+    [Fact]
     public void RaysMenuListsTheExpansionOnlyOnItsOpeningNodeForAnOwnedProperty()
     {
         GameWorld.Own("bungalow");
