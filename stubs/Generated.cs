@@ -167,11 +167,13 @@ namespace Il2CppInterop.Runtime
     public partial class FPEquippedItem : UnityEngine.MonoBehaviour
     {
     }
+    /// <summary>The game's input: the buttons pressed this frame.</summary>
     public partial class GameInput
     {
-        public static dynamic GetButtonDown(params object[] args) {  return default; }
-        public static dynamic ButtonCode { get; set; }
-        public static dynamic IsTyping { get; set; }
+        public enum ButtonCode { PrimaryClick, SecondaryClick, Interact }
+        public static readonly System.Collections.Generic.HashSet<ButtonCode> Pressed = new System.Collections.Generic.HashSet<ButtonCode>();
+        public static bool GetButtonDown(ButtonCode button) => Pressed.Contains(button);
+        public static bool IsTyping { get; set; }
     }
     public partial class ItemDefinition : global::UnityEngine.ScriptableObject
     {
@@ -452,6 +454,9 @@ namespace Il2CppScheduleOne.Building
     }
     public partial class SurfaceItem : global::Il2CppScheduleOne.EntityFramework.BuildableItem
     {
+        /// <summary>What the game runs when an item is placed on a wall.</summary>
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void InitializeSurfaceItem(global::Il2CppInterop.Runtime.ItemInstance instance, string guid, string parentSurfaceGUID, global::UnityEngine.Vector3 relativePosition, global::UnityEngine.Quaternion relativeRotation) { }
     }
 }
 namespace Il2CppScheduleOne.Cartel
@@ -1071,7 +1076,7 @@ namespace UnityEngine
     }
     public partial struct Color
     {
-        public dynamic maxColorComponent { get; set; }
+        public float maxColorComponent => System.Math.Max(r, System.Math.Max(g, b));
     }
     public partial class ImageConversion : UnityEngine.MonoBehaviour
     {
@@ -1111,8 +1116,8 @@ namespace UnityEngine
 
     public partial struct Matrix4x4
     {
-        public dynamic GetColumn(params object[] args) {  return default; }
-        public dynamic rotation { get; set; }
+        public Vector4 GetColumn(int index) { var axis = index == 3 ? t : q * Vector3.Scale(s, index == 0 ? Vector3.right : index == 1 ? Vector3.up : Vector3.forward); return new Vector4(axis.x, axis.y, axis.z, index == 3 ? 1f : 0f); }
+        public Quaternion rotation => q;
     }
     public partial class MeshFilter
     {
@@ -1128,7 +1133,12 @@ namespace UnityEngine
     }
     public partial struct Quaternion
     {
-        public static dynamic FromToRotation(params object[] args) {  return default; }
+        public static Quaternion FromToRotation(Vector3 from, Vector3 to)
+        {
+            var axis = Vector3.Cross(from, to);
+            float angle = Vector3.Angle(from, to);
+            return axis.sqrMagnitude < 1e-10f ? (angle > 90f ? AngleAxis(180f, Vector3.up) : identity) : AngleAxis(angle, axis);
+        }
     }
     public partial class Renderer
     {
@@ -1141,10 +1151,17 @@ namespace UnityEngine
         public dynamic sharedMaterial { get; set; }
         public dynamic sharedMaterials { get; set; }
     }
-    public partial class Shader : UnityEngine.MonoBehaviour
+    /// <summary>The render pipeline's shaders that the game ships.</summary>
+    public partial class Shader : UnityEngine.Object
     {
-        public static dynamic Find(params object[] args) {  return default; }
-        public dynamic isSupported { get; set; }
+        private static readonly System.Collections.Generic.Dictionary<string, Shader> Shipped = new System.Collections.Generic.Dictionary<string, Shader>();
+        public static Shader Find(string name)
+        {
+            if (name == null || !name.StartsWith("Universal Render Pipeline/")) return null;
+            if (!Shipped.TryGetValue(name, out var shader)) Shipped[name] = shader = new Shader { name = name };
+            return shader;
+        }
+        public bool isSupported => true;
     }
     public partial class SkinnedMeshRenderer
     {
@@ -1181,12 +1198,12 @@ namespace UnityEngine
     }
     public partial struct Vector2
     {
-        public dynamic normalized { get; set; }
+        public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
     }
     public partial struct Vector3
     {
-        public static dynamic negativeInfinity { get; set; }
-        public static dynamic positiveInfinity { get; set; }
+        public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
+        public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
     }
 }
 namespace UnityEngine.Events
@@ -1236,8 +1253,8 @@ namespace Il2CppScheduleOne.EntityFramework
 {
     public partial class BuildableItem : UnityEngine.MonoBehaviour
     {
-        public dynamic BoundingCollider { get; set; }
-        public dynamic IsDestroyed { get; set; }
+        public global::UnityEngine.BoxCollider BoundingCollider { get; set; }
+        public bool IsDestroyed => destroyed;
     }
 }
 namespace Il2CppFishNet.Connection

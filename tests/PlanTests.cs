@@ -110,6 +110,28 @@ public class PlanTests
     }
 
     [Fact]
+    public void AHeldFolderShowsItsPageAndAFolderHungOnAWallOpensThePlan()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        GameWorld.Own("sweatshop");
+        var inventory = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerInventory>.Instance;
+        foreach (var slot in inventory.hotbarSlots) slot.ChangeQuantity(-slot.Quantity);
+        Assert.Equal("", ProjectFolder.Give(ming));
+        inventory.EquippedItemSlotIndex = inventory.hotbarSlots.FindIndex(s => s.ItemInstance?.ID == ming.FolderItemId);
+        _started.Frames(3);
+        Assert.Equal("ming.sweatshop", (string)JObject.Parse(Surfaces.Mounted[ming.BoardSurfaceId].Call("plan.state", null))["site"]);
+
+        var wall = new UnityEngine.GameObject("Wall item").AddComponent<Il2CppScheduleOne.Building.SurfaceItem>();
+        wall.InitializeSurfaceItem(inventory.EquippedItem, "guid", "surface", UnityEngine.Vector3.zero, UnityEngine.Quaternion.identity);
+        var folder = wall.transform.Find("Based_ProjectFolder");
+        Assert.NotNull(folder);
+        folder.GetComponent<Il2CppScheduleOne.Interaction.InteractableObject>().onInteractStart.Invoke();
+        Assert.Same(ming, BuildPlan.Site);
+        Assert.True(BuildPlan.Standalone);
+        Mod.EndPlan();
+    }
+
+    [Fact]
     public void RaysMenuListsTheExpansionOnlyOnItsOpeningNodeForAnOwnedProperty()
     {
         GameWorld.Own("bungalow");

@@ -703,31 +703,3 @@ internal static partial class ProjectFolder
     #endregion
 
 }
-
-/// <summary>
-/// Dresses a surface item as a project folder when it is initialized from a folder item.
-/// </summary>
-[HarmonyPatch(typeof(SurfaceItem), nameof(SurfaceItem.InitializeSurfaceItem))]
-internal static class DressHungFolder
-{
-    private static void Postfix(SurfaceItem __instance, ItemInstance instance)
-    {
-        // Items that are not folders, or a null instance, leave the surface item untouched.
-        Based.Content.SiteDefinition site = ProjectFolder.SiteOf(instance?.ID);
-        if (site == null)
-        {
-            return;
-        }
-
-        // A failure while dressing is logged and swallowed, so the game's own initialization of
-        // the item still completes.
-        try
-        {
-            ProjectFolder.Dress(site, __instance, false);
-        }
-        catch (Exception exception)
-        {
-            Mod.Warn("Dressing a hung project folder failed: " + exception);
-        }
-    }
-}
