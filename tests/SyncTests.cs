@@ -105,6 +105,44 @@ public class SyncTests
     }
 
     [Fact]
+    public void APeersDiscoveryOfTheHiddenCellarReachesTheHostsEngineAndAnEarlyStoryStepIsRefused()
+    {
+        var motel = Started.Site("donna.motelroom");
+        var state = Mod.Engine.ExportState();
+        state.LastSleepCycle = 10;
+        foreach (var built in state.Upgrades.Where(u => u.BaseId == motel.Base.Id && u.UpgradeId is "donna.motel-annex" or "donna.motel-backroom" or "donna.motel-dock"))
+        {
+            var definition = motel.UpgradeOf(built.UpgradeId);
+            built.Stage = UpgradeStage.Complete;
+            built.CompletedCycles = definition.ConstructionCycles;
+            built.RightsPaid = definition.RightsPrice;
+            built.ConstructionPaid = definition.ConstructionPrice;
+            built.LastSleepCycle = 5;
+        }
+        state.Revision++;
+        Mod.Restore(state);
+        var peer = new UnityEngine.GameObject("Peer").AddComponent<NetworkConnection>();
+        peer.ClientId = 3;
+        InstanceFinder.ServerManager.Clients[3] = peer;
+        try
+        {
+            string Secret(string kind, int step = 0) => "BASED-SECRET1:" + JsonConvert.SerializeObject(new { Kind = kind, Id = System.Guid.NewGuid().ToString("N"), BaseId = motel.Base.Id, UpgradeId = "donna.motel-cellar", PlayerId = "peer", Step = step });
+            InstanceFinder.ServerManager.Deliver<BasedClientPacket>(peer, Secret("discover"));
+            Assert.True(Mod.Engine.GetUpgrade(motel.Base.Id, "donna.motel-cellar").Discovered);
+            Assert.Contains("\"Accepted\":true", Assert.Single(peer.Outbox));
+
+            // The story of a cellar not yet dug is refused, and answered so.
+            InstanceFinder.ServerManager.Deliver<BasedClientPacket>(peer, Secret("story", 1));
+            Assert.Equal(0, Mod.Engine.GetUpgrade(motel.Base.Id, "donna.motel-cellar").StoryStep);
+            Assert.Contains("\"Accepted\":false", peer.Outbox[1]);
+
+            InstanceFinder.ServerManager.Deliver<BasedClientPacket>(peer, Secret("ack"));
+            Assert.Equal(2, peer.Outbox.Count);
+        }
+        finally { InstanceFinder.ServerManager.Clients.Remove(3); }
+    }
+
+    [Fact]
     public void AClientTakesANewerSnapshotAndIgnoresAnOlderOne()
     {
         var state = Mod.Engine.ExportState();
