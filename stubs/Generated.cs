@@ -1048,8 +1048,8 @@ namespace S1API.Entities
 {
     public partial class LandVehicle : UnityEngine.MonoBehaviour
     {
-        public dynamic IsPlayerOwned { get; set; }
-        public dynamic VehicleName { get; set; }
+        public bool IsPlayerOwned { get; set; }
+        public string VehicleName { get; set; }
     }
     public partial class LoadingScreen : UnityEngine.MonoBehaviour
     {
@@ -1389,9 +1389,10 @@ namespace Il2CppScheduleOne.EntityFramework
 {
     public partial class BuildableItem : UnityEngine.MonoBehaviour
     {
-        public dynamic GetManagementName() {  return default; }
-        public dynamic HideOutline() {  return default; }
-        public dynamic ShowOutline(params object[] args) {  return default; }
+        public bool Outlined { get; private set; }
+        public string GetManagementName() => gameObject.name;
+        public void HideOutline() => Outlined = false;
+        public void ShowOutline(global::UnityEngine.Color color) => Outlined = true;
     }
 }
 namespace Il2CppScheduleOne.Quests

@@ -527,12 +527,20 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    /// <summary>No physics world runs here: queries find nothing.</summary>
+    /// <summary>
+    /// No physics world runs here: rays hit nothing; a box overlap finds the enabled box colliders
+    /// whose axis-aligned box (at the object's position, unrotated) meets the query box.
+    /// </summary>
     public static partial class Physics
     {
         public const int DefaultRaycastLayers = -5;
         public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = default)
-            => new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Collider>(0);
+        {
+            var area = new Bounds(center, halfExtents * 2f);
+            var hits = GameObject.All.Where(g => !g.destroyed && g.activeInHierarchy).SelectMany(g => g.GetComponents<BoxCollider>())
+                .Where(c => c.enabled && area.Intersects(new Bounds(c.transform.position + c.center, Vector3.Scale(c.size, c.transform.lossyScale))));
+            return new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Collider>(hits.ToArray<Collider>());
+        }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = default) { hit = default; return false; }
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = default) { hit = default; return false; }
         public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = default)

@@ -50,6 +50,50 @@ public class PurchaseTests
     }
 
     [Fact]
+    public void AnOrderIsRefusedWhileItemsOrVehiclesStandWhereTheBuildGoes()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        GameWorld.Own("sweatshop");
+        Cash(10000);
+        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Rights);
+        var shelf = new UnityEngine.GameObject("Shelf").AddComponent<Il2CppScheduleOne.EntityFramework.BuildableItem>();
+        shelf.transform.position = ming.KeepClearOf(ming.UpgradeId)[0].center;
+        shelf.gameObject.AddComponent<UnityEngine.BoxCollider>();
+        try
+        {
+            Assert.Equal(Based.UI.Text.T("Move {0} off the red walls.", "\"Shelf\""), Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Construction));
+            Assert.True(shelf.Outlined);
+            Assert.Equal(UpgradeStage.RightsOwned, Stage(ming.Base.Id, ming.UpgradeId));
+        }
+        finally { UnityEngine.Object.Destroy(shelf.gameObject); }
+
+        var motel = Started.Site("donna.motelroom");
+        GameWorld.Own("motelroom");
+        var state = Mod.Engine.ExportState();
+        foreach (var built in state.Upgrades.Where(u => u.UpgradeId is "donna.motel-annex" or "donna.motel-backroom"))
+        {
+            var definition = motel.UpgradeOf(built.UpgradeId);
+            built.Stage = UpgradeStage.Complete;
+            built.CompletedCycles = definition.ConstructionCycles;
+            built.RightsPaid = definition.RightsPrice;
+            built.ConstructionPaid = definition.ConstructionPrice;
+        }
+        state.Revision++;
+        Mod.Restore(state);
+        var van = new UnityEngine.GameObject("Van").AddComponent<S1API.Entities.LandVehicle>();
+        van.IsPlayerOwned = true;
+        van.VehicleName = "Veeper";
+        van.transform.position = motel.VehicleClearOf("donna.motel-dock")[0].center;
+        van.gameObject.AddComponent<UnityEngine.BoxCollider>();
+        try
+        {
+            Assert.Contains("Veeper", Mod.Purchase(motel, "donna.motel-dock", PurchaseKind.Construction));
+            Assert.Equal(UpgradeStage.RightsMissing, Stage(motel.Base.Id, "donna.motel-dock"));
+        }
+        finally { UnityEngine.Object.Destroy(van.gameObject); }
+    }
+
+    [Fact]
     public void SleepMovesTheBuildThroughItsPhasesAndAppliesItsWorldState()
     {
         var ming = Started.Site("ming.sweatshop");
