@@ -71,6 +71,29 @@ public class StaffTests
     }
 
     [Fact]
+    public void AReactionOfTheHostReachesEveryPlayerAndShowsOnTheWorker()
+    {
+        var worker = Hire("sweatshop", new Vector3(0f, 0f, 5f));
+        var guest = new GameObject("Guest").AddComponent<Il2CppScheduleOne.PlayerScripts.Player>();
+        guest.PlayerCode = "guest";
+        guest.Connection = new GameObject("Guest connection").AddComponent<Il2CppFishNet.Connection.NetworkConnection>();
+        guest.Connection.ClientId = 4;
+        Il2CppScheduleOne.PlayerScripts.Player.PlayerList.Add(guest);
+        Il2CppFishNet.InstanceFinder.ServerManager.Clients[4] = guest.Connection;
+        try
+        {
+            StaffReactions.Emote(worker, "Happy", 3f);
+            Assert.Contains(worker.Avatar.EmotionManager.Overrides.Values, e => e == "Happy");
+            Assert.Contains(guest.Connection.Outbox, m => m.StartsWith("based/react:") && m.Contains("Happy"));
+        }
+        finally
+        {
+            Il2CppScheduleOne.PlayerScripts.Player.PlayerList.Remove(guest);
+            Il2CppFishNet.InstanceFinder.ServerManager.Clients.Remove(4);
+        }
+    }
+
+    [Fact]
     public void APlayersOwnPackIsLoadedAndABrokenOneIsReportedNotFatal()
     {
         Assert.True(ChatterRegistry.Lines.ContainsKey("mine.hello"));
