@@ -56,6 +56,7 @@ namespace Il2CppScheduleOne
             GameTime.TimeManager.Instance = DevUtilities.NetworkSingleton<GameTime.TimeManager>.Instance = new GameObject("TimeManager").AddComponent<GameTime.TimeManager>();
             DevUtilities.NetworkSingleton<S1API.Entities.VariableDatabase>.Instance = new GameObject("VariableDatabase").AddComponent<S1API.Entities.VariableDatabase>();
             new GameObject("DialogueCanvas").AddComponent<UI.DialogueCanvas>();
+            DevUtilities.NetworkSingleton<Trash.TrashManager>.Instance = new GameObject("TrashManager").AddComponent<Trash.TrashManager>();
             var notices = new GameObject("Notifications").AddComponent<Il2CppInterop.Runtime.NotificationsManager>();
             notices.EntryContainer = new GameObject("Entries").AddComponent<RectTransform>();
             DevUtilities.Singleton<Il2CppInterop.Runtime.NotificationsManager>.Instance = notices;

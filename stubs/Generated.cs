@@ -922,10 +922,22 @@ namespace Il2CppScheduleOne.Trash
         public bool IsSleeping() => false;
         public void WakeUp() { }
     }
+    public partial class TrashItem : UnityEngine.MonoBehaviour
+    {
+        public string ID { get; set; }
+    }
     public partial class TrashManager : UnityEngine.MonoBehaviour
     {
-        public dynamic CreateTrashBag(string id, global::UnityEngine.Vector3 position, global::UnityEngine.Quaternion rotation, object content, global::UnityEngine.Vector3 initialVelocity, string guid) => null;
-        public dynamic CreateTrashItem(string id, global::UnityEngine.Vector3 position, global::UnityEngine.Quaternion rotation, global::UnityEngine.Vector3 initialVelocity, string guid) => null;
+        public TrashItem CreateTrashBag(string id, global::UnityEngine.Vector3 position, global::UnityEngine.Quaternion rotation, object content, global::UnityEngine.Vector3 initialVelocity, string guid) => CreateTrashItem(id, position, rotation, initialVelocity, guid);
+        public TrashItem CreateTrashItem(string id, global::UnityEngine.Vector3 position, global::UnityEngine.Quaternion rotation, global::UnityEngine.Vector3 initialVelocity, string guid)
+        {
+            var item = new global::UnityEngine.GameObject(id).AddComponent<TrashItem>();
+            item.ID = id;
+            item.transform.position = position;
+            item.transform.rotation = rotation;
+            _trashItems.Add(item);
+            return item;
+        }
         public System.Collections.Generic.List<global::UnityEngine.Component> _trashItems { get; } = new System.Collections.Generic.List<global::UnityEngine.Component>();
     }
 }

@@ -541,8 +541,38 @@ namespace UnityEngine
                 .Where(c => c.enabled && area.Intersects(new Bounds(c.transform.position + c.center, Vector3.Scale(c.size, c.transform.lossyScale))));
             return new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Collider>(hits.ToArray<Collider>());
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = default) { hit = default; return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = default) { hit = default; return false; }
+        /// <summary>The nearest enabled box collider the ray enters within the distance (slab test on the unrotated box).</summary>
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = default)
+        {
+            hit = default;
+            var dir = direction.normalized;
+            float best = maxDistance;
+            bool found = false;
+            foreach (var box in GameObject.All.Where(g => !g.destroyed && g.activeInHierarchy).SelectMany(g => g.GetComponents<BoxCollider>()).Where(c => c.enabled))
+            {
+                var bounds = new Bounds(box.transform.position + box.center, Vector3.Scale(box.size, box.transform.lossyScale));
+                float near = 0f, far = best;
+                Vector3 normal = Vector3.zero;
+                bool missed = false;
+                for (int axis = 0; axis < 3 && !missed; axis++)
+                {
+                    float o = axis == 0 ? origin.x : axis == 1 ? origin.y : origin.z, d = axis == 0 ? dir.x : axis == 1 ? dir.y : dir.z;
+                    float min = axis == 0 ? bounds.min.x : axis == 1 ? bounds.min.y : bounds.min.z, max = axis == 0 ? bounds.max.x : axis == 1 ? bounds.max.y : bounds.max.z;
+                    if (Math.Abs(d) < 1e-8f) { missed = o < min || o > max; continue; }
+                    float t1 = (min - o) / d, t2 = (max - o) / d;
+                    float enter = Math.Min(t1, t2), exit = Math.Max(t1, t2);
+                    if (enter > near) { near = enter; normal = axis == 0 ? new Vector3(-Math.Sign(d), 0, 0) : axis == 1 ? new Vector3(0, -Math.Sign(d), 0) : new Vector3(0, 0, -Math.Sign(d)); }
+                    far = Math.Min(far, exit);
+                    missed = near > far;
+                }
+                if (missed || near > best) continue;
+                best = near;
+                found = true;
+                hit = new RaycastHit { point = origin + dir * near, normal = normal, distance = near, collider = box };
+            }
+            return found;
+        }
+        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = default) => Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask, query);
         public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = default)
             => new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit>(0);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit> results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = default) => 0;

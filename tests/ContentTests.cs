@@ -47,6 +47,29 @@ public class ContentTests
     }
 
     [Fact]
+    public void AFinishedBuildLeavesLitterOnTheFloorOfItsNewRooms()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        var rooms = ming.PlanOf(ming.UpgradeId).Where(r => r.Kind == Content.PlanRoomKind.New).ToList();
+        float floorY = ming.StaffPlaces[0].At.y;
+        var floor = new UnityEngine.GameObject("Wing floor").AddComponent<UnityEngine.BoxCollider>();
+        float minX = rooms.Min(r => r.MinX), maxX = rooms.Max(r => r.MaxX), minZ = rooms.Min(r => r.MinZ), maxZ = rooms.Max(r => r.MaxZ);
+        floor.transform.position = new UnityEngine.Vector3((minX + maxX) / 2f, floorY - 0.05f, (minZ + maxZ) / 2f);
+        floor.size = new UnityEngine.Vector3(maxX - minX, 0.1f, maxZ - minZ);
+        var trash = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Trash.TrashManager>.Instance;
+        trash._trashItems.Clear();
+        try
+        {
+            Build(ming.Base.Id, ming.UpgradeId, "sweatshop");
+            Nights(ming.Upgrade.ConstructionCycles);
+            Assert.True(trash._trashItems.Count >= 8);
+            Assert.All(trash._trashItems, item => Assert.Contains(rooms, r =>
+                item.transform.position.x >= r.MinX && item.transform.position.x <= r.MaxX && item.transform.position.z >= r.MinZ && item.transform.position.z <= r.MaxZ));
+        }
+        finally { UnityEngine.Object.Destroy(floor.gameObject); }
+    }
+
+    [Fact]
     public void TheCrewWorksOnTheSiteOnlyWhileTheBuildRunsInWorkingHours()
     {
         var ming = Started.Site("ming.sweatshop");
