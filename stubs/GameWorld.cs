@@ -57,6 +57,10 @@ namespace Il2CppScheduleOne
             DevUtilities.NetworkSingleton<S1API.Entities.VariableDatabase>.Instance = new GameObject("VariableDatabase").AddComponent<S1API.Entities.VariableDatabase>();
             new GameObject("DialogueCanvas").AddComponent<UI.DialogueCanvas>();
             DevUtilities.NetworkSingleton<Trash.TrashManager>.Instance = new GameObject("TrashManager").AddComponent<Trash.TrashManager>();
+            DevUtilities.Singleton<Audio.AudioManager>.Instance = new GameObject("AudioManager").AddComponent<Audio.AudioManager>();
+            // The game's impact sounds that are loaded with the scene.
+            foreach (string clip in new[] { "Generic smooth hammer impact 1", "Generic smooth hammer impact 2", "Generic smooth hammer impact 3", "Wood impact 1", "Wood impact 2" })
+                new GameObject(clip).AddComponent<AudioClip>();
             var notices = new GameObject("Notifications").AddComponent<Il2CppInterop.Runtime.NotificationsManager>();
             notices.EntryContainer = new GameObject("Entries").AddComponent<RectTransform>();
             DevUtilities.Singleton<Il2CppInterop.Runtime.NotificationsManager>.Instance = notices;

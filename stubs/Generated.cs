@@ -1296,7 +1296,8 @@ namespace UnityEngine
 {
     public partial class AudioSource : UnityEngine.MonoBehaviour
     {
-        public dynamic PlayOneShot(params object[] args) {  return default; }
+        public System.Collections.Generic.List<AudioClip> Played { get; } = new System.Collections.Generic.List<AudioClip>();
+        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) => Played.Add(clip);
         public bool playOnAwake { get; set; }
         public float spatialBlend { get; set; }
         public float volume { get; set; }

@@ -70,6 +70,18 @@ public class ContentTests
     }
 
     [Fact]
+    public void TheMorningAfterABuildingNightPlaysTheHammering()
+    {
+        var ming = Started.Site("ming.sweatshop");
+        Build(ming.Base.Id, ming.UpgradeId, "sweatshop");
+        Nights(2);
+        _started.Frames(6);
+        var source = UnityEngine.GameObject.Find("Based.MorningWork").GetComponent<UnityEngine.AudioSource>();
+        Assert.Contains(source.Played, clip => clip.name == "Wood impact 1");
+        Assert.True(source.Played.Count >= 7);
+    }
+
+    [Fact]
     public void TheCrewWorksOnTheSiteOnlyWhileTheBuildRunsInWorkingHours()
     {
         var ming = Started.Site("ming.sweatshop");
