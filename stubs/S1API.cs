@@ -278,6 +278,9 @@ namespace S1API.Saveables
 
         public static void Load(Dictionary<string, Dictionary<string, string>> data = null)
         {
+            // Quests belong to the save that was open before.
+            S1API.Quests.QuestManager.Quests.Clear();
+            Il2CppScheduleOne.Quests.Quest.Quests.Clear();
             Loaded.Clear();
             foreach (var type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return Type.EmptyTypes; } })
                 .Where(t => typeof(Saveable).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))

@@ -16,19 +16,9 @@ public class ContentTests
     private readonly Started _started;
     public ContentTests(Started started) { _started = started; _started.Fresh(); }
 
-    private void Build(string baseId, string upgradeId, string property)
-    {
-        var site = Started.Site(baseId);
-        GameWorld.Own(property);
-        Money.ChangeCashBalance(100000 - Money.GetCashBalance());
-        if (site.UpgradeOf(upgradeId).RightsPrice > 0) Assert.Equal("", Mod.Purchase(site, upgradeId, PurchaseKind.Rights));
-        if (!site.UpgradeOf(upgradeId).IsPermit) Assert.Equal("", Mod.Purchase(site, upgradeId, PurchaseKind.Construction));
-    }
+    private static void Build(string baseId, string upgradeId, string property) => Started.Order(Started.Site(baseId), upgradeId, property);
 
-    private void Nights(int count)
-    {
-        for (int night = 0; night < count; night++) { S1API.GameTime.TimeManager.Sleep(); _started.Frames(2); }
-    }
+    private void Nights(int count) => _started.Nights(count);
 
     [Fact]
     public void FinishedBuildsOfTheStorageUnitAndTheMotelApplyTheirWorldStates()
@@ -74,11 +64,13 @@ public class ContentTests
     {
         var ming = Started.Site("ming.sweatshop");
         Build(ming.Base.Id, ming.UpgradeId, "sweatshop");
-        Nights(2);
-        _started.Frames(6);
+        _started.Frames(3);
+        UnityEngine.GameObject.Find("Based.MorningWork")?.GetComponent<UnityEngine.AudioSource>().Played.Clear();
+        Nights(1);
+        _started.Frames(16);
         var source = UnityEngine.GameObject.Find("Based.MorningWork").GetComponent<UnityEngine.AudioSource>();
         Assert.Contains(source.Played, clip => clip.name == "Wood impact 1");
-        Assert.True(source.Played.Count >= 7);
+        Assert.Equal(7, source.Played.Count);
     }
 
     [Fact]
@@ -118,15 +110,8 @@ public class ContentTests
     {
         var motel = Started.Site("donna.motelroom");
         GameWorld.Own("motelroom");
-        var state = Mod.Engine.ExportState();
-        var cellar = state.Upgrades.First(u => u.UpgradeId == "donna.motel-cellar");
-        cellar.Stage = UpgradeStage.Complete;
-        cellar.CompletedCycles = motel.UpgradeOf(cellar.UpgradeId).ConstructionCycles;
-        cellar.ConstructionPaid = motel.UpgradeOf(cellar.UpgradeId).ConstructionPrice;
-        cellar.Discovered = true;
-        cellar.StoryStep = 1;
-        state.Revision++;
-        Mod.Restore(state);
+        Started.Finished(motel, "donna.motel-cellar");
+        Mod.Engine.AdvanceStory(motel.Base.Id, "donna.motel-cellar", 1);
         _started.Frames(3);
         var donna = S1API.Entities.NPC.Get("donna_martin").gameObject.GetComponent<Il2CppScheduleOne.Dialogue.DialogueController>();
         var rent = donna.Choices.Last(c => c.ChoiceText == "Pay Mr. Vance's back rent ($1,994)");

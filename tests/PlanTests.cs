@@ -78,10 +78,7 @@ public class PlanTests
     public void TheForemanOffersTipsWhileTheBuildRunsAndACashTipIsPaidToTheBuild()
     {
         var ming = Started.Site("ming.sweatshop");
-        GameWorld.Own("sweatshop");
-        Money.ChangeCashBalance(10000 - Money.GetCashBalance());
-        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Rights);
-        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Construction);
+        Started.Order(ming, ming.UpgradeId, "sweatshop", 10000);
         _started.Frames(3);
         float cash = Money.GetCashBalance();
         S1API.Entities.NPC.Get("based_ming_foreman").Dialogue.SelectChoice("based_tip_cash_0");

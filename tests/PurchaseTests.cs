@@ -69,17 +69,7 @@ public class PurchaseTests
 
         var motel = Started.Site("donna.motelroom");
         GameWorld.Own("motelroom");
-        var state = Mod.Engine.ExportState();
-        foreach (var built in state.Upgrades.Where(u => u.UpgradeId is "donna.motel-annex" or "donna.motel-backroom"))
-        {
-            var definition = motel.UpgradeOf(built.UpgradeId);
-            built.Stage = UpgradeStage.Complete;
-            built.CompletedCycles = definition.ConstructionCycles;
-            built.RightsPaid = definition.RightsPrice;
-            built.ConstructionPaid = definition.ConstructionPrice;
-        }
-        state.Revision++;
-        Mod.Restore(state);
+        Started.Finished(motel, "donna.motel-annex", "donna.motel-backroom");
         var van = new UnityEngine.GameObject("Van").AddComponent<S1API.Entities.LandVehicle>();
         van.IsPlayerOwned = true;
         van.VehicleName = "Veeper";
@@ -97,14 +87,11 @@ public class PurchaseTests
     public void SleepMovesTheBuildThroughItsPhasesAndAppliesItsWorldState()
     {
         var ming = Started.Site("ming.sweatshop");
-        GameWorld.Own("sweatshop");
-        Cash(10000);
-        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Rights);
-        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Construction);
+        Started.Order(ming, ming.UpgradeId, "sweatshop", 10000);
         S1API.GameTime.TimeManager.Sleep();
         _started.Frames(1);
         Assert.Equal("breakthrough", MapExpansions.MapExpansionsApi.GetWorldState("based_ming_upper"));
-        for (int night = 1; night < ming.Upgrade.ConstructionCycles; night++) { S1API.GameTime.TimeManager.Sleep(); _started.Frames(1); }
+        _started.Nights(ming.Upgrade.ConstructionCycles - 1);
         Assert.Equal(UpgradeStage.Complete, Stage(ming.Base.Id, ming.UpgradeId));
         Assert.Equal("complete", MapExpansions.MapExpansionsApi.GetWorldState("based_ming_upper"));
     }
@@ -113,11 +100,8 @@ public class PurchaseTests
     public void UndoOfABuildWithMissingPartsRefundsItsPrice()
     {
         var ming = Started.Site("ming.sweatshop");
-        GameWorld.Own("sweatshop");
-        Cash(10000);
-        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Rights);
-        Mod.Purchase(ming, ming.UpgradeId, PurchaseKind.Construction);
-        for (int night = 0; night < ming.Upgrade.ConstructionCycles; night++) { S1API.GameTime.TimeManager.Sleep(); _started.Frames(1); }
+        Started.Order(ming, ming.UpgradeId, "sweatshop", 10000);
+        _started.Nights(ming.Upgrade.ConstructionCycles);
         float before = Money.GetCashBalance();
         Mod.Undo(ming, ming.UpgradeId);
         Assert.Equal(UpgradeStage.RightsOwned, Stage(ming.Base.Id, ming.UpgradeId));

@@ -47,11 +47,8 @@ public class StaffTests
         var motel = Started.Site("donna.motelroom");
         var property = Property("motelroom");
         property.EmployeeCapacity = 1;
-        GameWorld.Own("motelroom");
-        Money.ChangeCashBalance(100000 - Money.GetCashBalance());
-        Mod.Purchase(motel, motel.UpgradeId, PurchaseKind.Rights);
-        Mod.Purchase(motel, motel.UpgradeId, PurchaseKind.Construction);
-        for (int night = 0; night < motel.Upgrade.ConstructionCycles; night++) { S1API.GameTime.TimeManager.Sleep(); _started.Frames(1); }
+        Started.Order(motel, motel.UpgradeId, "motelroom");
+        _started.Nights(motel.Upgrade.ConstructionCycles);
         int raised = property.EmployeeCapacity;
         Assert.True(raised > 1);
         Assert.True(property.EmployeeIdlePoints.Length >= raised);

@@ -58,6 +58,40 @@ public sealed class Started
 
     internal static Content.SiteDefinition Site(string baseId) => Mod.Sites.First(s => s.Base.Id == baseId);
 
+    /// <summary>The player owns the property, has the cash and orders the build: rights first where they cost.</summary>
+    internal static void Order(Content.SiteDefinition site, string upgradeId, string property, float cash = 100000)
+    {
+        GameWorld.Own(property);
+        S1API.Money.Money.ChangeCashBalance(cash - S1API.Money.Money.GetCashBalance());
+        if (site.UpgradeOf(upgradeId).RightsPrice > 0) Assert.Equal("", Mod.Purchase(site, upgradeId, Core.PurchaseKind.Rights));
+        if (!site.UpgradeOf(upgradeId).IsPermit) Assert.Equal("", Mod.Purchase(site, upgradeId, Core.PurchaseKind.Construction));
+    }
+
+    /// <summary>The player sleeps through that many nights.</summary>
+    public void Nights(int count)
+    {
+        for (int night = 0; night < count; night++) { S1API.GameTime.TimeManager.Sleep(); Frames(2); }
+    }
+
+    /// <summary>A save in which these builds of the site stand finished, as the host restores it.</summary>
+    internal static void Finished(Content.SiteDefinition site, params string[] upgradeIds)
+    {
+        var state = Mod.Engine.ExportState();
+        state.LastSleepCycle = Math.Max(state.LastSleepCycle, 10);
+        foreach (var built in state.Upgrades.Where(u => u.BaseId == site.Base.Id && upgradeIds.Contains(u.UpgradeId)))
+        {
+            var definition = site.UpgradeOf(built.UpgradeId);
+            built.Stage = Core.UpgradeStage.Complete;
+            built.CompletedCycles = definition.ConstructionCycles;
+            built.RightsPaid = definition.RightsPrice;
+            built.ConstructionPaid = definition.ConstructionPrice;
+            built.Discovered = true;
+            built.LastSleepCycle = 5;
+        }
+        state.Revision++;
+        Mod.Restore(state);
+    }
+
     /// <summary>Runs frames of half a second, as the game would.</summary>
     public void Frames(int count)
     {

@@ -108,19 +108,7 @@ public class SyncTests
     public void APeersDiscoveryOfTheHiddenCellarReachesTheHostsEngineAndAnEarlyStoryStepIsRefused()
     {
         var motel = Started.Site("donna.motelroom");
-        var state = Mod.Engine.ExportState();
-        state.LastSleepCycle = 10;
-        foreach (var built in state.Upgrades.Where(u => u.BaseId == motel.Base.Id && u.UpgradeId is "donna.motel-annex" or "donna.motel-backroom" or "donna.motel-dock"))
-        {
-            var definition = motel.UpgradeOf(built.UpgradeId);
-            built.Stage = UpgradeStage.Complete;
-            built.CompletedCycles = definition.ConstructionCycles;
-            built.RightsPaid = definition.RightsPrice;
-            built.ConstructionPaid = definition.ConstructionPrice;
-            built.LastSleepCycle = 5;
-        }
-        state.Revision++;
-        Mod.Restore(state);
+        Started.Finished(motel, "donna.motel-annex", "donna.motel-backroom", "donna.motel-dock");
         var peer = new UnityEngine.GameObject("Peer").AddComponent<NetworkConnection>();
         peer.ClientId = 3;
         InstanceFinder.ServerManager.Clients[3] = peer;
