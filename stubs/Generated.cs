@@ -720,7 +720,13 @@ namespace Il2CppScheduleOne.Employees
         public global::Il2CppScheduleOne.Property.Property AssignedProperty { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void AssignProperty(global::Il2CppScheduleOne.Property.Property prop) => AssignedProperty = prop;
-        public global::Il2CppScheduleOne.AvatarFramework.Avatar Avatar { get; set; } = new global::Il2CppScheduleOne.AvatarFramework.Avatar();
+        private global::Il2CppScheduleOne.AvatarFramework.Avatar _avatar;
+        /// <summary>The character model on the NPC's own object.</summary>
+        public global::Il2CppScheduleOne.AvatarFramework.Avatar Avatar
+        {
+            get => _avatar ??= gameObject.GetComponent<global::Il2CppScheduleOne.AvatarFramework.Avatar>() ?? gameObject.AddComponent<global::Il2CppScheduleOne.AvatarFramework.Avatar>();
+            set => _avatar = value;
+        }
         public float DailyWage { get; set; } = 200f;
         public global::Il2CppScheduleOne.Dialogue.DialogueHandler DialogueHandler { get; set; }
         public bool Fired { get; set; }
@@ -799,7 +805,13 @@ namespace Il2CppScheduleOne.NPCs
         public dynamic SetEquippable_Client(params object[] args) {  return default; }
         public dynamic SetVisible(params object[] args) {  return default; }
         public dynamic Unequip(params object[] args) {  return default; }
-        public global::Il2CppScheduleOne.AvatarFramework.Avatar Avatar { get; set; } = new global::Il2CppScheduleOne.AvatarFramework.Avatar();
+        private global::Il2CppScheduleOne.AvatarFramework.Avatar _avatar;
+        /// <summary>The character model on the NPC's own object.</summary>
+        public global::Il2CppScheduleOne.AvatarFramework.Avatar Avatar
+        {
+            get => _avatar ??= gameObject.GetComponent<global::Il2CppScheduleOne.AvatarFramework.Avatar>() ?? gameObject.AddComponent<global::Il2CppScheduleOne.AvatarFramework.Avatar>();
+            set => _avatar = value;
+        }
         public string ID { get; set; }
         public bool isVisible { get; set; } = true;
         public NPCMovement Movement { get; set; }
@@ -1428,7 +1440,16 @@ namespace Personnel
 {
     public partial class PersonnelNpc : global::S1API.Entities.NPC
     {
-        public dynamic Supplier { get; set; }
+        private SupplierRole _supplier;
+        /// <summary>The NPC's supplier role, from its Personnel definition.</summary>
+        public SupplierRole Supplier => _supplier ??= new SupplierRole { IsSupplier = API.TryGet(DefId, out var definition) && definition.Supplier != null };
+    }
+    public partial class SupplierRole
+    {
+        public bool IsSupplier { get; set; }
+        public bool IsUnlocked { get; private set; }
+        public bool DeliveriesEnabled => IsUnlocked;
+        public void Unlock() => IsUnlocked = true;
     }
 }
 namespace S1API.Entities
