@@ -1,6 +1,7 @@
 // Stand-in for the game's own types (Il2CppScheduleOne, Il2CppFishNet), further UnityEngine types, and the
-// outside mod libraries (S1API, MapExpansions, Personnel) as far as they are not hand-written in the other
-// files here: empty members typed loosely so that the mod's code builds; they do no work.
+// Personnel library, as far as they are not hand-written in the other files here. Members the runs reach
+// are typed and do the plain work their callers need (items, inventory, employees, properties, weather,
+// notices, trash, sounds); members nothing reaches are still typed loosely (dynamic) and do no work.
 namespace Il2CppScheduleOne.Interaction
 {
     public partial class InteractableObject : UnityEngine.MonoBehaviour

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine (the game engine): plain value types and the object model the mod calls,
-// so that its code builds and runs outside the game. No rendering, physics or scene runs here.
+// so that its code builds and runs outside the game. No rendering or scene runs here; physics is only a
+// box overlap and a ray cast against box colliders.
 using System;
 using System.Collections.Generic;
 using System.Linq;
