@@ -1256,24 +1256,6 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On }
 }
 
-namespace Personnel
-{
-    public partial class PersonnelNpc : global::S1API.Entities.NPC
-    {
-    }
-}
-namespace Il2CppScheduleOne.EntityFramework
-{
-    public partial class BuildableItem : UnityEngine.MonoBehaviour
-    {
-    }
-}
-namespace Il2CppScheduleOne.EntityFramework
-{
-    public partial class BuildableItem : UnityEngine.MonoBehaviour
-    {
-    }
-}
 namespace Il2CppScheduleOne.EntityFramework
 {
     public partial class BuildableItem : UnityEngine.MonoBehaviour
@@ -1281,9 +1263,6 @@ namespace Il2CppScheduleOne.EntityFramework
         public global::UnityEngine.BoxCollider BoundingCollider { get; set; }
         public bool IsDestroyed => destroyed;
     }
-}
-namespace Il2CppFishNet.Connection
-{
 }
 namespace UnityEngine
 {
@@ -1320,40 +1299,10 @@ namespace UnityEngine
 {
     public partial class AudioSource : UnityEngine.MonoBehaviour
     {
-    }
-}
-namespace UnityEngine
-{
-    public partial class AudioSource : UnityEngine.MonoBehaviour
-    {
-    }
-}
-namespace UnityEngine
-{
-    public partial class AudioSource : UnityEngine.MonoBehaviour
-    {
         public float maxDistance { get; set; }
         public float minDistance { get; set; }
         public float pitch { get; set; }
         public dynamic rolloffMode { get; set; }
-    }
-}
-namespace UnityEngine
-{
-    public partial class AudioClip : UnityEngine.MonoBehaviour
-    {
-    }
-}
-namespace UnityEngine
-{
-    public partial class AudioClip : UnityEngine.MonoBehaviour
-    {
-    }
-}
-namespace UnityEngine
-{
-    public partial class AudioClip : UnityEngine.MonoBehaviour
-    {
     }
 }
 namespace UnityEngine
@@ -1367,49 +1316,10 @@ namespace UnityEngine
 }
 namespace UnityEngine
 {
-    public partial class AudioClip : UnityEngine.MonoBehaviour
-    {
-    }
-}
-namespace UnityEngine
-{
-}
-namespace UnityEngine
-{
-}
-namespace UnityEngine
-{
-    public partial class Animator : UnityEngine.MonoBehaviour
-    {
-    }
-}
-namespace UnityEngine
-{
     public partial class Animator : UnityEngine.MonoBehaviour
     {
         public dynamic GetBoneTransform(params object[] args) {  return default; }
     }
-}
-namespace UnityEngine
-{
-    public partial class Animator : UnityEngine.MonoBehaviour
-    {
-    }
-}
-namespace Il2CppFishNet.Connection
-{
-}
-namespace Il2CppInterop.Runtime
-{
-}
-namespace Il2CppInterop.Runtime.InteropTypes.Arrays
-{
-}
-namespace Il2CppScheduleOne.Dialogue
-{
-}
-namespace Il2CppScheduleOne.Employees
-{
 }
 namespace Il2CppScheduleOne.EntityFramework
 {
@@ -1434,9 +1344,6 @@ namespace Il2CppScheduleOne.Quests
         public void Cancel(bool network) => State = EQuestState.Cancelled;
     }
 }
-namespace MelonLoader
-{
-}
 namespace Personnel
 {
     public partial class PersonnelNpc : global::S1API.Entities.NPC
@@ -1452,9 +1359,6 @@ namespace Personnel
         public bool DeliveriesEnabled => IsUnlocked;
         public void Unlock() => IsUnlocked = true;
     }
-}
-namespace S1API.Entities
-{
 }
 namespace UnityEngine
 {
@@ -1483,12 +1387,6 @@ namespace UnityEngine.Events
 
 }
 
-namespace UnityEngine.AI
-{
-}
-namespace UnityEngine
-{
-}
 namespace UnityEngine
 {
     public partial class Camera : Behaviour
@@ -1588,7 +1486,4 @@ namespace UnityEngine
     }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public partial class MaterialPropertyBlock
-    {
-    }
 }
