@@ -1,6 +1,7 @@
 // Stand-in for the running game at the moment a save is loaded in the Main scene: the network
 // session (this machine as host, or as a client of another host), the loaded flags, the local
-// player, the game's properties and the NPCs the mod talks to, each with its dialogue components.
+// player, the game's properties (each with its own grid and its loading docks) and the NPCs the mod
+// talks to, each with its dialogue components.
 // A host of the mod (the example or a test) calls Load as the game would have done by then.
 using System.Linq;
 using Il2CppFishNet;
@@ -24,6 +25,9 @@ namespace Il2CppScheduleOne
         {
             ("bungalow", "Bungalow"), ("sweatshop", "Sweatshop"), ("motelroom", "Motel Room"), ("storageunit", "Storage Unit"), ("barn", "Barn"),
         };
+
+        /// <summary>The properties' loading docks, numbered 1, 2, … by the decal on each bay.</summary>
+        public static readonly (string Code, int Docks)[] DockList = { ("bungalow", 1), ("storageunit", 1), ("barn", 2) };
 
         public static void Load(bool host = true)
         {
@@ -50,6 +54,15 @@ namespace Il2CppScheduleOne
                 var property = new GameObject(name).AddComponent<GameProperty>();
                 property.PropertyCode = code;
                 property.PropertyName = name;
+                property.LoadingDocks = Enumerable.Range(1, DockList.FirstOrDefault(d => d.Code == code).Docks).Select(number =>
+                {
+                    var dock = new GameObject("Loading Dock").AddComponent<Il2CppScheduleOne.Property.LoadingDock>();
+                    dock.transform.SetParent(property.transform, false);
+                    var decal = new GameObject("Decal").AddComponent<UnityEngine.Rendering.Universal.DecalProjector>();
+                    decal.transform.SetParent(dock.transform, false);
+                    decal.material = new Material { name = "Loading dock decal mat " + number };
+                    return dock;
+                }).ToArray();
                 GameProperty.Properties.Add(property);
             }
             DevUtilities.Singleton<Il2CppScheduleOne.Property.PropertyManager>.Instance = new GameObject("PropertyManager").AddComponent<Il2CppScheduleOne.Property.PropertyManager>();

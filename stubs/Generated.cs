@@ -38,7 +38,14 @@ namespace S1API.Items.Ingredient { public static partial class NamespaceMarker {
 namespace Il2CppScheduleOne.Core.Equipping.Framework { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Persistence.Datas { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Persistence.Loaders { public static partial class NamespaceMarker { } }
-namespace Il2CppScheduleOne.Tiles { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Tiles
+{
+    /// <summary>A property's tile grid, known by its GUID.</summary>
+    public partial class Grid
+    {
+        public System.Guid GUID { get; set; }
+    }
+}
 namespace S1API.Messaging { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Variables { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Vehicles { public static partial class NamespaceMarker { } }
@@ -94,11 +101,6 @@ namespace Il2CppFishNet.Connection
     {
         public dynamic Evaluate(params object[] args) {  return default; }
         public dynamic length { get; set; }
-    }
-    public partial class LayerMask : UnityEngine.MonoBehaviour
-    {
-        public static dynamic LayerToName(params object[] args) {  return default; }
-        public static dynamic NameToLayer(params object[] args) {  return default; }
     }
     public partial class PivotDoor : UnityEngine.MonoBehaviour
     {
@@ -278,10 +280,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public string DialogueText { get; set; }
         public string Guid { get; set; }
         public global::UnityEngine.Vector2 Position { get; set; }
-    }
-    public partial class Grid
-    {
-        public dynamic GUID { get; set; }
     }
     public partial class GridItemData
     {
@@ -527,10 +525,6 @@ namespace Il2CppScheduleOne.DevUtilities
         public global::UnityEngine.RectTransform Container { get; set; }
     }
     public enum ItemCategory { Ingredient }
-    public partial class LayerMask : UnityEngine.MonoBehaviour
-    {
-        public static dynamic NameToLayer(params object[] args) {  return default; }
-    }
     public partial struct LOD
     {
         public global::UnityEngine.Renderer[] renderers;
@@ -793,7 +787,7 @@ namespace Il2CppScheduleOne.NPCs
     {
         public global::UnityEngine.AI.NavMeshAgent _agent { get; set; }
         public bool IsMoving => _agent != null && _agent.hasPath;
-        public void Warp(global::UnityEngine.Vector3 position) { transform.position = position; _agent?.ResetPath(); }
+        public void Warp(global::UnityEngine.Vector3 position) { if (_agent != null) _agent.Warp(position); else transform.position = position; }
         public void Stop() => _agent?.ResetPath();
         public void FacePoint(global::UnityEngine.Vector3 point, float lerpTime = 0.5f) { }
         public void SetDestination(global::UnityEngine.Vector3 position, object callback, float maximumDistanceForSuccess, float cacheMaxDistSqr) { }
@@ -918,9 +912,14 @@ namespace Il2CppScheduleOne.Property
         public int EmployeeCapacity { get; set; }
         public global::UnityEngine.Transform[] EmployeeIdlePoints { get; set; }
         public global::Il2CppSystem.Collections.Generic.List<global::Il2CppScheduleOne.Employees.Employee> Employees { get; } = new global::Il2CppSystem.Collections.Generic.List<global::Il2CppScheduleOne.Employees.Employee>();
-        public dynamic Grids { get; set; }
-        public dynamic LoadingDocks { get; set; }
+        /// <summary>The property's own grid first, then the grids that world states add.</summary>
+        public global::Il2CppSystem.Collections.Generic.List<global::Il2CppScheduleOne.Tiles.Grid> Grids { get; } = new global::Il2CppSystem.Collections.Generic.List<global::Il2CppScheduleOne.Tiles.Grid> { new global::Il2CppScheduleOne.Tiles.Grid { GUID = global::System.Guid.NewGuid() } };
+        public LoadingDock[] LoadingDocks { get; set; } = new LoadingDock[0];
         public global::UnityEngine.Transform NPCSpawnPoint { get; set; }
+    }
+    /// <summary>A loading dock; its bay number is a projected decal below it.</summary>
+    public partial class LoadingDock : UnityEngine.MonoBehaviour
+    {
     }
     public partial class PropertyManager : UnityEngine.MonoBehaviour
     {
@@ -1119,7 +1118,7 @@ namespace UnityEngine
     }
     public enum LightShadows { Hard, None }
     public enum LightType { Point, Spot }
-    public partial class Material : UnityEngine.MonoBehaviour
+    public partial class Material : UnityEngine.Object
     {
         public Material() { }
         public Material(params object[] args) { }

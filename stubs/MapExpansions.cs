@@ -1,7 +1,10 @@
 // Stand-in for the MapExpansions mod library: a small working replacement written from the mod's calls.
 // Definitions are plain typed records; MapExpansionsApi keeps the registered expansions, checks and sets
 // their world states (a state is applied at once, there is no scene to build), raises WorldStateApplied,
-// and keeps the per-peer acknowledgement guards of world-state replication.
+// and keeps the per-peer acknowledgement guards of world-state replication. A state's property extensions
+// are laid onto the game's properties: an extension with a grid origin brings a grid of its own, after the
+// property's own grids, and each dock is a copy of its template property's dock at the dock's index;
+// clearing or changing the state takes them away again.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +16,12 @@ namespace MapExpansions
     public enum ObjectEffect { CarveWall, ClearGrass, ClearTerrain, CollisionOnly, Cut, DeletePlants, Destroy, Disable, DisableByConstraint, Hide, HideWithCollision, Paint, PaintLayer, PaintTerrainPath, Remove, ReplaceBlocks, RestoreVegetation, SetInactive }
     public enum WorldSide { Any, Both, Server, Shared, StoryOnly, Survey, Unchanged }
     public enum PropertySurfaceKind { Wall, Ceiling }
-    public enum PropertySurfaceFace { Back, Bottom, East, Front, Left, NegativeX, North, PositiveX, PositiveZ, Right, South, West }
+    /// <summary>The compass names are the axis names under other names.</summary>
+    public enum PropertySurfaceFace
+    {
+        Back, Bottom, Front, Left, Right, PositiveX, NegativeX, PositiveZ, NegativeZ,
+        East = PositiveX, West = NegativeX, North = PositiveZ, South = NegativeZ
+    }
 
     public struct GridCoordinate
     {
@@ -189,11 +197,49 @@ namespace MapExpansions
         {
             error = null;
             if (!Registered.TryGetValue(expansionId ?? "", out var definition)) { error = "unknown expansion " + expansionId; return false; }
-            if (string.IsNullOrEmpty(stateId) || stateId == "none") States.Remove(expansionId);
-            else if (definition.WorldStates.All(s => s.Id != stateId)) { error = "unknown world state " + stateId + " of " + expansionId; return false; }
-            else States[expansionId] = stateId;
+            var state = definition.WorldStates.FirstOrDefault(s => s.Id == stateId);
+            if (state == null && !string.IsNullOrEmpty(stateId) && stateId != "none") { error = "unknown world state " + stateId + " of " + expansionId; return false; }
+            if (Undo.Remove(expansionId, out var undo)) undo();
+            if (state == null) States.Remove(expansionId);
+            else { States[expansionId] = stateId; Undo[expansionId] = ApplyExtensions(expansionId, state); }
             WorldStateApplied?.Invoke(expansionId, stateId);
             return true;
+        }
+
+        private static readonly Dictionary<string, Action> Undo = new();
+
+        /// <summary>Lays the state's grids and docks onto the game's properties; returns what takes them away.</summary>
+        private static Action ApplyExtensions(string expansionId, WorldStateDefinition state)
+        {
+            var undo = new List<Action>();
+            foreach (var extension in state.PropertyExtensions)
+            {
+                var property = Il2CppScheduleOne.Property.Property.Properties.ToArray().FirstOrDefault(p => p != null && p.PropertyCode == extension.PropertyCode);
+                if (property == null) continue;
+                if (extension.GridOrigin != Vector3.zero)
+                {
+                    var guid = new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes("mapexpansions/" + expansionId + "/grid/" + extension.Id)));
+                    var grid = new Il2CppScheduleOne.Tiles.Grid { GUID = guid };
+                    property.Grids.Add(grid);
+                    undo.Add(() => property.Grids.Remove(grid));
+                }
+                foreach (var dock in extension.Docks)
+                {
+                    var template = Il2CppScheduleOne.Property.Property.Properties.ToArray().FirstOrDefault(p => p != null && p.PropertyCode == dock.TemplatePropertyCode);
+                    if (template == null || dock.TemplateDockIndex >= template.LoadingDocks.Length) continue;
+                    var copy = UnityEngine.Object.Instantiate(template.LoadingDocks[dock.TemplateDockIndex]);
+                    copy.name = dock.Id;
+                    copy.transform.SetParent(property.transform, false);
+                    copy.transform.SetPositionAndRotation(dock.At.Position, Quaternion.Euler(0f, dock.At.Yaw, 0f));
+                    var before = property.LoadingDocks;
+                    var docks = new Il2CppScheduleOne.Property.LoadingDock[Math.Max(before.Length, dock.Index + 1)];
+                    Array.Copy(before, docks, before.Length);
+                    docks[dock.Index] = copy;
+                    property.LoadingDocks = docks;
+                    undo.Add(() => { UnityEngine.Object.Destroy(copy.gameObject); property.LoadingDocks = before; });
+                }
+            }
+            return () => { for (int i = undo.Count - 1; i >= 0; i--) undo[i](); };
         }
 
         public static string GetWorldState(string expansionId) => States.TryGetValue(expansionId ?? "", out var state) ? state : null;

@@ -71,5 +71,13 @@ namespace UnityEngine.AI
         }
 
         public void ResetPath() => _path = null;
+
+        /// <summary>Moves the agent; it stands on the NavMesh again where the point is walkable.</summary>
+        public bool Warp(Vector3 newPosition)
+        {
+            transform.position = newPosition;
+            ResetPath();
+            return isOnNavMesh = NavMesh.SamplePosition(newPosition, out _, 0f, areaMask);
+        }
     }
 }

@@ -611,6 +611,14 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
+    /// <summary>The project's layers by number: Unity's built-in ones and the game's own.</summary>
+    public static class LayerMask
+    {
+        private static readonly string[] Layers = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Terrain", "Player", "NPC", "Door", "Interaction", "Vehicle" };
+        public static int NameToLayer(string layerName) => System.Array.IndexOf(Layers, layerName ?? "") is int i && i >= 0 && Layers[i] != "" ? i : -1;
+        public static string LayerToName(int layer) => layer >= 0 && layer < Layers.Length ? Layers[layer] : "";
+    }
+
     public partial class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
@@ -621,5 +629,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering.Universal
 {
-    public partial class DecalProjector : Behaviour { }
+    public partial class DecalProjector : Behaviour { public Material material { get; set; } }
 }

@@ -4,6 +4,7 @@ using Based.Core;
 using Il2CppScheduleOne;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MapExpansions;
+using MelonLoader;
 using S1API.Money;
 using Xunit;
 
@@ -19,6 +20,8 @@ public class ContentTests
     private static void Build(string baseId, string upgradeId, string property) => Started.Order(Started.Site(baseId), upgradeId, property);
 
     private void Nights(int count) => _started.Nights(count);
+
+    private static Il2CppScheduleOne.Property.Property Property(string code) => Il2CppScheduleOne.Property.Property.Properties.ToArray().First(p => p.PropertyCode == code);
 
     [Fact]
     public void FinishedBuildsOfTheStorageUnitAndTheMotelApplyTheirWorldStates()
@@ -123,6 +126,62 @@ public class ContentTests
         Assert.Equal(5000 - 1994, Money.GetCashBalance());
         Assert.Equal(2, Mod.Engine.GetUpgrade(motel.Base.Id, "donna.motel-cellar").StoryStep);
         Assert.False(rent.Enabled);
+    }
+
+    [Fact]
+    public void LookingThroughTheGlowingVentOnARainyNightDiscoversTheCellar()
+    {
+        var motel = Started.Site("donna.motelroom");
+        foreach (string id in new[] { "donna.motel-annex", "donna.motel-backroom", "donna.motel-dock" })
+        {
+            Started.Order(motel, id, "motelroom");
+            Nights(motel.UpgradeOf(id).ConstructionCycles);
+        }
+        Nights(motel.UpgradeOf("donna.motel-cellar").RevealAfterSleeps);
+        var weather = new UnityEngine.GameObject("Environment").AddComponent<Il2CppScheduleOne.DevUtilities.EnvironmentManager>();
+        weather._currentWeatherSequence = new Il2CppScheduleOne.DevUtilities.WeatherSequence { Id = "storm" };
+        weather._currentWeatherSequence.WeatherProfiles.Add(new Il2CppScheduleOne.DevUtilities.WeatherSequenceEntry { ActiveTime = 1440 });
+        weather._currentWeatherSequence.WeatherProfiles[0].Profile.RainSettings.IsActive = true;
+        Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.DevUtilities.EnvironmentManager>.Instance = weather;
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 2200;
+        try
+        {
+            _started.Frames(4);
+            var look = UnityEngine.GameObject.Find("Based_MotelSecretLight/Look").GetComponent<Il2CppScheduleOne.Interaction.InteractableObject>();
+            look.onInteractStart.Invoke();
+            Assert.True(Mod.Engine.GetUpgrade(motel.Base.Id, "donna.motel-cellar").Discovered);
+        }
+        finally
+        {
+            Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.DevUtilities.EnvironmentManager>.Instance = null;
+            Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 700;
+        }
+    }
+
+    [Fact]
+    public void TheFinishedLoftBringsTheUpperFloorsGridAsTheStorageUnitsSecond()
+    {
+        var storage = Started.Site("ray.storageunit");
+        Build(storage.Base.Id, "ray.storageunit-permit", "storageunit");
+        Build(storage.Base.Id, "ray.storageunit-loft", "storageunit");
+        Nights(3);
+        var grids = Property("storageunit").Grids;
+        Assert.Equal(2, grids.Count);
+        Assert.Equal(Grid("storage-east-floor"), grids[1].GUID);
+        Assert.Contains(MelonLogger.Log, l => l.Contains("state 'a-complete': the upper floor's grid is grid 1"));
+    }
+
+    [Fact]
+    public void TheFinishedCarportsSecondBayReadsTwo()
+    {
+        var bungalow = Started.Site("ray.bungalow");
+        Build(bungalow.Base.Id, "ray.bungalow-permit", "bungalow");
+        Build(bungalow.Base.Id, "ray.bungalow-carport", "bungalow");
+        Nights(2);
+        var docks = Property("bungalow").LoadingDocks;
+        Assert.Equal(2, docks.Length);
+        Assert.Equal("Loading dock decal mat 2", docks[1].GetComponentInChildren<UnityEngine.Rendering.Universal.DecalProjector>().material.name);
+        Assert.Contains(MelonLogger.Log, l => l.Contains("the second bay's marking reads \"2\""));
     }
 
     private static Guid Grid(string extensionId) =>

@@ -105,7 +105,8 @@ public class StaffTests
         var worker = Hire("sweatshop", new Vector3(3f, 0f, 3f));
         worker.Movement._agent.isOnNavMesh = false;
         _started.Frames(20);
-        Assert.Contains(MelonLogger.Log, l => l.Contains("Staff check: moved Bob"));
+        Assert.Contains(MelonLogger.Log, l => l.Contains("Staff check: moved Bob") && l.Contains("on the NavMesh now: True"));
+        Assert.True(worker.Movement._agent.isOnNavMesh);
     }
 
     [Fact]
