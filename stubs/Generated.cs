@@ -1,7 +1,8 @@
 // Stand-in for the game's own types (Il2CppScheduleOne, Il2CppFishNet), further UnityEngine types, and the
 // Personnel library, as far as they are not hand-written in the other files here. Members the runs reach
 // are typed and do the plain work their callers need (items, inventory, employees, properties, weather,
-// notices, trash, sounds); members nothing reaches are still typed loosely (dynamic) and do no work.
+// notices, trash, sounds); members nothing reaches are typed as their callers use them and keep what
+// is set on them.
 namespace Il2CppScheduleOne.Interaction
 {
     public partial class InteractableObject : UnityEngine.MonoBehaviour
@@ -20,7 +21,22 @@ namespace Il2CppScheduleOne.Interaction
         public global::UnityEngine.Events.UnityEvent onInteractStart { get; set; } = new global::UnityEngine.Events.UnityEvent();
     }
 }
-namespace Il2CppScheduleOne.Doors { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Doors
+{
+    public partial class PivotDoor : UnityEngine.MonoBehaviour
+    {
+        public UnityEngine.Transform DoorTransform { get; set; }
+        public float OpenOutwardsAngle { get; set; }
+    }
+    public partial class SlidingDoor : UnityEngine.MonoBehaviour
+    {
+        public UnityEngine.Transform ClosedPosition { get; set; }
+        public UnityEngine.Transform DoorTransform { get; set; }
+        public UnityEngine.Transform OpenPosition { get; set; }
+        public UnityEngine.AnimationCurve SlideCurve { get; set; }
+        public float SlideDuration { get; set; } = 1f;
+    }
+}
 namespace Il2CppScheduleOne.EntityFramework { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Weather { public static partial class NamespaceMarker { } }
 namespace UnityEngine.AI { public static partial class NamespaceMarker { } }
@@ -50,17 +66,38 @@ namespace S1API.Messaging { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Variables { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Vehicles { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Core.Items.Framework { public static partial class NamespaceMarker { } }
-namespace Il2CppScheduleOne.Delivery { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.Delivery
+{
+    public partial class DeliveryInstance : global::Il2CppSystem.Object
+    {
+        public global::Il2CppInterop.Runtime.EDeliveryStatus Status { get; set; }
+        public string DestinationCode { get; set; }
+    }
+}
 namespace Il2CppScheduleOne.Law { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Levelling { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.Money { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.NPCs.Behaviour { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.ObjectScripts { public static partial class NamespaceMarker { } }
-namespace UnityEngine.Audio { public static partial class NamespaceMarker { } }
+namespace UnityEngine.Audio
+{
+    public partial class AudioMixerGroup : UnityEngine.Object
+    {
+    }
+}
 namespace S1API.AssetBundles { public static partial class NamespaceMarker { } }
 namespace Il2CppFishNet.Broadcast { public static partial class NamespaceMarker { } }
 namespace Il2CppFishNet.Managing { public static partial class NamespaceMarker { } }
-namespace Il2CppScheduleOne.NPCs.Schedules { public static partial class NamespaceMarker { } }
+namespace Il2CppScheduleOne.NPCs.Schedules
+{
+    /// <summary>One entry of an NPC's day schedule.</summary>
+    public partial class NPCAction : UnityEngine.MonoBehaviour
+    {
+        public bool Interrupted { get; private set; }
+        public string GetName() => name;
+        public void Interrupt() => Interrupted = true;
+    }
+}
 namespace Il2CppScheduleOne.AvatarFramework.Equipping { public static partial class NamespaceMarker { } }
 namespace Il2CppScheduleOne.NPCs.Other { public static partial class NamespaceMarker { } }
 namespace Il2CppTMPro { public static partial class NamespaceMarker { } }
@@ -97,24 +134,6 @@ namespace Il2CppFishNet
 }
 namespace Il2CppFishNet.Connection
 {
-    public partial class AnimationCurve : UnityEngine.MonoBehaviour
-    {
-        public dynamic Evaluate(params object[] args) {  return default; }
-        public dynamic length { get; set; }
-    }
-    public partial class PivotDoor : UnityEngine.MonoBehaviour
-    {
-        public dynamic DoorTransform { get; set; }
-        public dynamic OpenOutwardsAngle { get; set; }
-    }
-    public partial class SlidingDoor : UnityEngine.MonoBehaviour
-    {
-        public dynamic ClosedPosition { get; set; }
-        public dynamic DoorTransform { get; set; }
-        public dynamic OpenPosition { get; set; }
-        public dynamic SlideCurve { get; set; }
-        public dynamic SlideDuration { get; set; }
-    }
 }
 namespace Il2CppFishNet.Object
 {
@@ -127,7 +146,8 @@ namespace Il2CppInterop.Runtime
 {
     public partial class AvatarAnimation
     {
-        public dynamic SetCrouched(params object[] args) {  return default; }
+        public bool Crouched { get; private set; }
+        public void SetCrouched(bool crouched) => Crouched = crouched;
     }
     public partial class BrickPress
     {
@@ -153,11 +173,12 @@ namespace Il2CppInterop.Runtime
     }
     public partial class Dealer
     {
-        public static dynamic AllPlayerDealers { get; set; }
+        public static global::Il2CppSystem.Collections.Generic.List<Dealer> AllPlayerDealers { get; } = new global::Il2CppSystem.Collections.Generic.List<Dealer>();
+        public bool IsRecruited { get; set; }
     }
     public partial class DeliveryManager
     {
-        public System.Collections.Generic.List<dynamic> Deliveries { get; } = new System.Collections.Generic.List<dynamic>();
+        public System.Collections.Generic.List<global::Il2CppScheduleOne.Delivery.DeliveryInstance> Deliveries { get; } = new System.Collections.Generic.List<global::Il2CppScheduleOne.Delivery.DeliveryInstance>();
     }
     public partial class DryingRack
     {
@@ -240,6 +261,8 @@ namespace Il2CppInterop.Runtime
     public partial class StorageEntity : UnityEngine.MonoBehaviour
     {
         public global::Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots { get; } = new global::Il2CppSystem.Collections.Generic.List<ItemSlot>();
+        public string StorageEntityName { get; set; }
+        public string StorageEntitySubtitle { get; set; }
     }
     public partial class ItemSlot : global::Il2CppSystem.Object
     {
@@ -256,7 +279,19 @@ namespace Il2CppInterop.Runtime
     }
     public partial class Scene
     {
-        public static dynamic ClosestStaff(params object[] args) {  return default; }
+        /// <summary>The nearest other employee at the property within the range, or null.</summary>
+        public static global::Il2CppScheduleOne.Employees.Employee ClosestStaff(global::Il2CppScheduleOne.Employees.Employee speaker, string propertyCode, float range)
+        {
+            global::Il2CppScheduleOne.Employees.Employee closest = null;
+            float best = range;
+            foreach (var employee in global::Il2CppScheduleOne.DevUtilities.NetworkSingleton<global::Il2CppScheduleOne.Employees.EmployeeManager>.Instance?.AllEmployees.ToArray() ?? new global::Il2CppScheduleOne.Employees.Employee[0])
+            {
+                if (employee == null || employee == speaker || employee.Fired || employee.AssignedProperty?.PropertyCode != propertyCode) continue;
+                float distance = global::UnityEngine.Vector3.Distance(employee.transform.position, speaker.transform.position);
+                if (distance < best) { best = distance; closest = employee; }
+            }
+            return closest;
+        }
     }
     public partial class TextMeshProUGUI : UnityEngine.MonoBehaviour
     {
@@ -358,7 +393,7 @@ namespace Il2CppScheduleOne.Audio
     public partial class AudioManager : UnityEngine.MonoBehaviour
     {
         public float GetVolume(global::Il2CppScheduleOne.Core.Audio.EAudioType type, bool scaled = true) => 1f;
-        public dynamic MainGameMixer { get; set; }
+        public global::UnityEngine.Audio.AudioMixerGroup MainGameMixer { get; set; } = new global::UnityEngine.Audio.AudioMixerGroup { name = "Main" };
     }
     public partial class RandomIntervalEvent : UnityEngine.MonoBehaviour
     {
@@ -374,7 +409,7 @@ namespace Il2CppScheduleOne.AvatarFramework
 {
     public partial class Avatar : UnityEngine.MonoBehaviour
     {
-        public dynamic Animation { get; set; }
+        public global::Il2CppInterop.Runtime.AvatarAnimation Animation { get; set; } = new global::Il2CppInterop.Runtime.AvatarAnimation();
         public AvatarLookController LookController { get; set; } = new AvatarLookController();
         public global::Il2CppScheduleOne.AvatarFramework.Emotions.AvatarEmotionManager EmotionManager { get; set; } = new global::Il2CppScheduleOne.AvatarFramework.Emotions.AvatarEmotionManager();
         public AvatarEquippable CurrentEquippable { get; set; }
@@ -422,7 +457,7 @@ namespace Il2CppScheduleOne.AvatarFramework
     }
     public partial class SmokeCigarette : UnityEngine.MonoBehaviour
     {
-        public dynamic _cigarette { get; set; }
+        public global::Il2CppFishNet.EquippableData _cigarette { get; set; }
     }
 }
 namespace Il2CppScheduleOne.AvatarFramework.Emotions
@@ -518,7 +553,6 @@ namespace Il2CppScheduleOne.DevUtilities
     public partial class Equippable : UnityEngine.MonoBehaviour
     {
     }
-    public enum HumanBodyBones { Head }
     public partial class InteractionCanvas : UnityEngine.MonoBehaviour
     {
         public global::Il2CppInterop.Runtime.TextMeshProUGUI MessageText { get; set; }
@@ -576,8 +610,8 @@ namespace Il2CppScheduleOne.DevUtilities
     }
     public partial class PourableModule : UnityEngine.MonoBehaviour
     {
-        public dynamic LiquidColor { get; set; }
-        public dynamic PourParticlesColor { get; set; }
+        public global::UnityEngine.Color LiquidColor { get; set; }
+        public global::UnityEngine.Color PourParticlesColor { get; set; }
     }
     public partial class Singleton<T> : UnityEngine.MonoBehaviour where T : class
     {
@@ -664,19 +698,21 @@ namespace Il2CppScheduleOne.Economy
 {
     public partial class DeadDrop : UnityEngine.MonoBehaviour
     {
-        public dynamic DeadDropName { get; set; }
-        public static dynamic DeadDrops { get; set; }
-        public dynamic Storage { get; set; }
+        public string DeadDropName { get; set; }
+        public static global::Il2CppSystem.Collections.Generic.List<DeadDrop> DeadDrops { get; } = new global::Il2CppSystem.Collections.Generic.List<DeadDrop>();
+        public global::Il2CppInterop.Runtime.StorageEntity Storage { get; set; }
     }
     public partial class StorageEntityInteractable : UnityEngine.MonoBehaviour
     {
     }
     public partial class StorageMenu : UnityEngine.MonoBehaviour
     {
-        public dynamic Close() {  return default; }
-        public static dynamic Instance { get; set; }
-        public static dynamic InstanceExists { get; set; }
-        public dynamic IsOpen { get; set; }
+        public void Close() => IsOpen = false;
+        public static StorageMenu Instance { get; set; }
+        public static bool InstanceExists => Instance != null;
+        public bool IsOpen { get; set; }
+        public global::Il2CppInterop.Runtime.TextMeshProUGUI TitleLabel { get; set; }
+        public global::Il2CppInterop.Runtime.TextMeshProUGUI SubtitleLabel { get; set; }
     }
     public partial class Supplier : UnityEngine.MonoBehaviour
     {
@@ -684,8 +720,8 @@ namespace Il2CppScheduleOne.Economy
     }
     public partial class SupplierStash : UnityEngine.MonoBehaviour
     {
-        public dynamic IntObj { get; set; }
-        public dynamic Storage { get; set; }
+        public global::Il2CppScheduleOne.Interaction.InteractableObject IntObj { get; set; }
+        public global::Il2CppInterop.Runtime.StorageEntity Storage { get; set; }
     }
 }
 namespace Il2CppScheduleOne.Employees
@@ -766,9 +802,9 @@ namespace Il2CppScheduleOne.Map
 {
     public partial class Ladder : UnityEngine.MonoBehaviour
     {
-        public dynamic LadderSize { get; set; }
-        public dynamic LinkedManholeCover { get; set; }
-        public dynamic OffMeshLink { get; set; }
+        public global::UnityEngine.Vector3 LadderSize { get; set; }
+        public ManholeCover LinkedManholeCover { get; set; }
+        public OffMeshLink OffMeshLink { get; set; }
     }
     public enum EMapRegion { Northtown, Westville, Downtown, Docks, Suburbia, Uptown }
     public partial class Map : UnityEngine.MonoBehaviour
@@ -777,6 +813,9 @@ namespace Il2CppScheduleOne.Map
         public EMapRegion GetRegionFromPosition(global::UnityEngine.Vector3 position) => (EMapRegion)global::System.Math.Clamp((int)((position.x + 180f) / 60f), 0, 5);
     }
     public partial class OffMeshLink : UnityEngine.MonoBehaviour
+    {
+    }
+    public partial class ManholeCover : UnityEngine.MonoBehaviour
     {
     }
 }
@@ -794,12 +833,14 @@ namespace Il2CppScheduleOne.NPCs
     }
     public partial class NPC : UnityEngine.MonoBehaviour
     {
-        public dynamic Equip_Networked(params object[] args) {  return default; }
-        public dynamic SetAnimationBool_Networked(params object[] args) {  return default; }
-        public dynamic SetAnimationTrigger_Networked(params object[] args) {  return default; }
-        public dynamic SetEquippable_Client(params object[] args) {  return default; }
-        public dynamic SetVisible(params object[] args) {  return default; }
-        public dynamic Unequip(params object[] args) {  return default; }
+        public global::Il2CppFishNet.IEquippedItemHandler Equip_Networked(global::Il2CppFishNet.EquippableData data) => data == null ? null : new global::Il2CppFishNet.IEquippedItemHandler();
+        /// <summary>Sets the bool on the NPC's animator.</summary>
+        public void SetAnimationBool_Networked(global::Il2CppFishNet.Connection.NetworkConnection conn, string id, bool value) => GetComponentInChildren<global::UnityEngine.Animator>()?.SetBool(id, value);
+        public void SetAnimationTrigger_Networked(global::Il2CppFishNet.Connection.NetworkConnection conn, string id) { }
+        public string EquippablePath { get; private set; }
+        public void SetEquippable_Client(global::Il2CppFishNet.Connection.NetworkConnection conn, string assetPath) => EquippablePath = assetPath;
+        public void SetVisible(bool visible, bool network) => isVisible = visible;
+        public void Unequip(global::Il2CppFishNet.IEquippedItemHandler handler) { }
         private global::Il2CppScheduleOne.AvatarFramework.Avatar _avatar;
         /// <summary>The character model on the NPC's own object.</summary>
         public global::Il2CppScheduleOne.AvatarFramework.Avatar Avatar
@@ -813,9 +854,9 @@ namespace Il2CppScheduleOne.NPCs
     }
     public partial class NPCScheduleManager : UnityEngine.MonoBehaviour
     {
-        public dynamic DisableSchedule() {  return default; }
-        public dynamic ActiveAction { get; set; }
-        public dynamic ScheduleEnabled { get; set; }
+        public void DisableSchedule() => ScheduleEnabled = false;
+        public global::Il2CppScheduleOne.NPCs.Schedules.NPCAction ActiveAction { get; set; }
+        public bool ScheduleEnabled { get; set; } = true;
     }
 }
 namespace Il2CppScheduleOne.Persistence
@@ -837,11 +878,11 @@ namespace Il2CppScheduleOne.PlayerScripts
         public string PlayerName { get; set; }
         public static Player Local { get; set; }
         public global::Il2CppFishNet.Connection.NetworkConnection Connection { get; set; }
-        public dynamic _inventory { get; set; }
+        public HotbarSlot[] _inventory { get; set; }
         public PlayerCrimeData CrimeData { get; set; } = new PlayerCrimeData();
-        public dynamic EquippedItemSlotIndex { get; set; }
-        public dynamic IsInVehicle { get; set; }
-        public dynamic MimicCamera { get; set; }
+        public int EquippedItemSlotIndex { get; set; } = -1;
+        public bool IsInVehicle { get; set; }
+        public global::UnityEngine.Transform MimicCamera { get; set; }
         public string PlayerCode { get; set; }
         public static global::Il2CppSystem.Collections.Generic.List<Player> PlayerList { get; } = new global::Il2CppSystem.Collections.Generic.List<Player>();
     }
@@ -893,8 +934,8 @@ namespace Il2CppScheduleOne.Product
     }
     public partial class ProductManager : UnityEngine.MonoBehaviour
     {
-        public System.Collections.Generic.List<dynamic> ValidMixIngredients { get; } = new System.Collections.Generic.List<dynamic>();
-        public static dynamic DiscoveredProducts { get; set; }
+        public System.Collections.Generic.List<global::Il2CppInterop.Runtime.ItemDefinition> ValidMixIngredients { get; } = new System.Collections.Generic.List<global::Il2CppInterop.Runtime.ItemDefinition>();
+        public static global::Il2CppSystem.Collections.Generic.List<ProductDefinition> DiscoveredProducts { get; } = new global::Il2CppSystem.Collections.Generic.List<ProductDefinition>();
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void Start() { }
     }
@@ -967,13 +1008,6 @@ namespace Il2CppScheduleOne.UI.Phone
         public static JournalApp Instance => global::Il2CppScheduleOne.DevUtilities.PlayerSingleton<JournalApp>.Instance;
     }
 }
-namespace MelonLoader
-{
-    public partial class AudioRolloffMode
-    {
-        public static dynamic Logarithmic { get; set; }
-    }
-}
 namespace Personnel
 {
     /// <summary>The Personnel library's registry of NPC definitions, which S1API's custom NPCs take by id.</summary>
@@ -991,9 +1025,8 @@ namespace Personnel
     }
     public partial class BoneDistortion : UnityEngine.MonoBehaviour
     {
-        public dynamic Scale { get; set; }
+        public global::UnityEngine.Vector3 Scale { get; set; } = global::UnityEngine.Vector3.one;
     }
-    public enum HumanBodyBones { Head }
     public partial class NpcLayer : UnityEngine.MonoBehaviour
     {
         public string Path { get; set; }
@@ -1096,46 +1129,88 @@ namespace UnityEngine
 {
     public partial class BoxCollider
     {
-        public dynamic bounds { get; set; }
+        /// <summary>The box in world space (unrotated), as the physics queries here see it.</summary>
+        public Bounds bounds => new Bounds(transform.position + center, Vector3.Scale(size, transform.lossyScale));
+    }
+    public enum HumanBodyBones { Hips, Spine, Chest, Neck, Head }
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public partial class AnimationCurve
+    {
+        private readonly System.Collections.Generic.List<Keyframe> _keys = new System.Collections.Generic.List<Keyframe>();
+        public AnimationCurve(params Keyframe[] keys) { _keys.AddRange(keys); _keys.Sort((a, b) => a.time.CompareTo(b.time)); }
+        public int length => _keys.Count;
+        /// <summary>The value at the time, straight between the keys around it.</summary>
+        public float Evaluate(float time)
+        {
+            if (_keys.Count == 0) return 0f;
+            if (time <= _keys[0].time) return _keys[0].value;
+            for (int i = 1; i < _keys.Count; i++)
+                if (time <= _keys[i].time) return Mathf.Lerp(_keys[i - 1].value, _keys[i].value, (time - _keys[i - 1].time) / (_keys[i].time - _keys[i - 1].time));
+            return _keys[_keys.Count - 1].value;
+        }
+    }
+    public partial struct Keyframe
+    {
+        public float time, value;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
     public partial struct Color
     {
         public float maxColorComponent => System.Math.Max(r, System.Math.Max(g, b));
     }
-    public partial class ImageConversion : UnityEngine.MonoBehaviour
+    public static partial class ImageConversion
     {
-        public static dynamic LoadImage(params object[] args) {  return default; }
+        /// <summary>Takes a PNG: the texture gets the image's size from its header; other data is refused.</summary>
+        public static bool LoadImage(Texture2D texture, byte[] data, bool markNonReadable)
+        {
+            byte[] png = { 137, 80, 78, 71, 13, 10, 26, 10 };
+            if (texture == null || data == null || data.Length < 24 || !System.Linq.Enumerable.SequenceEqual(System.Linq.Enumerable.Take(data, 8), png)) return false;
+            texture.width = data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19];
+            texture.height = data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23];
+            return true;
+        }
     }
     public partial class Light : UnityEngine.MonoBehaviour
     {
-        public dynamic color { get; set; }
+        public Color color { get; set; } = Color.white;
         public float innerSpotAngle { get; set; }
-        public float intensity { get; set; }
-        public float range { get; set; }
-        public dynamic shadows { get; set; }
-        public float spotAngle { get; set; }
-        public dynamic type { get; set; }
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public LightShadows shadows { get; set; }
+        public float spotAngle { get; set; } = 30f;
+        public LightType type { get; set; }
     }
     public enum LightShadows { Hard, None }
     public enum LightType { Point, Spot }
+    /// <summary>A shader and the property values set on it; a property counts as there once it is set.</summary>
     public partial class Material : UnityEngine.Object
     {
+        private readonly System.Collections.Generic.Dictionary<string, object> _values = new System.Collections.Generic.Dictionary<string, object>();
+        public System.Collections.Generic.HashSet<string> Keywords { get; } = new System.Collections.Generic.HashSet<string>();
         public Material() { }
-        public Material(params object[] args) { }
-        public dynamic EnableKeyword(params object[] args) {  return default; }
-        public dynamic GetColor(params object[] args) {  return default; }
-        public dynamic GetFloat(params object[] args) {  return default; }
-        public dynamic GetTexture(params object[] args) {  return default; }
-        public dynamic HasProperty(params object[] args) {  return default; }
-        public dynamic SetColor(params object[] args) {  return default; }
-        public dynamic SetFloat(params object[] args) {  return default; }
-        public dynamic SetTexture(params object[] args) {  return default; }
-        public dynamic SetTextureOffset(params object[] args) {  return default; }
-        public dynamic SetTextureScale(params object[] args) {  return default; }
-        public dynamic globalIlluminationFlags { get; set; }
-        public global::UnityEngine.Texture2D mainTexture { get; set; }
+        public Material(Shader shader) { this.shader = shader; }
+        public Material(Material source)
+        {
+            shader = source.shader; name = source.name; renderQueue = source.renderQueue; globalIlluminationFlags = source.globalIlluminationFlags;
+            foreach (var value in source._values) _values[value.Key] = value.Value;
+            Keywords.UnionWith(source.Keywords);
+        }
+        private T Get<T>(string name) => _values.TryGetValue(name, out var value) && value is T typed ? typed : default;
+        public void EnableKeyword(string keyword) => Keywords.Add(keyword);
+        public bool HasProperty(string name) => _values.ContainsKey(name);
+        public Color GetColor(string name) => Get<Color>(name);
+        public void SetColor(string name, Color value) => _values[name] = value;
+        public float GetFloat(string name) => Get<float>(name);
+        public void SetFloat(string name, float value) => _values[name] = value;
+        public Texture GetTexture(string name) => Get<Texture>(name);
+        public void SetTexture(string name, Texture value) => _values[name] = value;
+        public Vector2 GetTextureOffset(string name) => Get<Vector2>(name + "_ST.offset");
+        public void SetTextureOffset(string name, Vector2 value) => _values[name + "_ST.offset"] = value;
+        public void SetTextureScale(string name, Vector2 value) => _values[name + "_ST.scale"] = value;
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
+        public global::UnityEngine.Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public int renderQueue { get; set; }
-        public dynamic shader { get; set; }
+        public Shader shader { get; set; }
     }
 
     public partial struct Matrix4x4
@@ -1145,15 +1220,10 @@ namespace UnityEngine
     }
     public partial class MeshFilter
     {
-        public dynamic sharedMesh { get; set; }
+        public Mesh sharedMesh { get; set; }
     }
     public partial class MeshRenderer
     {
-    }
-    public partial class Object
-    {
-        public static dynamic Destroy(params object[] args) {  return default; }
-        public static dynamic DontDestroyOnLoad(params object[] args) {  return default; }
     }
     public partial struct Quaternion
     {
@@ -1166,14 +1236,30 @@ namespace UnityEngine
     }
     public partial class Renderer
     {
-        public dynamic GetPropertyBlock(params object[] args) {  return default; }
-        public dynamic SetPropertyBlock(params object[] args) {  return default; }
-        public dynamic bounds { get; set; }
-        public dynamic lightProbeUsage { get; set; }
-        public dynamic probeAnchor { get; set; }
-        public dynamic shadowCastingMode { get; set; }
-        public dynamic sharedMaterial { get; set; }
-        public dynamic sharedMaterials { get; set; }
+        private readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(_block);
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => _block.CopyFrom(properties);
+        /// <summary>The mesh this renderer draws.</summary>
+        protected virtual Mesh DrawnMesh => GetComponent<MeshFilter>()?.sharedMesh;
+        /// <summary>The drawn mesh's box in world space; an empty box at the object without a mesh.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                var mesh = DrawnMesh;
+                if (mesh == null) return new Bounds(transform.position, Vector3.zero);
+                var local = mesh.bounds;
+                var world = new Bounds(transform.TransformPoint(local.min), Vector3.zero);
+                for (int corner = 1; corner < 8; corner++)
+                    world.Encapsulate(transform.TransformPoint(new Vector3((corner & 1) == 0 ? local.min.x : local.max.x, (corner & 2) == 0 ? local.min.y : local.max.y, (corner & 4) == 0 ? local.min.z : local.max.z)));
+                return world;
+            }
+        }
+        public global::UnityEngine.Rendering.LightProbeUsage lightProbeUsage { get; set; }
+        public Transform probeAnchor { get; set; }
+        public global::UnityEngine.Rendering.ShadowCastingMode shadowCastingMode { get; set; } = global::UnityEngine.Rendering.ShadowCastingMode.On;
+        public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Material> sharedMaterials { get; set; } = new Material[0];
     }
     /// <summary>The render pipeline's shaders that the game ships.</summary>
     public partial class Shader : UnityEngine.Object
@@ -1192,33 +1278,38 @@ namespace UnityEngine
         public void BakeMesh(Mesh mesh, bool useScale) { }
         public global::UnityEngine.Transform[] bones { get; set; }
         public global::UnityEngine.Transform rootBone { get; set; }
-        public dynamic sharedMesh { get; set; }
+        public Mesh sharedMesh { get; set; }
+        protected override Mesh DrawnMesh => sharedMesh;
         public bool updateWhenOffscreen { get; set; }
     }
-    public partial class Sprite : UnityEngine.MonoBehaviour
+    public partial class Sprite : UnityEngine.Object
     {
         public Texture2D texture { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite { texture = texture };
     }
-    public partial class Texture : UnityEngine.MonoBehaviour
+    public partial class Texture : UnityEngine.Object
     {
+        public int anisoLevel { get; set; } = 1;
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public int height { get; set; }
+        public int width { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
     }
-    public partial class Texture2D : UnityEngine.MonoBehaviour
+    public partial class Texture2D : Texture
     {
-        public Texture2D() { }
-        public Texture2D(object a0, object a1, object a2, object mipChain) { }
-        public Texture2D(params object[] args) { }
-        public int anisoLevel { get; set; }
-        public dynamic filterMode { get; set; }
-        public dynamic height { get; set; }
-        public dynamic width { get; set; }
-        public dynamic wrapMode { get; set; }
+        public TextureFormat format { get; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; format = textureFormat; }
     }
     public enum TextureFormat { RGBA32 }
-    public enum TextureWrapMode { Clamp }
+    public enum TextureWrapMode { Repeat, Clamp }
     public partial class Transform
     {
-        public dynamic RotateAround(params object[] args) {  return default; }
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            var turn = Quaternion.AngleAxis(angle, axis);
+            position = point + turn * (position - point);
+            rotation = turn * rotation;
+        }
     }
     public partial struct Vector2
     {
@@ -1253,6 +1344,11 @@ namespace UnityEngine.Rendering
 {
     public enum LightProbeUsage { BlendProbes, CustomProvided, Off }
     public enum ShadowCastingMode { Off, On }
+    public partial struct SubMeshDescriptor
+    {
+        public Bounds bounds { get; set; }
+        public int indexCount { get; set; }
+    }
 }
 
 namespace Il2CppScheduleOne.EntityFramework
@@ -1265,22 +1361,29 @@ namespace Il2CppScheduleOne.EntityFramework
 }
 namespace UnityEngine
 {
-    public partial class Mesh : UnityEngine.MonoBehaviour
+    public partial class Mesh : UnityEngine.Object
     {
-        public dynamic RecalculateBounds() {  return default; }
-        public dynamic bounds { get; set; }
-        public dynamic normals { get; set; }
-        public int[] triangles { get; set; }
-        public dynamic uv { get; set; }
-        public dynamic vertexCount { get; set; }
-        public dynamic vertices { get; set; }
+        public void RecalculateBounds()
+        {
+            bounds = vertices.Length == 0 ? default : new Bounds(vertices[0], Vector3.zero);
+            foreach (var vertex in vertices) bounds = Encapsulated(bounds, vertex);
+        }
+        private static Bounds Encapsulated(Bounds bounds, Vector3 point) { bounds.Encapsulate(point); return bounds; }
+        public Bounds bounds { get; set; }
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public int[] triangles { get; set; } = new int[0];
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        public int vertexCount => vertices.Length;
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public int subMeshCount => 1;
+        public global::UnityEngine.Rendering.SubMeshDescriptor GetSubMesh(int index) => new global::UnityEngine.Rendering.SubMeshDescriptor { bounds = bounds, indexCount = triangles.Length };
     }
 }
 namespace UnityEngine
 {
-    public partial class Mesh : UnityEngine.MonoBehaviour
+    public partial class Mesh : UnityEngine.Object
     {
-        public dynamic bindposes { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Matrix4x4> bindposes { get; set; } = new Matrix4x4[0];
     }
 }
 namespace UnityEngine
@@ -1301,23 +1404,24 @@ namespace UnityEngine
         public float maxDistance { get; set; }
         public float minDistance { get; set; }
         public float pitch { get; set; }
-        public dynamic rolloffMode { get; set; }
+        public AudioRolloffMode rolloffMode { get; set; }
     }
 }
 namespace UnityEngine
 {
     public partial class AudioClip : UnityEngine.MonoBehaviour
     {
-        public dynamic channels { get; set; }
-        public dynamic frequency { get; set; }
-        public dynamic length { get; set; }
+        public int channels { get; set; } = 2;
+        public int frequency { get; set; } = 44100;
+        public float length { get; set; }
     }
 }
 namespace UnityEngine
 {
     public partial class Animator : UnityEngine.MonoBehaviour
     {
-        public dynamic GetBoneTransform(params object[] args) {  return default; }
+        /// <summary>The bone of the humanoid rig: the child named after it, anywhere below the animator.</summary>
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => System.Linq.Enumerable.FirstOrDefault(transform.Walk(), t => t.name == humanBoneId.ToString());
     }
 }
 namespace Il2CppScheduleOne.EntityFramework
@@ -1361,24 +1465,42 @@ namespace Personnel
 }
 namespace UnityEngine
 {
+    /// <summary>The animator's parameters and, per layer, the clips it plays and the state's time.</summary>
     public partial class Animator : UnityEngine.MonoBehaviour
     {
-        public dynamic GetBool(params object[] args) {  return default; }
-        public dynamic GetCurrentAnimatorClipInfo(params object[] args) {  return default; }
-        public dynamic GetCurrentAnimatorStateInfo(params object[] args) {  return default; }
-        public static dynamic StringToHash(params object[] args) {  return default; }
-        public dynamic layerCount { get; set; }
+        private readonly System.Collections.Generic.Dictionary<int, bool> _bools = new System.Collections.Generic.Dictionary<int, bool>();
+        public System.Collections.Generic.List<AnimatorClipInfo[]> LayerClips { get; } = new System.Collections.Generic.List<AnimatorClipInfo[]>();
+        public System.Collections.Generic.List<AnimatorStateInfo> LayerStates { get; } = new System.Collections.Generic.List<AnimatorStateInfo>();
+        public static int StringToHash(string name) => name.GetHashCode();
+        public bool GetBool(int id) => _bools.TryGetValue(id, out bool value) && value;
+        public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
+        public int layerCount => LayerClips.Count;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<AnimatorClipInfo> GetCurrentAnimatorClipInfo(int layerIndex) => LayerClips[layerIndex];
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => layerIndex < LayerStates.Count ? LayerStates[layerIndex] : default;
+    }
+    public partial struct AnimatorClipInfo
+    {
+        public AnimationClip clip { get; set; }
+        public float weight { get; set; }
+    }
+    public partial struct AnimatorStateInfo
+    {
+        public float normalizedTime { get; set; }
+    }
+    public partial class AnimationClip : UnityEngine.Object
+    {
     }
     public partial class AudioSource : UnityEngine.MonoBehaviour
     {
-        public dynamic Stop() {  return default; }
+        public bool isPlaying { get; private set; }
+        public void Stop() => isPlaying = false;
         public float dopplerLevel { get; set; }
         public bool loop { get; set; }
-        public dynamic outputAudioMixerGroup { get; set; }
+        public global::UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
     }
-    public partial class Mesh : UnityEngine.MonoBehaviour
+    public partial class Mesh : UnityEngine.Object
     {
-        public dynamic isReadable { get; set; }
+        public bool isReadable { get; set; } = true;
     }
 }
 namespace UnityEngine.Events
@@ -1392,26 +1514,25 @@ namespace UnityEngine
     {
         public global::UnityEngine.Vector3 WorldToScreenPoint(global::UnityEngine.Vector3 position) => position;
         public global::UnityEngine.Vector3 ScreenToWorldPoint(global::UnityEngine.Vector3 position) => position;
-        public dynamic Render() {  return default; }
+        /// <summary>No renderer runs here: a render draws nothing.</summary>
+        public void Render() { }
         public bool allowHDR { get; set; }
         public bool allowMSAA { get; set; }
-        public dynamic backgroundColor { get; set; }
-        public dynamic clearFlags { get; set; }
-        public float farClipPlane { get; set; }
-        public static dynamic main { get; set; }
+        public Color backgroundColor { get; set; }
+        public CameraClearFlags clearFlags { get; set; }
+        public float farClipPlane { get; set; } = 1000f;
+        /// <summary>The first enabled camera tagged MainCamera.</summary>
+        public static Camera main => System.Linq.Enumerable.FirstOrDefault(FindObjectsOfType<Camera>(), c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
         public float nearClipPlane { get; set; }
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; }
         public global::UnityEngine.RenderTexture targetTexture { get; set; }
     }
-    public partial class CameraClearFlags
-    {
-        public static dynamic SolidColor { get; set; }
-    }
+    public enum CameraClearFlags { Skybox, SolidColor, Depth, Nothing }
     public partial class Canvas : Behaviour
     {
         public float planeDistance { get; set; }
-        public dynamic renderMode { get; set; }
+        public RenderMode renderMode { get; set; }
         public global::UnityEngine.Camera worldCamera { get; set; }
     }
     public partial class RectTransform : Transform
@@ -1425,39 +1546,22 @@ namespace UnityEngine
         public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
     }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public partial class RenderTexture
+    public partial class RenderTexture : Texture
     {
-        public RenderTexture() { }
-        public RenderTexture(params object[] args) { }
-        public int anisoLevel { get; set; }
-        public bool autoGenerateMips { get; set; }
-        public dynamic filterMode { get; set; }
-        public global::UnityEngine.HideFlags hideFlags { get; set; }
-        public string name { get; set; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) { this.width = width; this.height = height; }
+        public bool autoGenerateMips { get; set; } = true;
         public bool useMipMap { get; set; }
     }
-    public partial class RenderTextureFormat
-    {
-        public static dynamic ARGB32 { get; set; }
-    }
-    public partial class RenderTextureReadWrite
-    {
-        public static dynamic sRGB { get; set; }
-    }
-    public partial class AnisotropicFiltering
-    {
-        public static dynamic Disable { get; set; }
-        public static dynamic Enable { get; set; }
-        public dynamic HasValue { get; set; }
-        public dynamic Value { get; set; }
-    }
-    public partial class MaterialGlobalIlluminationFlags
-    {
-        public static dynamic None { get; set; }
-    }
+    public enum RenderTextureFormat { ARGB32, Default }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum AnisotropicFiltering { Disable, Enable, ForceEnable }
+    public enum MaterialGlobalIlluminationFlags { None, RealtimeEmissive, BakedEmissive, EmissiveIsBlack = 4 }
+    /// <summary>Per-renderer values drawn over the materials': here the light probe's coefficients.</summary>
     public partial class MaterialPropertyBlock
     {
-        public dynamic CopySHCoefficientArraysFrom(params object[] args) {  return default; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.SphericalHarmonicsL2[] LightProbes { get; private set; }
+        public void CopySHCoefficientArraysFrom(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Il2CppInterop.Runtime.InteropTypes.Arrays.SphericalHarmonicsL2> lightProbes) => LightProbes = lightProbes;
+        internal void CopyFrom(MaterialPropertyBlock other) => LightProbes = other.LightProbes;
     }
     public partial class MeshCollider : Collider
     {
@@ -1466,13 +1570,13 @@ namespace UnityEngine
     }
     public partial class QualitySettings
     {
-        public static dynamic anisotropicFiltering { get; set; }
+        public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
     }
     public partial class RenderSettings
     {
-        public static dynamic ambientEquatorColor { get; set; }
-        public static dynamic ambientGroundColor { get; set; }
-        public static dynamic ambientSkyColor { get; set; }
+        public static Color ambientEquatorColor { get; set; } = new Color(0.11f, 0.13f, 0.13f);
+        public static Color ambientGroundColor { get; set; } = new Color(0.05f, 0.04f, 0.04f);
+        public static Color ambientSkyColor { get; set; } = new Color(0.21f, 0.23f, 0.26f);
     }
     public partial class ScriptableObject : Object
     {
