@@ -1258,7 +1258,7 @@ namespace UnityEngine
         public global::UnityEngine.Rendering.LightProbeUsage lightProbeUsage { get; set; }
         public Transform probeAnchor { get; set; }
         public global::UnityEngine.Rendering.ShadowCastingMode shadowCastingMode { get; set; } = global::UnityEngine.Rendering.ShadowCastingMode.On;
-        public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
+        public Material sharedMaterial { get => sharedMaterials != null && sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Material> sharedMaterials { get; set; } = new Material[0];
     }
     /// <summary>The render pipeline's shaders that the game ships.</summary>

@@ -138,12 +138,7 @@ public class ContentTests
             Nights(motel.UpgradeOf(id).ConstructionCycles);
         }
         Nights(motel.UpgradeOf("donna.motel-cellar").RevealAfterSleeps);
-        var weather = new UnityEngine.GameObject("Environment").AddComponent<Il2CppScheduleOne.DevUtilities.EnvironmentManager>();
-        weather._currentWeatherSequence = new Il2CppScheduleOne.DevUtilities.WeatherSequence { Id = "storm" };
-        weather._currentWeatherSequence.WeatherProfiles.Add(new Il2CppScheduleOne.DevUtilities.WeatherSequenceEntry { ActiveTime = 1440 });
-        weather._currentWeatherSequence.WeatherProfiles[0].Profile.RainSettings.IsActive = true;
-        Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.DevUtilities.EnvironmentManager>.Instance = weather;
-        Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 2200;
+        Started.RainAt(2200);
         try
         {
             _started.Frames(4);
@@ -153,8 +148,7 @@ public class ContentTests
         }
         finally
         {
-            Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.DevUtilities.EnvironmentManager>.Instance = null;
-            Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 700;
+            Started.Dry();
         }
     }
 

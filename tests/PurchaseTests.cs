@@ -120,12 +120,7 @@ public class PurchaseTests
         S1API.GameTime.TimeManager.Sleep();
         Assert.Equal(1, Mod.Engine.GetUpgrade(bungalow.Base.Id, storey).CompletedCycles);
 
-        var weather = new UnityEngine.GameObject("Environment").AddComponent<Il2CppScheduleOne.DevUtilities.EnvironmentManager>();
-        weather._currentWeatherSequence = new Il2CppScheduleOne.DevUtilities.WeatherSequence { Id = "storm" };
-        weather._currentWeatherSequence.WeatherProfiles.Add(new Il2CppScheduleOne.DevUtilities.WeatherSequenceEntry { ActiveTime = 1440 });
-        weather._currentWeatherSequence.WeatherProfiles[0].Profile.RainSettings.IsActive = true;
-        Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.DevUtilities.EnvironmentManager>.Instance = weather;
-        Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 2200;
+        Started.RainAt(2200);
         try
         {
             S1API.GameTime.TimeManager.Sleep();
@@ -136,8 +131,7 @@ public class PurchaseTests
         }
         finally
         {
-            Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.DevUtilities.EnvironmentManager>.Instance = null;
-            Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 700;
+            Started.Dry();
         }
     }
 

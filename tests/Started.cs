@@ -73,6 +73,24 @@ public sealed class Started
         for (int night = 0; night < count; night++) { S1API.GameTime.TimeManager.Sleep(); Frames(2); }
     }
 
+    /// <summary>A storm all day, and the clock at that time.</summary>
+    internal static void RainAt(int time)
+    {
+        var weather = new UnityEngine.GameObject("Environment").AddComponent<Il2CppScheduleOne.DevUtilities.EnvironmentManager>();
+        weather._currentWeatherSequence = new Il2CppScheduleOne.DevUtilities.WeatherSequence { Id = "storm" };
+        weather._currentWeatherSequence.WeatherProfiles.Add(new Il2CppScheduleOne.DevUtilities.WeatherSequenceEntry { ActiveTime = 1440 });
+        weather._currentWeatherSequence.WeatherProfiles[0].Profile.RainSettings.IsActive = true;
+        Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.DevUtilities.EnvironmentManager>.Instance = weather;
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = time;
+    }
+
+    /// <summary>No weather, and the clock back at 07:00.</summary>
+    internal static void Dry()
+    {
+        Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.DevUtilities.EnvironmentManager>.Instance = null;
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 700;
+    }
+
     /// <summary>A save in which these builds of the site stand finished, as the host restores it.</summary>
     internal static void Finished(Content.SiteDefinition site, params string[] upgradeIds)
     {
