@@ -1204,7 +1204,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => _values[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name);
         public void SetTexture(string name, Texture value) => _values[name] = value;
-        public Vector2 GetTextureOffset(string name) => Get<Vector2>(name + "_ST.offset");
         public void SetTextureOffset(string name, Vector2 value) => _values[name + "_ST.offset"] = value;
         public void SetTextureScale(string name, Vector2 value) => _values[name + "_ST.scale"] = value;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
@@ -1297,8 +1296,7 @@ namespace UnityEngine
     }
     public partial class Texture2D : Texture
     {
-        public TextureFormat format { get; }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; format = textureFormat; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; }
     }
     public enum TextureFormat { RGBA32 }
     public enum TextureWrapMode { Repeat, Clamp }
@@ -1365,10 +1363,10 @@ namespace UnityEngine
     {
         public void RecalculateBounds()
         {
-            bounds = vertices.Length == 0 ? default : new Bounds(vertices[0], Vector3.zero);
-            foreach (var vertex in vertices) bounds = Encapsulated(bounds, vertex);
+            var box = vertices.Length == 0 ? default : new Bounds(vertices[0], Vector3.zero);
+            foreach (var vertex in vertices) box.Encapsulate(vertex);
+            bounds = box;
         }
-        private static Bounds Encapsulated(Bounds bounds, Vector3 point) { bounds.Encapsulate(point); return bounds; }
         public Bounds bounds { get; set; }
         public Vector3[] normals { get; set; } = new Vector3[0];
         public int[] triangles { get; set; } = new int[0];

@@ -211,10 +211,11 @@ namespace MapExpansions
         /// <summary>Lays the state's grids and docks onto the game's properties; returns what takes them away.</summary>
         private static Action ApplyExtensions(string expansionId, WorldStateDefinition state)
         {
+            static Il2CppScheduleOne.Property.Property PropertyOf(string code) => Il2CppScheduleOne.Property.Property.Properties.ToArray().FirstOrDefault(p => p != null && p.PropertyCode == code);
             var undo = new List<Action>();
             foreach (var extension in state.PropertyExtensions)
             {
-                var property = Il2CppScheduleOne.Property.Property.Properties.ToArray().FirstOrDefault(p => p != null && p.PropertyCode == extension.PropertyCode);
+                var property = PropertyOf(extension.PropertyCode);
                 if (property == null) continue;
                 if (extension.GridOrigin != Vector3.zero)
                 {
@@ -225,7 +226,7 @@ namespace MapExpansions
                 }
                 foreach (var dock in extension.Docks)
                 {
-                    var template = Il2CppScheduleOne.Property.Property.Properties.ToArray().FirstOrDefault(p => p != null && p.PropertyCode == dock.TemplatePropertyCode);
+                    var template = PropertyOf(dock.TemplatePropertyCode);
                     if (template == null || dock.TemplateDockIndex >= template.LoadingDocks.Length) continue;
                     var copy = UnityEngine.Object.Instantiate(template.LoadingDocks[dock.TemplateDockIndex]);
                     copy.name = dock.Id;
