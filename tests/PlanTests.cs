@@ -36,6 +36,7 @@ public class PlanTests
         var state = JObject.Parse(plan.Call("plan.state", null));
         Assert.Equal("ming.sweatshop", (string)state["site"]);
         Assert.Equal("RightsMissing", (string)state["builds"][0]["stage"]);
+        Assert.Equal("Loading dock: Sweatshop", (string)state["builds"][1]["name"]);
         Assert.NotEmpty(state["rooms"]);
 
         Money.ChangeCashBalance(10000 - Money.GetCashBalance());

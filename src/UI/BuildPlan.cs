@@ -94,7 +94,7 @@ internal static class BuildPlan
             return new
             {
                 id,
-                name = Text.T(id == site.UpgradeId ? site.Title : site.FollowUp(id)?.Name ?? id),
+                name = Text.T(id == site.UpgradeId ? site.Title : site.FollowUp(id)?.Title ?? id),
                 stage = state.Stage.ToString(),
                 rights = definition.RightsPrice,
                 price = definition.ConstructionPrice,
