@@ -335,6 +335,7 @@ namespace S1API.Quests
         }
 
         internal Il2CppScheduleOne.Quests.Quest S1Quest { get; private set; }
+        internal Sprite Icon { get; private set; }
 
         public void Begin() { State = QuestState.Active; S1Quest.State = Il2CppScheduleOne.Quests.EQuestState.Active; }
         public void Complete() { State = QuestState.Completed; S1Quest.State = Il2CppScheduleOne.Quests.EQuestState.Completed; }
@@ -342,6 +343,7 @@ namespace S1API.Quests
         internal void Create()
         {
             S1Quest = new Il2CppScheduleOne.Quests.Quest { title = Title };
+            Icon = QuestIcon;
             Il2CppScheduleOne.Quests.Quest.Quests.Add(S1Quest);
             OnCreated();
             if (AutoBegin) Begin();

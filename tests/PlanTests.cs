@@ -45,6 +45,11 @@ public class PlanTests
         var changed = plan.Emitted.Last(e => e.Key == "plan.changed");
         Assert.Equal("RightsOwned", (string)JObject.Parse(changed.Value)["builds"][0]["stage"]);
 
+        Money.ChangeCashBalance(500 - Money.GetCashBalance());
+        plan.Call("plan.buy", "ming.restaurant-wing");
+        _started.Frames(3);
+        Assert.Equal("Not enough cash.", (string)JObject.Parse(plan.Call("plan.state", null))["payment"]);
+
         plan.Call("plan.close", null);
         Assert.Null(BuildPlan.Site);
         Assert.False(Surfaces.Mounted.ContainsKey("based-build-plan"));

@@ -1,8 +1,9 @@
 /*
  * The construction plan on screen. Open mounts a Sideload surface over a screen canvas that shows
- * the site's plan: its rooms, each build with its stage, prices and nights, and what holds the
- * work up. The surface asks for that state itself ("plan.state") and is told when it changes
- * (Tick); its buttons call back into the mod: a build shown, a purchase, an undo and closing.
+ * the site's plan: its rooms, each build with its stage, prices and nights, what holds the work
+ * up and how the last payment went. The surface asks for that state itself ("plan.state") and is
+ * told when it changes (Tick); its buttons call back into the mod: a build shown, a purchase, an
+ * undo and closing.
  * WallState is the same state for the project folder's page on the wall.
  */
 using System;
@@ -10,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Based.Content;
 using Based.Core;
+using Based.Runtime;
 using Newtonsoft.Json;
 using Sideload.Api;
 using UnityEngine;
@@ -40,6 +42,7 @@ internal static class BuildPlan
         _root = new GameObject("Based_BuildPlan");
         Canvas canvas = _root.AddComponent<Canvas>();
         canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+        Payments.ClearSettledStatus();
         RectTransform plan = new GameObject("Plan").AddComponent<RectTransform>();
         plan.SetParent(_root.transform, false);
         _surface = Surfaces.Mount(plan, SurfaceId, "Based.Assets.based", 1f, null)
@@ -117,6 +120,7 @@ internal static class BuildPlan
             rooms,
             restrictions = site.Restrictions.Select(r => Text.T(r)).ToList(),
             held = Mod.HeldAt(site),
+            payment = Payments.StatusText,
         });
     }
 }
