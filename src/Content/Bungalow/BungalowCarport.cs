@@ -401,15 +401,15 @@ public static class BungalowCarport
             {
                 Id = "post-south-" + i,
                 Kind = BoxKind.Solid,
-                Box = BoundsOf(x - 0.10f, PostBottom, SouthEave - 0.10f,
-                               x + 0.10f, PostTop, SouthEave + 0.10f)
+                Box = BoundsOf(x - 0.10f, PostBottom, SouthEave + PostFromEnd - 0.10f,
+                               x + 0.10f, PostTop, SouthEave + PostFromEnd + 0.10f)
             });
             solids.Boxes.Add(new BoxDefinition
             {
                 Id = "post-north-" + i,
                 Kind = BoxKind.Solid,
-                Box = BoundsOf(x - 0.10f, PostBottom, NorthEave - 0.10f,
-                               x + 0.10f, PostTop, NorthEave + 0.10f)
+                Box = BoundsOf(x - 0.10f, PostBottom, NorthEave - PostFromEnd - 0.10f,
+                               x + 0.10f, PostTop, NorthEave - PostFromEnd + 0.10f)
             });
         }
 
