@@ -71,6 +71,11 @@ namespace Based.Content.Bungalow
                 if (_plate != null)
                 {
                     Mod.Log("Sunroom plaque removed: the sunroom is not complete on this peer.");
+                    foreach (MeshRenderer renderer in _plate.GetComponentsInChildren<MeshRenderer>(true))
+                    {
+                        UnityEngine.Object.Destroy(renderer.sharedMaterial);
+                    }
+
                     UnityEngine.Object.Destroy(_plate);
                 }
 
@@ -155,6 +160,12 @@ namespace Based.Content.Bungalow
             bar.GetComponent<MeshRenderer>().sharedMaterial = barMaterial;
 
             Mod.Log("Sunroom plaque uses shader '" + material.shader.name + "'.");
+
+            // The base material only serves as the clone source; the frame's own material is kept.
+            if (lit != null)
+            {
+                UnityEngine.Object.Destroy(material);
+            }
 
             return plate;
         }
