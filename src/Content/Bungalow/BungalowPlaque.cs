@@ -55,7 +55,7 @@ namespace Based.Content.Bungalow
                     == "complete";
             if (!finished)
             {
-                if (_plate != null) { Mod.Log("Sunroom plaque removed: the sunroom is not complete on this peer."); UnityEngine.Object.Destroy(_plate); }
+                if (_plate != null) { Mod.Log("Sunroom plaque removed: the sunroom is not complete on this peer."); foreach (var renderer in _plate.GetComponentsInChildren<MeshRenderer>(true)) UnityEngine.Object.Destroy(renderer.sharedMaterial); UnityEngine.Object.Destroy(_plate); }
                 _plate = null;
                 return;
             }
@@ -118,6 +118,7 @@ namespace Based.Content.Bungalow
             edge.GetComponent<MeshRenderer>().sharedMaterial = rim;
 
             Mod.Log($"Sunroom plaque uses shader '{template.shader.name}'.");
+            if (shader != null) UnityEngine.Object.Destroy(template);
             return root;
         }
 
