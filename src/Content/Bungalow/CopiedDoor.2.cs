@@ -119,6 +119,12 @@ internal sealed class CopiedDoor
 
     private void Release()
     {
+        if (_interaction != null)
+        {
+            if (_interaction.displayLocationPoint != null) UnityEngine.Object.Destroy(_interaction.displayLocationPoint.gameObject);
+            UnityEngine.Object.Destroy(_interaction.gameObject);
+        }
+        if (_leaf != null && !_swing) _leaf.position = _closed;
         _leaf = null;
         _interaction = null;
         _shownOpen = null;
