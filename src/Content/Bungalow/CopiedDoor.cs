@@ -158,11 +158,18 @@ internal sealed class CopiedDoor
     }
 
     /// <summary>
-    /// Lets go of the bound leaf and interactable; the copy itself is left as it
-    /// is, and progress and angle snap to the current side.
+    /// Lets go of the bound leaf and destroys the collider, interactable and prompt point added at
+    /// bind; a sliding leaf goes back to its closed place, so the next bind reads it there. The
+    /// copy is otherwise left as it is, and progress and angle snap to the current side.
     /// </summary>
     private void Release()
     {
+        if (_interaction != null)
+        {
+            if (_interaction.displayLocationPoint != null) Object.Destroy(_interaction.displayLocationPoint.gameObject);
+            Object.Destroy(_interaction.gameObject);
+        }
+        if (_leaf != null && !_swing) _leaf.position = _closed;
         _leaf = null;
         _interaction = null;
         _shownOpen = null;
