@@ -291,7 +291,7 @@ public static class MingWorkers
         private float _nextAction, _nextCheck, _workStartsAt, _rhythmSwitch;
         private int _soundIndex;
         private string? _failure;
-        internal bool Visible;
+        internal bool Visible = true;
 
         internal Worker(MingWorkerNpc npc, int index)
         {
