@@ -816,7 +816,7 @@ public static class MotelAnnex
         // The west surface ends 5 cm short of the end wall: 80.65 with the cellar, 80.89 without.
         WallSurfaces.Add(extension, "annex-wall-west", PropertySurfaceFace.West, West, 75.990005f, (cellar ? 80.7f : NorthFace) - 0.05f, 0.77000004f, 3.47f);
         WallSurfaces.Add(extension, "annex-wall-south", PropertySurfaceFace.North, South, -73.84f, -67.943f, 0.77000004f, 3.47f);
-        WallSurfaces.Add(extension, "annex-wall-east-south", PropertySurfaceFace.South, -67.893f, 75.990005f, 76.35f, 0.77000004f, 3.47f);
+        WallSurfaces.Add(extension, "annex-wall-east-south", PropertySurfaceFace.East, -67.893f, 75.990005f, 76.35f, 0.77000004f, 3.47f);
 
         state.PropertyExtensions.Add(extension);
     }
