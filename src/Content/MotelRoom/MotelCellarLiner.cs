@@ -631,6 +631,9 @@ internal static class MotelCellarLiner
         _placed = _expected = 0;
         _tally = "n/a";
         Dug.Clear();
+        if (_timber != null) UnityEngine.Object.Destroy(_timber);
+        if (_floor != null) UnityEngine.Object.Destroy(_floor);
+        if (_earth != null) UnityEngine.Object.Destroy(_earth);
         _timber = null;
         _floor = null;
         _earth = null;
@@ -661,9 +664,9 @@ internal static class MotelCellarLiner
 
         var mf = go.GetComponentInChildren<MeshFilter>();
         var mesh = mf != null ? mf.sharedMesh : null;
-        if (mesh == null)
+        if (mesh == null || !mesh.isReadable)
         {
-            Mod.Warn($"Motel cellar liner: {panel.Name} has no mesh.");
+            Mod.Warn($"Motel cellar liner: {panel.Name} {(mesh == null ? "has no mesh" : "has a mesh that is not readable")}.");
             UnityEngine.Object.Destroy(go);
             return null;
         }
