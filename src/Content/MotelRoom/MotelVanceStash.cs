@@ -49,6 +49,7 @@ internal static class MotelVanceStash
     /// </summary>
     private static string _stashMessage = "";
     private static string _stashName = "";
+    private static string _stashSubtitle;
     private static SupplierStash _stash;
     /// <summary>
     /// Instance ID of the stash that was last hooked; 0 means none.
@@ -132,6 +133,7 @@ internal static class MotelVanceStash
         // Null readings become empty, so AsStash can test Length.
         _stashMessage = GameCompat.Get<string>(stash.IntObj, "_currentMessage", "message") ?? string.Empty;
         _stashName = stash.Storage.StorageEntityName ?? string.Empty;
+        _stashSubtitle = stash.Storage.StorageEntitySubtitle;
 
         // The dead drop's name is read here, once, and the listener shows this value on every
         // open.
@@ -186,8 +188,8 @@ internal static class MotelVanceStash
     }
 
     /// <summary>
-    /// From the day Mr. Vance unlocks and on: the stash is his stash again, with the prompt and
-    /// title it had when it was hooked.
+    /// From the day Mr. Vance unlocks and on: the stash is his stash again, with the prompt, title
+    /// and subtitle it had when it was hooked.
     /// </summary>
     private static void AsStash(SupplierStash stash)
     {
@@ -196,6 +198,7 @@ internal static class MotelVanceStash
             stash.IntObj.SetMessage(_stashMessage);
         if (_stashName.Length > 0)
             stash.Storage.StorageEntityName = _stashName;
+        stash.Storage.StorageEntitySubtitle = _stashSubtitle;
         stash.IntObj.enabled = true;
         _deadDropMode = false;
         Mod.Log("Motel dead drop: Mr. Vance trades; the dead drop is his stash ('" + _stashName + "').");
