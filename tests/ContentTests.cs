@@ -80,13 +80,19 @@ public class ContentTests
     public void TheCrewWorksOnTheSiteOnlyWhileTheBuildRunsInWorkingHours()
     {
         var ming = Started.Site("ming.sweatshop");
+        // A body the crew attaches off duty is hidden with its colliders, and shown with them at work.
+        var body = S1API.Entities.NPC.Get(Content.Ming.MingWorkers.ForemanId).gameObject.AddComponent<UnityEngine.BoxCollider>();
+        _started.Fresh();
+        Assert.False(body.enabled);
         Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 1000;
         Build(ming.Base.Id, ming.UpgradeId, "sweatshop");
         Nights(1);
         Assert.Equal(3, ming.Crew.ActiveCount);
+        Assert.True(body.enabled);
         Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 2000;
         _started.Frames(3);
         Assert.Equal(0, ming.Crew.ActiveCount);
+        Assert.False(body.enabled);
         Il2CppScheduleOne.GameTime.TimeManager.Instance.CurrentTime = 1000;
         Nights(ming.Upgrade.ConstructionCycles);
         Assert.Equal(0, ming.Crew.ActiveCount);

@@ -863,9 +863,10 @@ internal abstract class ConstructionCrew : ISiteCrew
         }
 
         /// <summary>
-        /// Crew-side visibility flag; IsVisible, ActiveCount and the sound check read it.
+        /// Crew-side visibility flag; IsVisible, ActiveCount and the sound check read it. It starts
+        /// true, as an attached body is shown, so hiding it turns its colliders off too.
         /// </summary>
-        internal bool Visible;
+        internal bool Visible = true;
 
         private void SetVisible(bool visible)
         {
@@ -1287,13 +1288,15 @@ internal abstract class ConstructionCrew : ISiteCrew
 
     /// <summary>
     /// Does nothing before Initialize. Spawn scans run once per second of unscaled time until every
-    /// identity is attached, and each worker's duty is the working hours gated by OnJob.
+    /// identity is attached to a live object, and each worker's duty is the working hours gated by
+    /// OnJob.
     /// </summary>
     public void Tick()
     {
         if (!_initialized)
             return;
-        if (Workers.Count < Ids.Length && Time.unscaledTime >= _nextSpawnScan)
+        if ((Workers.Count < Ids.Length || Workers.Values.Any(w => w.Npc.gameObject == null))
+            && Time.unscaledTime >= _nextSpawnScan)
         {
             _nextSpawnScan = Time.unscaledTime + SpawnScanInterval;
             ScanForSpawnedWorkers();
@@ -1305,7 +1308,8 @@ internal abstract class ConstructionCrew : ISiteCrew
 
     /// <summary>S1API spawns the workers; the crew attaches each one once
     /// its native network spawn is confirmed and never spawns a
-    /// replacement.</summary>
+    /// replacement. A worker that fails to attach is reported and tried
+    /// again at the next scan.</summary>
     private void ScanForSpawnedWorkers()
     {
         // Walks the global NPC list for this crew's PersonnelNpc instances that are not yet
@@ -1313,14 +1317,21 @@ internal abstract class ConstructionCrew : ISiteCrew
         foreach (var npc in NPC.All)
         {
             if (npc is not PersonnelNpc worker || !Owns(worker) || worker.gameObject == null
-                || Workers.ContainsKey(worker.ID))
+                || (Workers.TryGetValue(worker.ID, out var known) && known.Npc.gameObject != null))
                 continue;
             if (NativeSpawnReady(worker, out var reason))
             {
                 // The confirmation is logged only for workers that had to wait.
                 if (PendingSpawns.Remove(worker.ID))
                     _info($"{Tag}: {worker.ID} native network spawn confirmed");
-                Attach(worker);
+                try
+                {
+                    Attach(worker);
+                }
+                catch (Exception ex)
+                {
+                    _warn($"{Tag}: {worker.ID} could not be attached: {ex.Message}");
+                }
                 continue;
             }
 
