@@ -31,8 +31,8 @@ internal static class DefinitionRegistry
                 RequireId(source.Id, "upgrade");
                 var label = definition.Id + "/" + source.Id;
                 if (upgrades.ContainsKey(source.Id)) throw new DefinitionException("Duplicate upgrade: " + label);
-                if (source.RightsPrice < 0 || source.ConstructionPrice < 0 || source.ConstructionCycles < 1)
-                    throw new DefinitionException(label + ": prices must be nonnegative and construction needs at least one cycle.");
+                if (source.RightsPrice < 0 || source.ConstructionPrice < 0 || source.ConstructionCycles < 0)
+                    throw new DefinitionException(label + ": prices and construction cycles must be nonnegative.");
                 if (source.Prerequisites is null || source.Phases is null || source.Effects is null)
                     throw new DefinitionException(label + ": definition lists must not be null.");
                 var prerequisites = source.Prerequisites.ToArray();
