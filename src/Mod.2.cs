@@ -276,6 +276,7 @@ namespace Based
                 _saveWarningShown = false;
                 _pausedNotice = "";
                 _screenClearAt = -1f;
+                _loadedAt = -1f;
             }
             else if (sceneName == "Main")
             {
