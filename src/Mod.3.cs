@@ -148,7 +148,7 @@ namespace Based
                 _main = false;
                 if (MissingMods.S1ApiLoaded) BeginSaveLoad();
                 NoticeBound.Clear(); ContainedErrors.Clear();
-                Failure = ""; _saveWarningShown = false;
+                Failure = ""; _saveWarningShown = false; _loadedAt = -1;
             }
             else if (sceneName == "Main") { _main = true; _nextBind = 0; }
         }
@@ -506,11 +506,12 @@ namespace Based
         internal static void PlanOpened(SiteDefinition site)
         {
             var stage = Engine.GetUpgrade(site.Base.Id, site.UpgradeId).Stage;
-            if (stage == UpgradeStage.AwaitingDeposit || stage == UpgradeStage.AwaitingFinalPayment)
+            bool outlines = stage == UpgradeStage.AwaitingDeposit || stage == UpgradeStage.AwaitingFinalPayment;
+            if (outlines)
                 OutlineBlocking(site);
             // When the plan opens and nothing is outlined any more, the host drops a stale hold at
             // once instead of waiting for the next check.
-            if (NativeBus.IsHost && HeldBy.Length > 0 && Outlined.Count == 0) SetHeld("");
+            if (NativeBus.IsHost && HeldBy.Length > 0 && outlines && Outlined.Count == 0) SetHeld("");
         }
         private static void SetHeld(string item)
         {
