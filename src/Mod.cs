@@ -464,6 +464,7 @@ namespace Based
                 _saveWarningShown = false;
                 _pausedNotice = "";
                 _screenClearAt = -1f;
+                _loadedAt = -1f;
             }
             else if (sceneName == "Main") { _main = true; _nextBind = 0f; }
         }
