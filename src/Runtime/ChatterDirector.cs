@@ -1171,7 +1171,7 @@ namespace Based.Runtime
             int n = 0;
             foreach (var watcher in _watchers.Values)
             {
-                if (watcher.WatchSince >= 0f && watcher.At == baseCode)
+                if (watcher.WatchSince >= 0f && watcher.At == baseCode && Time.time - watcher.WatchSeen <= WatchGrace)
                     n++;
             }
             return n;
@@ -1277,6 +1277,8 @@ namespace Based.Runtime
             if (speaker == null)
             {
                 Why(watcher, "watch: no waiting employee free to speak", now);
+                if (trigger == "watch.weapon")
+                    watcher.WeaponDone = false;
                 watcher.NextBeat = now + 2f;
                 return true;
             }
