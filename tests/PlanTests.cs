@@ -78,6 +78,17 @@ public class PlanTests
             Assert.Same(site, ProjectFolder.SiteOf(site.FolderItemId));
             Assert.Equal(1, item.StackLimit);
         }
+        // Another item under a folder's id, whatever its case, is reported as a collision.
+        string id = Mod.Sites[0].FolderItemId;
+        var own = Registry.GetItem(id);
+        var other = new Il2CppInterop.Runtime.ItemDefinition { ID = id.ToUpperInvariant() };
+        Il2CppScheduleOne.DevUtilities.Singleton<Registry>.Instance.AddToRegistry(other);
+        try
+        {
+            _started.Fresh();
+            Assert.Contains(MelonLoader.MelonLogger.Log, l => l.Contains("collides with " + other.ID));
+        }
+        finally { Il2CppScheduleOne.DevUtilities.Singleton<Registry>.Instance.AddToRegistry(own); }
     }
 
     [Fact]

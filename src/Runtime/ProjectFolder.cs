@@ -196,9 +196,9 @@ internal static partial class ProjectFolder
                 continue;
             }
             ItemDefinition? existing = Registry.GetItem(site.FolderItemId);
-            // A second call finds its own entry with the same id and passes silently. Only an
-            // entry whose id differs, ignoring case, is reported as a collision.
-            if (existing != null && !string.Equals(existing.ID, site.FolderItemId, StringComparison.OrdinalIgnoreCase))
+            // A second call finds its own entry with the same id and passes silently. Any other
+            // entry found under this id, whatever its case, is reported as a collision.
+            if (existing != null && existing != folder.Definition)
                 MelonLogger.Error($"[Based] The project folder's id {site.FolderItemId} collides with "
                     + $"{existing.ID}; the item is unavailable.");
         }
