@@ -184,10 +184,8 @@ internal static partial class ProjectFolder
 
             // The id is already known: report it when another item holds it.
             ItemDefinition existing = Registry.GetItem(site.FolderItemId);
-            // The comparison ignores case, so an existing item whose id differs only by case is
-            // not reported as a collision.
-            if (existing != null && !string.Equals(existing.ID, site.FolderItemId,
-                    StringComparison.OrdinalIgnoreCase))
+            // Any item under this id other than the folder's own is reported, whatever its case.
+            if (existing != null && existing != folder.Definition)
             {
                 MelonLogger.Error($"[Based] The project folder's id {site.FolderItemId} collides with " +
                                   $"{existing.ID}; the item is unavailable.");

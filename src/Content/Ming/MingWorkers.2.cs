@@ -132,8 +132,8 @@ public static class MingWorkers
     public static void Tick()
     {
         if (!_initialized) return;
-        // The scan stops once all three Ids are attached. It runs at most once per second.
-        if (Workers.Count < Ids.Length && Time.unscaledTime >= _nextSpawnScan)
+        // The scan stops once all three Ids are attached to live bodies. It runs at most once per second.
+        if ((Workers.Count < Ids.Length || Workers.Values.Any(w => w.Npc.gameObject == null)) && Time.unscaledTime >= _nextSpawnScan)
         {
             _nextSpawnScan = Time.unscaledTime + SpawnScanInterval;
             ScanForSpawnedWorkers();
@@ -153,7 +153,7 @@ public static class MingWorkers
         foreach (var candidate in NPC.All)
         {
             // Workers already attached are skipped. Only the Ming worker NPC type is considered.
-            if (candidate is not MingWorkerNpc npc || npc.gameObject == null || Workers.ContainsKey(npc.ID)) continue;
+            if (candidate is not MingWorkerNpc npc || npc.gameObject == null || (Workers.TryGetValue(npc.ID, out var known) && known.Npc.gameObject != null)) continue;
             if (!NativeSpawnReady(npc, out var reason))
             {
                 if (!PendingSpawns.TryGetValue(npc.ID, out var pending))
@@ -183,7 +183,8 @@ public static class MingWorkers
             // The pending entry is removed only when the spawn becomes ready. Otherwise the
             // timeout log would stay armed.
             if (PendingSpawns.Remove(npc.ID)) _info($"workers: {npc.ID} native network spawn confirmed");
-            Attach(npc);
+            try { Attach(npc); }
+            catch (Exception ex) { _warn($"workers: {npc.ID} could not be attached: {ex.Message}"); }
         }
     }
 

@@ -129,9 +129,9 @@ internal abstract class ConstructionCrew : ISiteCrew
     public void Tick()
     {
         if (!_initialized) return;
-        // Scans only while some worker is still unattached. It uses unscaled time so the scan
-        // keeps running when the game time scale is 0.
-        if (Workers.Count < Ids.Length && Time.unscaledTime >= _nextSpawnScan)
+        // Scans only while some worker is unattached or its body is gone. It uses unscaled time so
+        // the scan keeps running when the game time scale is 0.
+        if ((Workers.Count < Ids.Length || Workers.Values.Any(w => w.Npc.gameObject == null)) && Time.unscaledTime >= _nextSpawnScan)
         {
             _nextSpawnScan = Time.unscaledTime + SpawnScanInterval;
             ScanForSpawnedWorkers();
@@ -145,11 +145,12 @@ internal abstract class ConstructionCrew : ISiteCrew
     {
         foreach (S1API.Entities.NPC npc in S1API.Entities.NPC.All)
         {
-            if (npc is not PersonnelNpc worker || !Owns(worker) || worker.gameObject == null || Workers.ContainsKey(worker.ID)) continue;
+            if (npc is not PersonnelNpc worker || !Owns(worker) || worker.gameObject == null || (Workers.TryGetValue(worker.ID, out var known) && known.Npc.gameObject != null)) continue;
             if (NativeSpawnReady(worker, out string reason))
             {
                 if (PendingSpawns.Remove(worker.ID)) _info(Tag + ": " + worker.ID + " native network spawn confirmed");
-                Attach(worker);
+                try { Attach(worker); }
+                catch (Exception ex) { _warn(Tag + ": " + worker.ID + " could not be attached: " + ex.Message); }
             }
             else if (!PendingSpawns.TryGetValue(worker.ID, out var pending))
             {
@@ -331,7 +332,7 @@ internal abstract class ConstructionCrew : ISiteCrew
         private static bool _cigaretteMissing;
 
         private string _failure; // same problem twice logs once; recovery logs once
-        internal bool Visible;
+        internal bool Visible = true;
 
         internal int Index => _index;
 
