@@ -133,7 +133,7 @@ public static class MingWorkers
     {
         if (!_initialized) return;
         // The scan stops once all three Ids are attached to live bodies. It runs at most once per second.
-        if ((Workers.Count < Ids.Length || Workers.Values.Any(w => w.Npc.gameObject == null)) && Time.unscaledTime >= _nextSpawnScan)
+        if (Time.unscaledTime >= _nextSpawnScan && (Workers.Count < Ids.Length || Workers.Values.Any(w => w.Npc.gameObject == null)))
         {
             _nextSpawnScan = Time.unscaledTime + SpawnScanInterval;
             ScanForSpawnedWorkers();

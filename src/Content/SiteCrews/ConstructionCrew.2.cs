@@ -131,7 +131,7 @@ internal abstract class ConstructionCrew : ISiteCrew
         if (!_initialized) return;
         // Scans only while some worker is unattached or its body is gone. It uses unscaled time so
         // the scan keeps running when the game time scale is 0.
-        if ((Workers.Count < Ids.Length || Workers.Values.Any(w => w.Npc.gameObject == null)) && Time.unscaledTime >= _nextSpawnScan)
+        if (Time.unscaledTime >= _nextSpawnScan && (Workers.Count < Ids.Length || Workers.Values.Any(w => w.Npc.gameObject == null)))
         {
             _nextSpawnScan = Time.unscaledTime + SpawnScanInterval;
             ScanForSpawnedWorkers();

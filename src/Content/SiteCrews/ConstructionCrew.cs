@@ -1295,8 +1295,8 @@ internal abstract class ConstructionCrew : ISiteCrew
     {
         if (!_initialized)
             return;
-        if ((Workers.Count < Ids.Length || Workers.Values.Any(w => w.Npc.gameObject == null))
-            && Time.unscaledTime >= _nextSpawnScan)
+        if (Time.unscaledTime >= _nextSpawnScan
+            && (Workers.Count < Ids.Length || Workers.Values.Any(w => w.Npc.gameObject == null)))
         {
             _nextSpawnScan = Time.unscaledTime + SpawnScanInterval;
             ScanForSpawnedWorkers();
